@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using ValteMex.Agent;
+
+namespace ValvaVio.Instrumentation {
+
+    /// <summary>
+    /// Client-side enter event, hooked on ImmutableClientRuntime.BeforeSendRequest.
+    /// </summary>
+    [Instrumenter]
+    public class ImmutableClientRuntimeBeforeSendRequestInstrumenter : ImmutableWCFRuntimeBase {
+        private static readonly TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.ImmutableClientRuntimeBeforeSendRequestInstrumenter", 50000);
+
+        public override string LayerName {
+            get { return "WCF-Client"; }
+        }
+
+        public override bool IsTargetMethod(MethodBase method) {
+            return
+                string.Format("{0}.{1}", method.DeclaringType, method.Name)
+                      .Equals("System.ServiceModel.Dispatcher.ImmutableClientRuntime.BeforeSendRequest");
+        }
+
+        /// <summary>
+        /// The three false flags passed to Enter are kept as given. Only the async flag changes per
+        /// call.
+        /// </summary>
+        protected bool EnterEvent(string url, string action, bool async) {
+            Scope.Trace(TracingScope.LogLevel.DEBUG, 20, "ImmutableClientRuntimeBeforeSendRequestInstrumenter.EnterEvent(): Invoked.");
+
+            List<string> kvps = CreateEnterEvent(url, action);
+            
+            return AbstractOboeManaged.Instance.Enter(LayerName, kvps, async, false, false, false);
+        }
+
+        /// <summary>
+        /// If building one pair throws, the error is logged and the pairs added so far are
+        /// returned, so the event can go out with only some of its fields.
+        /// </summary>
+        private List<string> CreateEnterEvent(string rawUrl, string action) {
+
+            List<string> kvps = new List<string>();
+
+            try {
+                kvps.Add(new KeyValue("Spec", "rsc").ToString());
+                kvps.Add(new KeyValue("SoapAction", action).ToString());
+                kvps.Add(new KeyValue("IsService", "True").ToString());
+                kvps.Add(new KeyValue("RemoteURL", rawUrl).ToString());
+
+            } catch (Exception e) {
+                Scope.TraceFormat(TracingScope.LogLevel.ERROR, 104, "ImmutableClientRuntimeBeforeSendRequestInstrumenter.CreateEnterEvent(): Failed while aggregating event data. {0}", e.Message);
+                Scope.Trace(TracingScope.LogLevel.DEBUG, 22, e.StackTrace);
+            }
+            return kvps;
+        }
+    }
+}
