@@ -4,11 +4,10 @@ using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using ValvaVio.Instrumentation;
-using ValvaVio.Instrumentation.Config;
 using ValvaVio.Utils;
 using Microsoft.Win32;
 using ValteMex.Apm.DiagnosticTools;
-using ValteMex.Apm.DiagnosticTools.Diagnostic;
+using static ValteMex.Apm.DiagnosticTools.Diagnostic;
 
 namespace dotnet_diagnostic_tool
 {
@@ -368,7 +367,7 @@ namespace dotnet_diagnostic_tool
 
                             foreach (Match m in serarchChar.Matches(serviceName))
                             {
-                                if (!invalidChars.Contains(m.Value))
+                                if (!invalidChars.Contains("'" + m.Value + "',"))
                                 {
                                     invalidChars += "'" + m.Value + "',";
                                 }

@@ -8,11 +8,11 @@ namespace ValvaVio.Instrumentation
         /// <summary>
         /// Unknown is the default value of the enum; the others follow as 1 through 5.
         /// </summary>
-        Unknown = 0,
-        Ok,
-        TryLater,
-        LimitExceeded,
-        InvalidApiKey,
-        ConnectError
+        UNKNOWN_ERROR = 0,
+        OK,
+        TRY_AGAIN,
+        LIMIT_EXCEEDED,
+        INVALID_SERVICE_KEY,
+        CONNECT_ERROR
     }
 }

@@ -547,21 +547,20 @@ namespace ValvaVio.Instrumentation
                     }
                 }
 
-                // Both fallback paths return before the listener setup further down. The
-                // TraceSource they create is the one the agent keeps.
+                // Both fallback paths keep the default level; the TraceSource they create is the
+                // one the agent keeps, and the listeners are attached to it further down.
                 if (string.IsNullOrEmpty(logLevelString))
                 {
                     SetValvaVioInternalLogLevel(configuration);
                     _source = CreateTraceSourceDefaultErrorLevel(listenerErrorMessage, string.Format("TracingScope: LogLevel is not in configuration file. Defaulting to: {0}.", _tracingLevel.ToString()), consoleLoggingEnabled);
-                    return;
                 }
                 else if (!Enum.IsDefined(typeof(LogLevel), logLevelString))
                 {
                     SetValvaVioInternalLogLevel(configuration);
                     _source = CreateTraceSourceDefaultErrorLevel(listenerErrorMessage, string.Format("TracingScope: Unable to parse LogLevel in configuration file: {0}. Defaulting to {1}.", logLevelString, _tracingLevel.ToString()), consoleLoggingEnabled);
-                    return;
                 }
-
+                else
+                {
                 // Reached only when the name matches a member exactly, as checked by IsDefined, so
                 // ignoreCase has no effect here.
                 _tracingLevel = (LogLevel)Enum.Parse(typeof(LogLevel), logLevelString, true);
@@ -579,6 +578,7 @@ namespace ValvaVio.Instrumentation
                 // The source itself passes every event type. Filtering happens per scope in Trace
                 // and per listener through the EventTypeFilter.
                 _source = new TraceSource(TRACE_SOURCE_NAME, GetSourceLevel(LogLevel.Trace));
+                }
             }
             catch (Exception e)
             {

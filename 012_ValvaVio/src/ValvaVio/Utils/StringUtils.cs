@@ -2,7 +2,7 @@ namespace ValvaVio.Utils
 {
     using System.Text;
 
-    public class StringUtils
+    public static class StringUtils
     {
         private const char SEPARATOR_CHARACTER = ':';
         private const char MASK_CHARACTER = '*';
@@ -15,7 +15,7 @@ namespace ValvaVio.Utils
         /// ":service" suffix unchanged. For example, "abcdefghijkl:svc" becomes "abcd****ijkl:svc".
         /// Tokens of 8 characters or fewer are left unmasked. A null value throws.
         /// </summary>
-        public static string MaskServiceKey(string value)
+        public static string MaskServiceKey(this string value)
         {
             int serviceNameIndex = value.IndexOf(SEPARATOR_CHARACTER);
             string serviceName = serviceNameIndex != NOT_FOUND ? value.Substring(serviceNameIndex) : null;
