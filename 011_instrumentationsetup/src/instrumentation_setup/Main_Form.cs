@@ -133,7 +133,7 @@ namespace instrumentation_setup
                     Program.Log("Disabling instrumentation for pool: " + pool_ILSetting.PoolName);
                     if (!pool_ILSetting.DisableInstrumentation())
                     {
-                        lv.Items[e.Index].Checked = true;
+                        e.NewValue = e.CurrentValue;
                         msg = "Failed to disable instrumentation for pool: " + pool_ILSetting.PoolName;
                         MessageBox.Show(msg);
                         Program.Log(msg);
@@ -149,7 +149,7 @@ namespace instrumentation_setup
                     Program.Log("Enabling instrumentation for pool: " + pool_ILSetting.PoolName);
                     if (!pool_ILSetting.EnableInstrumentation())
                     {
-                        lv.Items[e.Index].Checked = false;
+                        e.NewValue = e.CurrentValue;
                         msg = "Failed to enable instrumentation for pool: " + pool_ILSetting.PoolName;
                         MessageBox.Show(msg);
                         Program.Log(msg);
@@ -170,6 +170,7 @@ namespace instrumentation_setup
             }
             else
             {
+                e.NewValue = e.CurrentValue;
                 string msg = "Failed to stop application pool: " + pool_ILSetting.PoolName;
                 MessageBox.Show(msg);
                 Program.Log(msg);
