@@ -16,6 +16,10 @@ namespace DiagnosticTool.Tests
         public static readonly string OverLimitToken = new string('f', 64);
         public static readonly string UnknownToken = new string('e', 64);
 
+        /// <summary>
+        /// The test's build output (not a shadow copy of it).
+        /// </summary>
+        private static readonly string Output = Path.GetDirectoryName(new Uri(typeof(CollectorFixture).Assembly.CodeBase).LocalPath);
         private readonly List<Process> _collectors = new List<Process>();
 
         public CollectorFixture()
@@ -36,7 +40,7 @@ namespace DiagnosticTool.Tests
         {
             string config = Path.Combine(Directory, "collector" + _collectors.Count + ".conf");
             File.WriteAllText(config, configuration);
-            string configurationName = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
+            string configurationName = new DirectoryInfo(Output).Parent.Name;
             string collector = Path.Combine(RepositoryRoot(), "stubs", "collector", "bin", configurationName, "net10.0", "collector.dll");
             var process = Process.Start(new ProcessStartInfo("dotnet", string.Format("\"{0}\" 0 \"{1}\" \"{2}\"", collector, config, EventsFile))
             {
@@ -50,7 +54,7 @@ namespace DiagnosticTool.Tests
 
         private static string RepositoryRoot()
         {
-            var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            var directory = new DirectoryInfo(Output);
             while (!File.Exists(Path.Combine(directory.FullName, "ValteMex.Apm.sln")))
             {
                 directory = directory.Parent;
@@ -58,13 +62,18 @@ namespace DiagnosticTool.Tests
             return directory.FullName;
         }
 
-        /// <summary>
-        /// Runs dotnet_diagnostic_tool.exe with no SW_APM_ variables but the given ones; the agent
-        /// log goes to this fixture's folder and the home folder is empty unless one is given.
-        /// </summary>
         public ToolResult Run(IDictionary<string, string> environment, params string[] arguments)
         {
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dotnet_diagnostic_tool.exe") + "\" "
+            return RunProgram("dotnet_diagnostic_tool.exe", environment, arguments);
+        }
+
+        /// <summary>
+        /// Runs the program under Mono with no SW_APM_ variables but the given ones; the agent
+        /// log goes to this fixture's folder and the home folder is empty unless one is given.
+        /// </summary>
+        public ToolResult RunProgram(string program, IDictionary<string, string> environment, params string[] arguments)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Output, program) + "\" "
                 + string.Join(" ", arguments.Select(a => "\"" + a + "\"")))
             {
                 UseShellExecute = false,

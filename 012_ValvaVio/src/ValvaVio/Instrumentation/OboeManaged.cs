@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using ValteMex.Agent;
+using ValvaVio.Agent;
 using ValvaVio.Instrumentation.Helpers;
 using ValvaVio.Utils;
 
@@ -41,6 +42,11 @@ namespace ValvaVio.Instrumentation
         private int _sampleRate = -1;
 
         internal OboeManaged() { }
+
+        /// <summary>
+        /// Where the reporting library's own messages go; the agent log when unset.
+        /// </summary>
+        public TracingScopeExternal.TraceDelegate ExternalLog { get; set; }
 
         #region Context properties
 
@@ -553,8 +559,10 @@ namespace ValvaVio.Instrumentation
         {
             _serviceKey = serviceKey;
             _baseLogFilePath = baseLogFilePath;
-            _reporter = new oboe.Reporter(serviceKey, apmCollector, hostnameAlias, layer,
-                message => Scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_INIT, message));
+            TracingScopeExternal.TraceDelegate log = ExternalLog;
+            _reporter = new oboe.Reporter(serviceKey, apmCollector, hostnameAlias, layer, log != null
+                ? (Action<string>)(message => log((int)TracingScope.LogLevel.Debug, message, "oboe"))
+                : message => Scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_INIT, message));
         }
 
         /// <summary>

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Diagnostics;
 
 using ValvaVio.Agent;
+using ValteMex.Agent;
 using ValvaVio.Instrumentation.Helpers;
 using ValvaVio.Instrumentation;
 
@@ -46,7 +47,7 @@ namespace ValvaVio.Instrumentation {
             // caller's context carried over.
             if (args != null && args.Length > 0 && args[0] != null && args[0] is Action<object>) {
                 XTraceContext caller = OboeManaged.Instance.GetContext();
-                if (!XTraceContext.IsNullOrEmpty(caller)) {
+                if (!XTraceContext.IsTraceIdsNotSet(caller)) {
                     object moved_method = args[0];
                     // args[0] and args[1] are replaced together, so the wrapper always travels as
                     // the state the task passes to MethodInTheMiddle.
@@ -63,7 +64,7 @@ namespace ValvaVio.Instrumentation {
                     directives.ModifiedArguments.AddRange(new int[] { 0, 1 });
                     Scope.Trace(TracingScope.LogLevel.Trace, 230, "TaskInstrumenter.Prologue(): MITM=True.");
                 } else {
-                    Scope.Trace(TracingScope.LogLevel.Error, 231, String.Format("TaskInstrumenter.Prologue(): Failed to restore context. XTrace={0}.", caller != null ? caller.XTraceID : null));
+                    Scope.Trace(TracingScope.LogLevel.Error, 231, String.Format("TaskInstrumenter.Prologue(): Failed to restore context. XTrace={0}.", caller != null ? caller.XTraceId : null));
                 }
             }
 
@@ -91,7 +92,7 @@ namespace ValvaVio.Instrumentation {
 
                 // A false return from Enter is logged, and eventSent stays false so no Leave
                 // follows.
-                if (!OboeManaged.Instance.Enter(layerName, infoKVs.ToArray())) {
+                if (!OboeManaged.Instance.Enter(layerName, infoKVs)) {
                     Scope.Trace(TracingScope.LogLevel.Error, 104, "TaskInstrumenter.TryEnterEvent(): Failed to report Enter event.");
                 } else {
                     eventSent = true;
@@ -109,7 +110,7 @@ namespace ValvaVio.Instrumentation {
         /// <param name="layerName">label to be used as value of the Layer KVP for this event</param>
         private static void TryLeaveEvent(string layerName) {
             try {
-                if (!OboeManaged.Instance.Leave(layerName, new string[0])) {
+                if (!OboeManaged.Instance.Leave(layerName, new List<string>())) {
                     Scope.Trace(TracingScope.LogLevel.Error, 105, "TaskInstrumenter.TryLeaveEvent(): Failed to report Leave event.");
                 }
             }
@@ -132,9 +133,9 @@ namespace ValvaVio.Instrumentation {
                 try {
                     if (wrapper.Context != null) {
                         XTraceContext caller = wrapper.Context;
-                        // A fresh context is set on the worker thread; when EdgeID is null the
-                        // XTraceID stands in as the edge.
-                        OboeManaged.Instance.SetContext(new XTraceContext { XTraceID = caller.XTraceID, EdgeID = caller.EdgeID ?? caller.XTraceID });
+                        // A fresh context is set on the worker thread; when EdgeId is null the
+                        // XTraceId stands in as the edge.
+                        OboeManaged.Instance.SetContext(new XTraceContext(caller.XTraceId, caller.EdgeId ?? caller.XTraceId));
 
                         if (OboeInit.TPLTracing) {
                             TryEnterEvent(String.Format("{0}.Task", _LayerName), false, true, ref eventSent);
@@ -156,7 +157,7 @@ namespace ValvaVio.Instrumentation {
                         List<string> infoKVs = new List<string> { new KeyValue("ErrorClass", ex.GetType().Name).ToString(), new KeyValue("ErrorMsg", ex.Message).ToString(), new KeyValue("Backtrace", ex.StackTrace).ToString() };
                         // The error is reported while the restored context is still set, before
                         // the inner finally destroys it.
-                        OboeManaged.Instance.ReportError(String.Empty, infoKVs.ToArray());
+                        OboeManaged.Instance.ReportError(String.Empty, infoKVs);
                         // Rethrowing keeps the fault visible to the task, so tracing does not
                         // swallow the exception.
                         throw;

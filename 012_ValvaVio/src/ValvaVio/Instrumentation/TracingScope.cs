@@ -1024,6 +1024,8 @@ namespace ValvaVio.Instrumentation
                     // The severity offset is added here. For example, an Error at scope base 80000
                     // with event 231 gives 7080231.
                     int EVENT_ID = FormatEventId(severity, scopeId, eventId);
+                    // The scope passed in names the line; this instance's own scope in its short form.
+                    string scopeName = scope == _tracingScope ? _tracingScopeLogMessages : scope;
                     string traceEdgeId = string.Empty;
                     string nonTraceId = string.Empty;
 
@@ -1046,7 +1048,7 @@ namespace ValvaVio.Instrumentation
                     // scope. Only Debug and Trace include the thread, trace and HTTP context.
                     if (severity < LogLevel.Debug)
                     {
-                        _source.TraceEvent(GetEventType(severity), EVENT_ID, string.Format(" PID={0} Level={1}{2}{3} (Scope={4})", _PID, severity.ToString().ToUpper(), string.IsNullOrEmpty(message) ? string.Empty : " Message=", message, _tracingScopeLogMessages));
+                        _source.TraceEvent(GetEventType(severity), EVENT_ID, string.Format(" PID={0} Level={1}{2}{3} (Scope={4})", _PID, severity.ToString().ToUpper(), string.IsNullOrEmpty(message) ? string.Empty : " Message=", message, scopeName));
                     }
                     else
                     {
@@ -1096,7 +1098,7 @@ namespace ValvaVio.Instrumentation
                             string.IsNullOrEmpty(requestId) ? string.Empty : " RequestID=",
                             requestId,
                             string.IsNullOrEmpty(scope) ? string.Empty : " Scope=",
-                            _tracingScopeLogMessages);
+                            scopeName);
 
                         _source.TraceEvent(GetEventType(severity), EVENT_ID, string.Format(" PID={0} Level={1} {2}{3}{4}", _PID, severity.ToString().ToUpper(), context, string.IsNullOrEmpty(message) ? string.Empty : " Message=", message));
                     }

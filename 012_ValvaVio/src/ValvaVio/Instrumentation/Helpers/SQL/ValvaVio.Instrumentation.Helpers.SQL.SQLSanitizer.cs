@@ -67,7 +67,7 @@ namespace ValvaVio.Instrumentation.Helpers.SQL
         {
 
             // Callers must allow for a null sanitizer in this mode.
-            if (sanitizeMode == SanitizeMode.NoSanitization)
+            if (sanitizeMode == SanitizeMode.Disabled)
                 return (null);
 
             SQLSanitizer  sanitizer = new SQLSanitizer();

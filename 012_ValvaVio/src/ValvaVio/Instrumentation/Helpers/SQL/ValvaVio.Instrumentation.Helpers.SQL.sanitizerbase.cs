@@ -20,7 +20,7 @@ namespace ValvaVio.Instrumentation.Helpers.SQL
 
         public string SanitizeQuery(string sql)
         {
-            // GetSanitizer returns null for NoSanitization, so the query then passes through
+            // GetSanitizer returns null for Disabled, so the query then passes through
             // unchanged.
             if (sanitizer != null)
                 return (sanitizer.SanitizeQuery(sql));

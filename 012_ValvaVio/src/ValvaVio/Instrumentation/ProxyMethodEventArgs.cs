@@ -1,0 +1,11 @@
+using System;
+
+namespace ValvaVio.Instrumentation
+{
+    /// <summary>
+    /// Arguments of a ProxyMethodEvent.
+    /// </summary>
+    public class ProxyMethodEventArgs : EventArgs
+    {
+    }
+}

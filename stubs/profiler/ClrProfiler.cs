@@ -1,0 +1,62 @@
+// Stand-in for the native CLR profiler, a host that is not rebuilt here. The real profiler
+// rewrites each method an [Instrumenter] claims so that it calls span.GenericPrologue on entry
+// and span.GenericEpilogue on exit. This stand-in does the same around a call made through it:
+// it registers the method with the agent's Instrumenters, runs the prologue, makes the real call
+// with the arguments the directives name as modified, and runs the epilogue.
+namespace ClrProfilerStandIn
+{
+    using System;
+    using System.Reflection;
+    using oboe.managed;
+    using ValvaVio.Instrumentation;
+
+    public static class ClrProfiler
+    {
+        /// <summary>
+        /// Calls the method (a constructor makes a new object) as its rewritten form would run.
+        /// Exceptions of the real call reach the caller; the epilogue runs either way.
+        /// </summary>
+        public static object Invoke(MethodBase method, object target, params object[] args)
+        {
+            uint methodID;
+            if (!Instrumenters.Register(method, out methodID))
+            {
+                return Call(method, target, args);
+            }
+
+            var directives = new InstrumentationDirectives();
+            var hookArgs = (object[])args.Clone();
+            span.GenericPrologue(methodID, target, hookArgs, directives);
+            foreach (int index in directives.ModifiedArguments)
+            {
+                args[index] = hookArgs[index];
+            }
+
+            object result = null;
+            try
+            {
+                result = Call(method, target, args);
+            }
+            finally
+            {
+                bool constructor = method is ConstructorInfo;
+                span.GenericEpilogue(methodID, constructor ? result : target, hookArgs, constructor ? null : result, directives);
+            }
+            return result;
+        }
+
+        private static object Call(MethodBase method, object target, object[] args)
+        {
+            try
+            {
+                var constructor = method as ConstructorInfo;
+                return constructor != null ? constructor.Invoke(args) : method.Invoke(target, args);
+            }
+            catch (TargetInvocationException e)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
+        }
+    }
+}

@@ -1,0 +1,323 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using DiagnosticTool.Tests;
+using oboe.managed;
+using ValvaVio.Agent;
+using ValvaVio.Instrumentation;
+using ValvaVio.Instrumentation.Helpers;
+using ValvaVio.Instrumentation.Helpers.SQL;
+using Xunit;
+using SanitizeMode = ValvaVio.Instrumentation.Helpers.SQL.SanitizeMode;
+
+namespace Agent.Tests
+{
+    /// <summary>
+    /// The agent started in this process, as OboeInit starts it, with transaction settings.
+    /// </summary>
+    public sealed class AgentFixture : IDisposable
+    {
+        public AgentFixture()
+        {
+            Collector = new CollectorFixture();
+            string home = Path.Combine(Collector.Directory, "agent-home");
+            LogDirectory = Path.Combine(home, "log");
+            Directory.CreateDirectory(home);
+            File.WriteAllText(Path.Combine(home, "valtemex_apm.config"),
+                "<configuration><configSections>"
+                + "<section name=\"transactionSettings\" type=\"System.Configuration.IgnoreSection, System.Configuration\" />"
+                + "<section name=\"urlSampleRates\" type=\"System.Configuration.IgnoreSection, System.Configuration\" />"
+                + "</configSections><appSettings>"
+                + "<add key=\"ServiceKey\" value=\"" + CollectorFixture.Token + ":agent-tests\" />"
+                + "<add key=\"ApmCollector\" value=\"" + Collector.Endpoint + "\" />"
+                + "<add key=\"LogLevel\" value=\"Debug\" /><add key=\"LogFileLocation\" value=\"" + LogDirectory + "\" />"
+                + "</appSettings><transactionSettings>"
+                + "<add type=\"TransactionName\" match=\"^Health\" tracing=\"disabled\" />"
+                + "<add type=\"Url\" extensions=\"png, .css\" tracing=\"disabled\" />"
+                + "</transactionSettings><urlSampleRates>"
+                + "<add url=\"^/sampled-out/\" sampleRate=\"0\" />"
+                + "</urlSampleRates></configuration>");
+            Environment.SetEnvironmentVariable("SW_APM_HOME_DOTNET", home);
+            Scope = new TracingScope("Agent.Tests", 0);
+            Started = OboeInit.Init(Scope, "agent-tests");
+            string warning = string.Empty;
+            AbstractOboeManaged.Instance.IsReady(5000, ref warning);
+        }
+
+        public CollectorFixture Collector { get; }
+        public string LogDirectory { get; }
+        public TracingScope Scope { get; }
+        public bool Started { get; }
+
+        /// <summary>
+        /// Decides on the request as the HTTP module does, and starts its trace when it is sampled.
+        /// </summary>
+        public bool StartTrace(string url, string transactionName = "")
+        {
+            var kvps = new List<string>();
+            bool metrics;
+            string xtraceId;
+            Guid aoTraceId;
+            var options = new XTraceOptionsResponse();
+            return TraceDecisions.TraceThisRequest(Scope, kvps, true, "agent-tests", string.Empty, string.Empty, string.Empty, url, string.Empty, transactionName,
+                string.Empty, string.Empty, out metrics, out xtraceId, out aoTraceId, ref options)
+                && AbstractOboeManaged.Instance.StartTrace("agent-tests", kvps);
+        }
+
+        public string WaitForEvent(Func<string, bool> match)
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                string line = File.ReadAllLines(Collector.EventsFile).FirstOrDefault(match);
+                if (line != null)
+                    return line;
+                Thread.Sleep(100);
+            }
+            return null;
+        }
+
+        public string ReadLog()
+        {
+            string file = Directory.GetFiles(LogDirectory).Single();
+            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        public void Dispose()
+        {
+            Collector.Dispose();
+        }
+    }
+
+    public class AgentTests : IClassFixture<AgentFixture>
+    {
+        private readonly AgentFixture _agent;
+
+        public AgentTests(AgentFixture agent)
+        {
+            _agent = agent;
+            Assert.True(agent.Started);
+        }
+
+        private static uint Register(string methodName)
+        {
+            uint methodID;
+            Assert.True(Instrumenters.Register(typeof(AgentTests).GetMethod(methodName), out methodID));
+            return methodID;
+        }
+
+        [Fact]
+        public void ErrorIsReportedWithClassMessageAndBacktrace()
+        {
+            Assert.True(_agent.StartTrace("/errors"));
+            try
+            {
+                throw new ArgumentException("bad input");
+            }
+            catch (Exception e)
+            {
+                Assert.True(span.Error("agent-tests", e));
+            }
+            span.Log((int)TracingScope.LogLevel.Info, "span.Log reaches the agent log");
+            AbstractOboeManaged.Instance.EndTrace("agent-tests", new List<string>(), true);
+
+            string error = _agent.WaitForEvent(line => line.Contains("ErrorMsg:bad input"));
+            Assert.Contains("Label:error\tLayer:agent-tests", error);
+            Assert.Contains("Spec:error\tErrorClass:ArgumentException", error);
+            Assert.Contains("Backtrace:", error);
+            Assert.Contains("ErrorIsReportedWithClassMessageAndBacktrace", error);
+            Assert.Contains("Message=span.Log reaches the agent log", _agent.ReadLog());
+        }
+
+        [Theory]
+        [InlineData("/orders", "", true)]
+        [InlineData("/status", "HealthCheck", false)]
+        [InlineData("/img/logo.png", "", false)]
+        [InlineData("/sampled-out/orders", "", false)]
+        public void TransactionSettingsDecideTracing(string url, string transactionName, bool traced)
+        {
+            Assert.Equal(traced, _agent.StartTrace(url, transactionName));
+            AbstractOboeManaged.Instance.DestroyContext();
+        }
+
+        [Theory]
+        [InlineData("microsoft", SanitizeMode.Auto, "SELECT [name] FROM users WHERE id = 42 AND note = 'it''s'", "SELECT [name] FROM users WHERE id = ? AND note = ?")]
+        [InlineData("mysql", SanitizeMode.Auto, "SELECT `name` FROM users WHERE city = \"Oslo\"", "SELECT `name` FROM users WHERE city = ?")]
+        [InlineData("oracle", SanitizeMode.KeepDoubleQuoted, "SELECT \"Name\" FROM users WHERE id = 7", "SELECT \"Name\" FROM users WHERE id = ?")]
+        [InlineData("microsoft", SanitizeMode.Disabled, "SELECT * FROM users WHERE id = 42", "SELECT * FROM users WHERE id = 42")]
+        public void SanitizersReplaceLiterals(string dialect, SanitizeMode mode, string query, string sanitized)
+        {
+            ISQLSanitizer sanitizer = dialect == "mysql" ? new MSQLSanitizer(mode) : dialect == "oracle" ? (ISQLSanitizer)new PLSQLSanitizer(mode) : new TSQLSanitizer(mode);
+
+            Assert.Equal(sanitized, sanitizer.SanitizeQuery(query));
+        }
+
+        [Fact]
+        public void ReEntryFilteringSkipsNestedCalls()
+        {
+            uint id = Register("Filtered");
+            Assert.True(_agent.StartTrace("/filtered"));
+            FilteredInstrumenter.Prologues = 0;
+
+            span.GenericPrologue(id, null, new object[0], new InstrumentationDirectives());
+            span.GenericPrologue(id, null, new object[0], new InstrumentationDirectives());
+            span.GenericEpilogue(id, null, new object[0], null, new InstrumentationDirectives());
+            span.GenericEpilogue(id, null, new object[0], null, new InstrumentationDirectives());
+            span.GenericPrologue(id, null, new object[0], new InstrumentationDirectives());
+
+            Assert.Equal(2, FilteredInstrumenter.Prologues);
+            AbstractOboeManaged.Instance.DestroyContext();
+        }
+
+        [Fact]
+        public void MustHaveContextAndTraceIdSkipCallsWithout()
+        {
+            uint context = Register("NeedsContext");
+            uint traceId = Register("NeedsTraceId");
+            RecordingInstrumenter.Calls.Clear();
+
+            span.GenericPrologue(context, null, new object[0], new InstrumentationDirectives());
+            span.GenericPrologue(traceId, null, new object[0], new InstrumentationDirectives());
+            Assert.Empty(RecordingInstrumenter.Calls);
+
+            ((OboeManaged)AbstractOboeManaged.Instance).NonTraceId = "00-0af7651916cd43dd8448eb211c80319c-b7ad6b7169203331-00";
+            span.GenericPrologue(context, null, new object[0], new InstrumentationDirectives());
+            span.GenericPrologue(traceId, null, new object[0], new InstrumentationDirectives());
+            Assert.Equal(new[] { "TraceIdRecorder.Prologue" }, RecordingInstrumenter.Calls);
+
+            Assert.True(_agent.StartTrace("/context"));
+            span.GenericPrologue(context, null, new object[0], new InstrumentationDirectives());
+            Assert.Equal("ContextRecorder.Prologue", RecordingInstrumenter.Calls.Last());
+            AbstractOboeManaged.Instance.DestroyContext();
+        }
+
+        [Fact]
+        public void InvocationModeChoosesTheHook()
+        {
+            uint begin = Register("BeginWork");
+            uint end = Register("EndWork");
+            uint work = Register("Work");
+            RecordingInstrumenter.Calls.Clear();
+            Assert.True(_agent.StartTrace("/async"));
+
+            foreach (uint id in new[] { begin, end, work })
+            {
+                span.GenericPrologue(id, null, new object[0], new InstrumentationDirectives());
+                span.GenericEpilogue(id, null, new object[0], null, new InstrumentationDirectives());
+            }
+
+            Assert.Equal(new[] { "AsyncRecorder.BeginPrologue", "AsyncRecorder.BeginEpilogue", "AsyncRecorder.EndPrologue", "AsyncRecorder.EndEpilogue", "AsyncRecorder.Prologue", "AsyncRecorder.Epilogue" }, RecordingInstrumenter.Calls);
+            AbstractOboeManaged.Instance.DestroyContext();
+        }
+
+        [Fact]
+        public void TaskPrologueReplacesTheDelegateAndState()
+        {
+            uint methodID;
+            Assert.True(Instrumenters.Register(typeof(Task).GetConstructor(new[] { typeof(Action<object>), typeof(object) }), out methodID));
+            Assert.True(_agent.StartTrace("/tasks"));
+            XTraceContext creator = XTraceContext.Current;
+            var directives = new InstrumentationDirectives();
+            object[] args = { new Action<object>(state => { }), "state" };
+
+            span.GenericPrologue(methodID, null, args, directives);
+
+            Assert.Equal(new[] { 0, 1 }, directives.ModifiedArguments);
+            Assert.Equal("MethodInTheMiddle", ((Action<object>)args[0]).Method.Name);
+            Assert.Equal("state", ((StateWrapper)args[1]).Argument);
+            Assert.Equal(creator.XTraceId, ((StateWrapper)args[1]).Context.XTraceId);
+            AbstractOboeManaged.Instance.DestroyContext();
+        }
+
+        [Fact]
+        public void ContextMapFindsAndRemovesByAnyHint()
+        {
+            var context = new XTraceContext("00-0af7651916cd43dd8448eb211c80319c-b7ad6b7169203331-01", "b7ad6b7169203331");
+            XTraceContext found;
+
+            Assert.True(XTraceContextMap.TryAdd(context, new[] { "hash", "hash:type" }));
+            Assert.False(XTraceContextMap.TryAdd(context, new[] { "hash:type" }));
+            Assert.True(XTraceContextMap.TryFind(new[] { "other", "hash:type" }, out found));
+            Assert.Same(context, found);
+            Assert.True(XTraceContextMap.TryRemove(new[] { "hash" }));
+            Assert.False(XTraceContextMap.TryFind(new[] { "hash:type" }, out found));
+        }
+
+        public static void Filtered() { }
+        public static void NeedsContext() { }
+        public static void NeedsTraceId() { }
+        public static void BeginWork() { }
+        public static void EndWork() { }
+        public static void Work() { }
+    }
+
+    [Instrumenter]
+    public class FilteredInstrumenter : InstrumentedMethodBase
+    {
+        public static int Prologues;
+
+        public override string LayerName { get { return "filtered"; } }
+        protected override bool ReEntryFilteringEnabled { get { return true; } }
+
+        public override bool IsTargetMethod(MethodBase method)
+        {
+            return method.DeclaringType == typeof(AgentTests) && method.Name == "Filtered";
+        }
+
+        public override void Prologue(object __this__, object[] args, InstrumentationDirectives directives)
+        {
+            Prologues++;
+        }
+    }
+
+    /// <summary>
+    /// Records which of its hooks ran.
+    /// </summary>
+    public abstract class RecordingInstrumenter : InstrumentedMethodBase
+    {
+        public static readonly List<string> Calls = new List<string>();
+
+        protected abstract string[] Targets { get; }
+        public override string LayerName { get { return GetType().Name; } }
+
+        public override bool IsTargetMethod(MethodBase method)
+        {
+            return method.DeclaringType == typeof(AgentTests) && Targets.Contains(method.Name);
+        }
+
+        public override void Prologue(object __this__, object[] args, InstrumentationDirectives directives) { Calls.Add(LayerName + ".Prologue"); }
+        public override void Epilogue(object __this__, object[] args, object returnValue, InstrumentationDirectives directives) { Calls.Add(LayerName + ".Epilogue"); }
+        public override void BeginPrologue(object __this__, object[] args, InstrumentationDirectives directives) { Calls.Add(LayerName + ".BeginPrologue"); }
+        public override void BeginEpilogue(object __this__, object[] args, object returnValue, InstrumentationDirectives directives) { Calls.Add(LayerName + ".BeginEpilogue"); }
+        public override void EndPrologue(object __this__, object[] args, InstrumentationDirectives directives) { Calls.Add(LayerName + ".EndPrologue"); }
+        public override void EndEpilogue(object __this__, object[] args, object returnValue, InstrumentationDirectives directives) { Calls.Add(LayerName + ".EndEpilogue"); }
+    }
+
+    [Instrumenter]
+    public class ContextRecorder : RecordingInstrumenter
+    {
+        protected override string[] Targets { get { return new[] { "NeedsContext" }; } }
+    }
+
+    [Instrumenter]
+    public class TraceIdRecorder : RecordingInstrumenter
+    {
+        protected override string[] Targets { get { return new[] { "NeedsTraceId" }; } }
+        public override bool MustHaveContext { get { return false; } }
+        public override bool MustHaveTraceId { get { return true; } }
+    }
+
+    [Instrumenter]
+    public class AsyncRecorder : RecordingInstrumenter
+    {
+        protected override string[] Targets { get { return new[] { "BeginWork", "EndWork", "Work" }; } }
+        public override AsyncMethodSupport AsyncSupport { get { return AsyncMethodSupport.Async; } }
+    }
+}
