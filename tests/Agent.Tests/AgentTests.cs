@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using ClrProfilerStandIn;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -248,6 +251,130 @@ namespace Agent.Tests
             Assert.Same(context, found);
             Assert.True(XTraceContextMap.TryRemove(new[] { "hash" }));
             Assert.False(XTraceContextMap.TryFind(new[] { "hash:type" }, out found));
+        }
+
+        /// <summary>
+        /// A loopback HTTP server that answers 200 and keeps each request's trace headers.
+        /// </summary>
+        private static string StartServer(List<string> traceparents)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string prefix = string.Format("http://127.0.0.1:{0}/", ((IPEndPoint)probe.LocalEndpoint).Port);
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext request = listener.GetContext();
+                    new StreamReader(request.Request.InputStream).ReadToEnd();
+                    lock (traceparents)
+                        traceparents.Add(request.Request.Headers["traceparent"] + " " + request.Request.Headers["tracestate"]);
+                    byte[] body = { (byte)'o', (byte)'k' };
+                    request.Response.OutputStream.Write(body, 0, body.Length);
+                    request.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+            return prefix;
+        }
+
+        private static string TraceId()
+        {
+            return XTraceContext.Current.XTraceId.Split('-')[1];
+        }
+
+        private string[] WaitForEvents(string traceId, int count)
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                string[] events = File.ReadAllLines(_agent.Collector.EventsFile).Where(line => line.Contains("X-Trace:00-" + traceId + "-")).ToArray();
+                if (events.Length >= count)
+                    return events;
+                Thread.Sleep(100);
+            }
+            return new string[0];
+        }
+
+        private static string OpId(string line)
+        {
+            return line.Split('\t').Single(item => item.StartsWith("X-Trace:")).Substring("X-Trace:".Length).Split('-')[2];
+        }
+
+        [Fact]
+        public void GetResponseIsTracedAndHandsTheTraceOn()
+        {
+            var received = new List<string>();
+            var request = (HttpWebRequest)WebRequest.Create(StartServer(received) + "orders?id=1");
+            Assert.True(_agent.StartTrace("/outgoing"));
+            string traceId = TraceId();
+
+            using ((WebResponse)ClrProfiler.Invoke(typeof(HttpWebRequest).GetMethod("GetResponse"), request)) { }
+            AbstractOboeManaged.Instance.EndTrace("agent-tests", new List<string>(), true);
+
+            string[] events = WaitForEvents(traceId, 4);
+            string entry = events.Single(e => e.Contains("Label:entry\tLayer:HttpWebRequest"));
+            Assert.Contains("HTTPMethod:GET", entry);
+            Assert.Contains("RemoteURL:" + request.RequestUri.GetLeftPart(UriPartial.Path), entry);
+            Assert.Contains("HTTPStatus:200", events.Single(e => e.Contains("Label:exit\tLayer:HttpWebRequest")));
+            Assert.Equal("00-" + traceId + "-" + OpId(entry) + "-01 sw=" + OpId(entry) + "-01", received.Single());
+        }
+
+        [Fact]
+        public void BeginGetResponseCallbackClosesTheSpan()
+        {
+            var received = new List<string>();
+            var request = (HttpWebRequest)WebRequest.Create(StartServer(received) + "async");
+            Assert.True(_agent.StartTrace("/outgoing-async"));
+            string traceId = TraceId();
+            var done = new ManualResetEvent(false);
+            AsyncCallback callback = result =>
+            {
+                using ((WebResponse)ClrProfiler.Invoke(typeof(HttpWebRequest).GetMethod("EndGetResponse"), request, result)) { }
+                done.Set();
+            };
+
+            ClrProfiler.Invoke(typeof(HttpWebRequest).GetMethod("BeginGetResponse"), request, callback, null);
+            Assert.True(done.WaitOne(10000));
+            AbstractOboeManaged.Instance.EndTrace("agent-tests", new List<string>(), true);
+
+            string[] events = WaitForEvents(traceId, 6);
+            string entry = events.Single(e => e.Contains("Label:entry\tLayer:HttpWebRequest"));
+            Assert.Contains("Async:True", entry);
+            Assert.Contains(events, e => e.Contains("Label:entry\tLayer:BeginGetResponse") && e.Contains("Async:True"));
+            Assert.Contains(events, e => e.Contains("Label:exit\tLayer:BeginGetResponse"));
+            string exit = events.Single(e => e.Contains("Label:exit\tLayer:HttpWebRequest"));
+            Assert.Contains("HTTPStatus:200", exit);
+            Assert.Contains("Edge:" + OpId(entry), exit);
+        }
+
+        [Fact]
+        public void PostSpanBeginsAtTheRequestStream()
+        {
+            var received = new List<string>();
+            var request = (HttpWebRequest)WebRequest.Create(StartServer(received) + "orders");
+            request.Method = "POST";
+            request.ContentLength = 5;
+            Assert.True(_agent.StartTrace("/outgoing-post"));
+            string traceId = TraceId();
+
+            using (var body = (Stream)ClrProfiler.Invoke(typeof(HttpWebRequest).GetMethod("GetRequestStream", Type.EmptyTypes), request))
+            {
+                body.Write(new byte[] { 1, 2, 3, 4, 5 }, 0, 5);
+            }
+            using ((WebResponse)ClrProfiler.Invoke(typeof(HttpWebRequest).GetMethod("GetResponse"), request)) { }
+            AbstractOboeManaged.Instance.EndTrace("agent-tests", new List<string>(), true);
+
+            string[] events = WaitForEvents(traceId, 4);
+            string entry = events.Single(e => e.Contains("Label:entry\tLayer:HttpWebRequest"));
+            Assert.Contains("HTTPMethod:POST", entry);
+            Assert.Contains("BytesUploaded:5", entry);
+            string exit = events.Single(e => e.Contains("Label:exit\tLayer:HttpWebRequest"));
+            Assert.Contains("HTTPStatus:200", exit);
+            Assert.Contains("Edge:" + OpId(entry), exit);
+            Assert.StartsWith("00-" + traceId + "-" + OpId(entry), received.Single());
         }
 
         public static void Filtered() { }

@@ -34,7 +34,7 @@ namespace Agent.Tests
 
         private static string TraceOf(string line)
         {
-            return line.Split('\t').Single(item => item.StartsWith("X-Trace:")).Split('-')[1];
+            return line.Split('\t').Single(item => item.StartsWith("X-Trace:")).Substring("X-Trace:".Length).Split('-')[1];
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 
 namespace ValvaVio.Instrumentation
 {
@@ -41,6 +42,44 @@ namespace ValvaVio.Instrumentation
         public static string LOG_LEVEL
         {
             get { return InstallerConstants.ENVIRONMENT_VARIABLE_PREFIX + "_LOG_LEVEL"; }
+        }
+
+        /// <summary>
+        /// The request header that hands the trace on to the called service.
+        /// </summary>
+        public static string GetOutboundTraceRequestHeader()
+        {
+            return InstallerConstants.OpenTelemetry ? "traceparent" : "X-Trace";
+        }
+
+        /// <summary>
+        /// The response header in which the called service returns its exit id.
+        /// </summary>
+        public static string GetOutboundTraceReplyHeader()
+        {
+            return "X-Trace";
+        }
+
+        /// <summary>
+        /// Puts this agent's vendor entry (the op id of xtraceOrEdge and its sampled flag) first in
+        /// the outgoing tracestate header, keeping the other vendors' entries of traceState.
+        /// </summary>
+        public static void SetorUpdateOutboundTraceStateHeaderCollection(TracingScope scope, WebHeaderCollection headers, string xtraceOrEdge, string traceState)
+        {
+            string traceId, opId;
+            bool sampled;
+            if (!InstallerConstants.OpenTelemetry || !oboe.Ids.TryParse(xtraceOrEdge, out traceId, out opId, out sampled))
+            {
+                return;
+            }
+            string previous;
+            W3C.TraceState.ParseAndActionResult result = W3C.TraceState.UpdateVendor(opId + "-" + (sampled ? "01" : "00"), ref traceState, out previous);
+            if (result.actionResult != W3C.TraceState.EActionResult.KeyUpdated)
+            {
+                scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_APPEND_HEADERS_ERROR, "Constants: tracestate not updated for {0}: {1}.", xtraceOrEdge, result.actionResult);
+                return;
+            }
+            headers["tracestate"] = traceState;
         }
 
         /// <summary>

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace ValvaVio.Instrumentation
 {
     /// <summary>
@@ -34,9 +36,14 @@ namespace ValvaVio.Instrumentation
             }
         }
 
-        public string XTraceId { get; private set; }
-        public string EdgeId { get; private set; }
+        public string XTraceId { get; set; }
+        public string EdgeId { get; set; }
         public string NonTraceId { get; private set; }
+
+        /// <summary>
+        /// What instrumenters keep with the span's context, such as the request and its response.
+        /// </summary>
+        public Dictionary<string, object> Data { get; } = new Dictionary<string, object>();
 
         /// <summary>
         /// True when the ids are set and sampled.
