@@ -38,6 +38,27 @@ namespace ValvaVio.Instrumentation
         }
 
         /// <summary>
+        /// Reports the entry event for the request about to be sent.
+        /// </summary>
+        public override void Prologue(object __this__, object[] args, InstrumentationDirectives directives)
+        {
+            SendEnterEvent(args[0] as HttpRequestMessage);
+        }
+
+        /// <summary>
+        /// Reports the exit event once the returned task has finished, without blocking the caller;
+        /// HttpClient.Send returns the response itself.
+        /// </summary>
+        public override void Epilogue(object __this__, object[] args, object returnValue, InstrumentationDirectives directives)
+        {
+            Task<HttpResponseMessage> response = returnValue as Task<HttpResponseMessage>;
+            if (response != null)
+                response.ContinueWith(TryProcessResponse, TaskContinuationOptions.ExecuteSynchronously);
+            else
+                TryLeaveEvent(returnValue as HttpResponseMessage, false);
+        }
+
+        /// <summary>
         /// Logs the entry event.
         /// </summary>
         private void SendEnterEvent(HttpRequestMessage request)
@@ -55,7 +76,7 @@ namespace ValvaVio.Instrumentation
             {
                 // The URL is rebuilt from scheme, host, port and path plus query, so user info and
                 // the fragment in the original URI are left out.
-                UriBuilder uri = new UriBuilder(request.RequestUri.Scheme, request.RequestUri.Host, request.RequestUri.Port, request.RequestUri.PathAndQuery);
+                UriBuilder uri = new UriBuilder(request.RequestUri.Scheme, request.RequestUri.Host, request.RequestUri.Port, request.RequestUri.AbsolutePath, request.RequestUri.Query);
                 keyValues.Add(new KeyValue("RemoteURL", uri.ToString()).ToString());
             }
 

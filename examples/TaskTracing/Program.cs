@@ -12,9 +12,10 @@ namespace TaskTracing
     /// <summary>
     /// Starts the agent with the settings of valtemex_apm.config and SW_APM_* variables, then
     /// traces one operation that creates two Tasks through the profiler stand-in, as the agent
-    /// sees them in an application the profiler loaded it into; the second task fails.
+    /// sees them in an application the profiler loaded it into; the second task fails. The
+    /// operation then makes outgoing HTTP calls, and one more HttpClient call follows its trace.
     /// </summary>
-    class Program
+    partial class Program
     {
         const string LAYER = "task-tracing";
 
@@ -58,7 +59,10 @@ namespace TaskTracing
                 {
                     Console.WriteLine("A task failed: {0}", e.InnerException.Message);
                 }
+                string server = Serve();
+                CallOut(server);
                 AbstractOboeManaged.Instance.EndTrace(LAYER, new List<string>(), true);
+                Console.WriteLine("HttpClient GET with no trace: {0}", (int)Client.GetAsync(server + "untraced").Result.StatusCode);
             }
             AbstractOboeManaged.Instance.Shutdown();
             return 0;

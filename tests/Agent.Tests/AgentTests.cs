@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using ClrProfilerStandIn;
 using System.Reflection;
@@ -274,6 +275,7 @@ namespace Agent.Tests
                     lock (traceparents)
                         traceparents.Add(request.Request.Headers["traceparent"] + " " + request.Request.Headers["tracestate"]);
                     byte[] body = { (byte)'o', (byte)'k' };
+                    request.Response.ContentLength64 = body.Length;
                     request.Response.OutputStream.Write(body, 0, body.Length);
                     request.Response.Close();
                 }
@@ -307,7 +309,7 @@ namespace Agent.Tests
         public void GetResponseIsTracedAndHandsTheTraceOn()
         {
             var received = new List<string>();
-            var request = (HttpWebRequest)WebRequest.Create(StartServer(received) + "orders?id=1");
+            var request = (HttpWebRequest)WebRequest.Create(StartServer(received) + "orders?q=1&b=2");
             Assert.True(_agent.StartTrace("/outgoing"));
             string traceId = TraceId();
 
@@ -317,7 +319,7 @@ namespace Agent.Tests
             string[] events = WaitForEvents(traceId, 4);
             string entry = events.Single(e => e.Contains("Label:entry\tLayer:HttpWebRequest"));
             Assert.Contains("HTTPMethod:GET", entry);
-            Assert.Contains("RemoteURL:" + request.RequestUri.GetLeftPart(UriPartial.Path), entry);
+            Assert.Contains("RemoteURL:" + request.RequestUri + "\t", entry);
             Assert.Contains("HTTPStatus:200", events.Single(e => e.Contains("Label:exit\tLayer:HttpWebRequest")));
             Assert.Equal("00-" + traceId + "-" + OpId(entry) + "-01 sw=" + OpId(entry) + "-01", received.Single());
         }
@@ -375,6 +377,63 @@ namespace Agent.Tests
             Assert.Contains("HTTPStatus:200", exit);
             Assert.Contains("Edge:" + OpId(entry), exit);
             Assert.StartsWith("00-" + traceId + "-" + OpId(entry), received.Single());
+        }
+
+        /// <summary>
+        /// HttpClientHandler.SendAsync as the profiler has rewritten it.
+        /// </summary>
+        private static Task<HttpResponseMessage> SendAsync(HttpRequestMessage request)
+        {
+            MethodInfo method = typeof(HttpClientHandler).GetMethod("SendAsync", BindingFlags.NonPublic | BindingFlags.Instance);
+            return (Task<HttpResponseMessage>)ClrProfiler.Invoke(method, new HttpClientHandler(), request, CancellationToken.None);
+        }
+
+        [Fact]
+        public void HttpClientGetAndPostAreTracedWithTheQuery()
+        {
+            string server = StartServer(new List<string>());
+            Assert.True(_agent.StartTrace("/httpclient"));
+            string traceId = TraceId();
+
+            Assert.Equal(HttpStatusCode.OK, SendAsync(new HttpRequestMessage(HttpMethod.Get, server + "get?q=1&b=2")).Result.StatusCode);
+            SendAsync(new HttpRequestMessage(HttpMethod.Post, server + "orders") { Content = new StringContent("order") }).Wait();
+            AbstractOboeManaged.Instance.EndTrace("agent-tests", new List<string>(), true);
+
+            string[] events = WaitForEvents(traceId, 6);
+            string[] entries = events.Where(e => e.Contains("Label:entry\tLayer:HttpClient")).ToArray();
+            Assert.Contains("RemoteURL:" + server + "get?q=1&b=2\tHTTPMethod:GET", entries[0]);
+            Assert.Contains("RemoteURL:" + server + "orders\tHTTPMethod:POST\tBytesUploaded:5", entries[1]);
+            string[] exits = events.Where(e => e.Contains("Label:exit\tLayer:HttpClient")).ToArray();
+            Assert.Equal(2, exits.Length);
+            Assert.All(exits, e => Assert.Contains("HTTPStatus:200\tBytesDownloaded:2", e));
+        }
+
+        [Fact]
+        public void HttpClientToAClosedPortReportsTheError()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string closed = string.Format("http://127.0.0.1:{0}/", ((IPEndPoint)probe.LocalEndpoint).Port);
+            probe.Stop();
+            Assert.True(_agent.StartTrace("/httpclient-closed"));
+            string traceId = TraceId();
+
+            Assert.Throws<AggregateException>(() => SendAsync(new HttpRequestMessage(HttpMethod.Get, closed)).Wait());
+            AbstractOboeManaged.Instance.EndTrace("agent-tests", new List<string>(), true);
+
+            string exit = WaitForEvents(traceId, 4).Single(e => e.Contains("Label:exit\tLayer:HttpClient"));
+            Assert.Contains("ErrorClass:AggregateException\tErrorMsg:", exit);
+        }
+
+        [Fact]
+        public void HttpClientWithoutATraceReportsNothing()
+        {
+            string url = StartServer(new List<string>()) + "untraced";
+
+            Assert.Equal(HttpStatusCode.OK, SendAsync(new HttpRequestMessage(HttpMethod.Get, url)).Result.StatusCode);
+
+            Thread.Sleep(500);
+            Assert.DoesNotContain(File.ReadAllLines(_agent.Collector.EventsFile), e => e.Contains(url));
         }
 
         public static void Filtered() { }

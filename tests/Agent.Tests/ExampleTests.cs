@@ -52,6 +52,8 @@ namespace Agent.Tests
             Assert.Equal(2, trace.Count(e => e.Contains("Label:entry\tLayer:TPL.Task\t")));
             Assert.Equal(2, trace.Count(e => e.Contains("Label:exit\tLayer:TPL.Task\t")));
             Assert.Contains(trace, e => e.Contains("Label:error") && e.Contains("ErrorClass:InvalidOperationException") && e.Contains("ErrorMsg:Unable to ship no such order"));
+            Assert.Equal(3, trace.Count(e => e.Contains("Label:exit\tLayer:HttpWebRequest\t")));
+            Assert.Equal(3, trace.Count(e => e.Contains("Label:exit\tLayer:HttpClient\t")));
         }
 
         [Theory]

@@ -389,7 +389,7 @@ namespace ValvaVio.Instrumentation
 				if (webRequest.RequestUri != null) {
 					// Rebuilt from scheme, host, port and path so that user info in the URI is not
 					// reported.
-					remoteUrl = new UriBuilder(webRequest.RequestUri.Scheme, webRequest.RequestUri.Host, webRequest.RequestUri.Port, webRequest.RequestUri.PathAndQuery).ToString();
+					remoteUrl = new UriBuilder(webRequest.RequestUri.Scheme, webRequest.RequestUri.Host, webRequest.RequestUri.Port, webRequest.RequestUri.AbsolutePath, webRequest.RequestUri.Query).ToString();
 				}
 
 				// Always add first to ensure correct data filtering in the ValvaVio UI

@@ -34,7 +34,8 @@ namespace ValvaVio.Instrumentation
             Warning = 2,
             Info = 3,   // Default
             Debug = 4,
-            Trace = 6
+            Trace = 6,
+            Exception = Error
         };
         #endregion
 
