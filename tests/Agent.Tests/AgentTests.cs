@@ -9,6 +9,7 @@ using ClrProfilerStandIn;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web;
 using DiagnosticTool.Tests;
 using oboe.managed;
 using ValvaVio.Agent;
@@ -434,6 +435,27 @@ namespace Agent.Tests
 
             Thread.Sleep(500);
             Assert.DoesNotContain(File.ReadAllLines(_agent.Collector.EventsFile), e => e.Contains(url));
+        }
+
+        [Fact]
+        public void HttpRuntimeBeginsOneTracePerContext()
+        {
+            Environment.SetEnvironmentVariable("COR_ENABLE_PROFILING", "1");
+            var context = new HttpContext(new HttpRequest(string.Empty, "http://127.0.0.1/runtime/once", string.Empty), new HttpResponse(new StringWriter()));
+            HttpContext.Current = context;
+            var runtime = new HttpRuntimeInstrumenter();
+            object[] processRequestNotification = { null, context };
+
+            runtime.Prologue(null, processRequestNotification, new InstrumentationDirectives());
+            runtime.Prologue(null, processRequestNotification, new InstrumentationDirectives());
+            HttpModuleHelper.BeginRequest(_agent.Scope);
+            runtime.Prologue(null, new object[] { context }, new InstrumentationDirectives());
+            HttpContext.Current = null;
+
+            string entry = _agent.WaitForEvent(e => e.Contains("Request-Orig-URI:/runtime/once"));
+            string[] events = WaitForEvents(entry.Split('\t').Single(item => item.StartsWith("X-Trace:")).Substring("X-Trace:".Length).Split('-')[1], 2);
+            Assert.Single(events, e => e.Contains("Label:entry\tLayer:IIS"));
+            Assert.Contains("\tStatus:200\tTransactionName:/runtime/once", events.Single(e => e.Contains("Label:exit\tLayer:IIS")));
         }
 
         public static void Filtered() { }

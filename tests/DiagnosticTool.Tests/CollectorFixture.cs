@@ -52,7 +52,7 @@ namespace DiagnosticTool.Tests
             return line.Substring(line.LastIndexOf(' ') + 1);
         }
 
-        private static string RepositoryRoot()
+        public static string RepositoryRoot()
         {
             var directory = new DirectoryInfo(Output);
             while (!File.Exists(Path.Combine(directory.FullName, "ValteMex.Apm.sln")))

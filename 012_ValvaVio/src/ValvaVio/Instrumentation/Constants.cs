@@ -45,6 +45,32 @@ namespace ValvaVio.Instrumentation
         }
 
         /// <summary>
+        /// The request header in which a caller hands its trace on to this service.
+        /// </summary>
+        public static string GetInboundTraceHeader()
+        {
+            return GetOutboundTraceRequestHeader();
+        }
+
+        public static string GetInboundTraceStateHeader()
+        {
+            return "tracestate";
+        }
+
+        /// <summary>
+        /// The response header in which this service returns its trace id to the caller.
+        /// </summary>
+        public static string GetInboundTraceResponseHeader()
+        {
+            return GetOutboundTraceReplyHeader();
+        }
+
+        public static bool TraceIdNotSampled(string traceId)
+        {
+            return AbstractOboeManaged.TraceIdNotSampled(traceId);
+        }
+
+        /// <summary>
         /// The request header that hands the trace on to the called service.
         /// </summary>
         public static string GetOutboundTraceRequestHeader()
