@@ -2,7 +2,8 @@
 // rewrites each method an [Instrumenter] claims so that it calls span.GenericPrologue on entry
 // and span.GenericEpilogue on exit. This stand-in does the same around a call made through it:
 // it registers the method with the agent's Instrumenters, runs the prologue, makes the real call
-// with the arguments the directives name as modified, and runs the epilogue.
+// with the arguments the directives name as modified, and runs the epilogue. When the agent's
+// assembly cannot be loaded, calls run as they are, as under a profiler with no agent.
 namespace ClrProfilerStandIn
 {
     using System;
@@ -17,6 +18,33 @@ namespace ClrProfilerStandIn
         /// Exceptions of the real call reach the caller; the epilogue runs either way.
         /// </summary>
         public static object Invoke(MethodBase method, object target, params object[] args)
+        {
+            return AgentLoaded.Value ? InvokeInstrumented(method, target, args) : Call(method, target, args);
+        }
+
+        /// <summary>
+        /// Without the agent (its assembly cannot be loaded), methods run as they are.
+        /// </summary>
+        private static readonly Lazy<bool> AgentLoaded = new Lazy<bool>(() =>
+        {
+            try
+            {
+                return LoadAgent() != null;
+            }
+            catch (System.IO.IOException e)
+            {
+                Console.Error.WriteLine("profiler: the agent is not loaded: {0}", e.Message);
+                return false;
+            }
+        });
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static Type LoadAgent()
+        {
+            return typeof(Instrumenters);
+        }
+
+        private static object InvokeInstrumented(MethodBase method, object target, object[] args)
         {
             uint methodID;
             if (!Instrumenters.Register(method, out methodID))

@@ -71,42 +71,12 @@ namespace Agent.Tests
         {
             try
             {
-                return Send(url).StatusCode == HttpStatusCode.OK;
+                return HttpEvents.Send(url).StatusCode == HttpStatusCode.OK;
             }
             catch (AggregateException)
             {
                 return false;
             }
-        }
-
-        public static HttpResponseMessage Send(string url, params string[] headers)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Get, url);
-            for (int i = 0; i < headers.Length; i += 2)
-                request.Headers.Add(headers[i], headers[i + 1]);
-            using (var client = new HttpClient())
-                return client.SendAsync(request).Result;
-        }
-
-        /// <summary>
-        /// The events of the request to the path, once its exit has arrived.
-        /// </summary>
-        public string[] EventsOf(string path)
-        {
-            for (int i = 0; i < 50; i++)
-            {
-                string[] events = File.ReadAllLines(Collector.EventsFile).Where(e => e.Contains("\tEVENT\t")).ToArray();
-                string entry = events.FirstOrDefault(e => e.Contains("Request-Orig-URI:/" + path + "\t"));
-                if (entry != null)
-                {
-                    string trace = entry.Split('\t').Single(item => item.StartsWith("X-Trace:")).Substring("X-Trace:".Length).Split('-')[1];
-                    string[] traceEvents = events.Where(e => e.Contains("X-Trace:00-" + trace + "-")).ToArray();
-                    if (traceEvents.Any(e => e.Contains("Label:exit\tLayer:IIS")))
-                        return traceEvents;
-                }
-                Thread.Sleep(100);
-            }
-            return new string[0];
         }
 
         public void Dispose()
@@ -128,37 +98,31 @@ namespace Agent.Tests
             _site = site;
         }
 
-        private static string Header(HttpResponseMessage response, string name)
-        {
-            IEnumerable<string> values;
-            return response.Headers.TryGetValues(name, out values) ? values.Single() : null;
-        }
-
         [Fact]
         public void SampledRequestIsTracedWithUrlMethodStatusAndName()
         {
-            HttpResponseMessage response = SiteFixture.Send(_site.Traced + "orders/list/42?page=2");
+            HttpResponseMessage response = HttpEvents.Send(_site.Traced + "orders/list/42?page=2");
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            string[] events = _site.EventsOf("orders/list/42");
+            string[] events = HttpEvents.Of(_site.Collector, "/orders/list/42", "IIS");
             string entry = events.Single(e => e.Contains("Label:entry\tLayer:IIS"));
             Assert.Contains("\tURL:" + _site.Traced + "orders/list/42\tHTTPMethod:GET\t", entry);
             Assert.Contains("\tStatus:200\tTransactionName:/orders/list", events.Single(e => e.Contains("Label:exit\tLayer:IIS")));
-            Assert.Contains("X-Trace:" + Header(response, "X-Trace") + "\t", entry);
+            Assert.Contains("X-Trace:" + HttpEvents.Header(response, "X-Trace") + "\t", entry);
         }
 
         [Fact]
         public void IncomingTraceIsContinuedOnlyWhenSampled()
         {
-            HttpResponseMessage sampled = SiteFixture.Send(_site.Traced + "continued", "traceparent", "00-0af7651916cd43dd8448eb211c80319c-b7ad6b7169203331-01");
-            HttpResponseMessage unsampled = SiteFixture.Send(_site.Traced + "unsampled", "traceparent", "00-1af7651916cd43dd8448eb211c80319c-b7ad6b7169203331-00");
+            HttpResponseMessage sampled = HttpEvents.Send(_site.Traced + "continued", "traceparent", "00-0af7651916cd43dd8448eb211c80319c-b7ad6b7169203331-01");
+            HttpResponseMessage unsampled = HttpEvents.Send(_site.Traced + "unsampled", "traceparent", "00-1af7651916cd43dd8448eb211c80319c-b7ad6b7169203331-00");
 
-            string entry = _site.EventsOf("continued").Single(e => e.Contains("Label:entry\tLayer:IIS"));
+            string entry = HttpEvents.Of(_site.Collector, "/continued", "IIS").Single(e => e.Contains("Label:entry\tLayer:IIS"));
             Assert.Contains("X-Trace:00-0af7651916cd43dd8448eb211c80319c-", entry);
             Assert.Contains("\tEdge:b7ad6b7169203331\t", entry);
-            Assert.StartsWith("00-0af7651916cd43dd8448eb211c80319c-", Header(sampled, "X-Trace"));
+            Assert.StartsWith("00-0af7651916cd43dd8448eb211c80319c-", HttpEvents.Header(sampled, "X-Trace"));
             Assert.Equal(HttpStatusCode.OK, unsampled.StatusCode);
-            Assert.Null(Header(unsampled, "X-Trace"));
+            Assert.Null(HttpEvents.Header(unsampled, "X-Trace"));
             Assert.DoesNotContain(File.ReadAllLines(_site.Collector.EventsFile), e => e.Contains("1af7651916cd43dd8448eb211c80319c") || e.Contains("Request-Orig-URI:/unsampled"));
         }
 
@@ -168,22 +132,22 @@ namespace Agent.Tests
             string options = "trigger-trace;ts=" + (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
             string signature = oboe.Ids.Sign(CollectorFixture.Token, options);
 
-            HttpResponseMessage triggered = SiteFixture.Send(_site.Traced + "triggered", "X-Trace-Options", options, "X-Trace-Options-Signature", signature);
-            HttpResponseMessage refused = SiteFixture.Send(_site.Traced + "refused", "X-Trace-Options", options, "X-Trace-Options-Signature", "00" + signature);
+            HttpResponseMessage triggered = HttpEvents.Send(_site.Traced + "triggered", "X-Trace-Options", options, "X-Trace-Options-Signature", signature);
+            HttpResponseMessage refused = HttpEvents.Send(_site.Traced + "refused", "X-Trace-Options", options, "X-Trace-Options-Signature", "00" + signature);
 
-            Assert.Equal("auth=ok;trigger-trace=ok", Header(triggered, "X-Trace-Options-Response"));
-            Assert.Contains(_site.EventsOf("triggered"), e => e.Contains("Label:entry\tLayer:IIS") && e.Contains("TriggeredTrace:true"));
-            Assert.Equal("auth=bad-signature", Header(refused, "X-Trace-Options-Response"));
-            Assert.Null(Header(refused, "X-Trace"));
+            Assert.Equal("auth=ok;trigger-trace=ok", HttpEvents.Header(triggered, "X-Trace-Options-Response"));
+            Assert.Contains(HttpEvents.Of(_site.Collector, "/triggered", "IIS"), e => e.Contains("Label:entry\tLayer:IIS") && e.Contains("TriggeredTrace:true"));
+            Assert.Equal("auth=bad-signature", HttpEvents.Header(refused, "X-Trace-Options-Response"));
+            Assert.Null(HttpEvents.Header(refused, "X-Trace"));
         }
 
         [Fact]
         public void UnhandledErrorIsReportedAndEndsWith500()
         {
-            HttpResponseMessage response = SiteFixture.Send(_site.Traced + "fail");
+            HttpResponseMessage response = HttpEvents.Send(_site.Traced + "fail");
 
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-            string[] events = _site.EventsOf("fail");
+            string[] events = HttpEvents.Of(_site.Collector, "/fail", "IIS");
             Assert.Contains(events, e => e.Contains("Label:error\tLayer:IIS") && e.Contains("ErrorClass:InvalidOperationException\tErrorMsg:Order 42 was not found\tBacktrace:"));
             Assert.Contains("\tStatus:500\t", events.Single(e => e.Contains("Label:exit\tLayer:IIS")));
         }
@@ -195,10 +159,10 @@ namespace Agent.Tests
         {
             string site = disabled ? _site.Disabled : _site.NotProfiled;
 
-            HttpResponseMessage response = SiteFixture.Send(site + "quiet");
+            HttpResponseMessage response = HttpEvents.Send(site + "quiet");
 
             Assert.Equal("hello from /quiet", response.Content.ReadAsStringAsync().Result);
-            Assert.Null(Header(response, "X-Trace"));
+            Assert.Null(HttpEvents.Header(response, "X-Trace"));
             Thread.Sleep(500);
             string service = disabled ? "site-disabled\t" : "site-off\t";
             Assert.DoesNotContain(File.ReadAllLines(_site.Collector.EventsFile), e => e.StartsWith(service) && e.Contains("Label:entry"));

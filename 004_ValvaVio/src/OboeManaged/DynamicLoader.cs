@@ -58,12 +58,13 @@ namespace ValvaVio.OboeManaged
         // and only printed, so type initialization never fails.
         if (assmObj != null)
         {
-          Type? coreType = assmObj.GetType("ValvaVio.Instrumentation.Internal.OboeInit", false);
+          Type? coreType = assmObj.GetType("ValvaVio.Agent.OboeInit", false);
           MethodInfo? mi = coreType?.GetRuntimeMethod("Initialize", new Type[0]);
           // A missing OboeInit type or Initialize method is skipped silently, because GetType is
           // called with throwOnError false.
           if (mi == null) return; // nop
           mi.Invoke(null, null);
+          Assembly.Load(ASPNET_CORE_ASSEMBLY); // its [Instrumenter] classes and middleware
         }
       }
       catch (Exception e)

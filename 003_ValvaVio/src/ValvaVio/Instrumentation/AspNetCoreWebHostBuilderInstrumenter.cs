@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Builder;
 using ValvaVio.InstrumentersAspNetCore.Helpers;
 using oboe.managed.AspNetCore;
-using ValvaVio.Instrumentation.Internal;
+using ValvaVio.Agent;
 
 namespace ValvaVio.Instrumentation
 {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using ValteMex.Agent;
 using System.Text.RegularExpressions;
 using ValvaVio.Instrumentation.Helpers;
-using ValvaVio.Instrumentation.Internal;
+using ValvaVio.Agent;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Routing;
@@ -306,7 +306,7 @@ namespace ValvaVio.Instrumentation
                 httpMethod = context.Request.Method;
 
 
-                AbstractOboeManaged.Instance.ReportHttpSpanMetric(transactionName, url, requestDurationMicroSecconds, context.Response.StatusCode, httpMethod, hasError, domain);
+                AbstractOboeManaged.Instance.ReportHttpSpanMetric(ref transactionName, url, requestDurationMicroSecconds, context.Response.StatusCode, httpMethod, hasError, domain);
                 scope.TraceFormat(TracingScope.LogLevel.TRACE, 0, "HttpRequestHandler.StopRequestTimer.ReportingMetric(): transaction name: {0} url: {1}", transactionName, url);
                 return transactionName;
             }

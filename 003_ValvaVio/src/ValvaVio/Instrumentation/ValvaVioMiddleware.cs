@@ -1,5 +1,5 @@
 using ValvaVio.Instrumentation.Implementation.Handler;
-using ValvaVio.Instrumentation.Internal;
+using ValvaVio.Agent;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.AspNetCore.Http;
@@ -114,6 +114,9 @@ namespace ValvaVio.Instrumentation
                     _handler.ReportException(e);
                 }
                 hasError = true;
+                // The server answers an unhandled exception with 500 unless the response has started.
+                if (!context.Response.HasStarted)
+                    context.Response.StatusCode = 500;
                 throw;
             }
             finally
@@ -196,7 +199,7 @@ namespace ValvaVio.Instrumentation
                 // _handler can be null here; the surrounding catch in Invoke only logs the
                 // resulting exception.
                 _handler.ReportException(exception.Error);
-                if (ValvaVio.Instrumentation.Internal.OboeInit.ErrorMetricsIncludeApplicationErrorHandled)
+                if (ValvaVio.Agent.OboeInit.ErrorMetricsIncludeApplicationErrorHandled)
                 {
                     hasError = true;
                 }

@@ -65,6 +65,14 @@ namespace ValvaVio.Instrumentation
             return GetOutboundTraceReplyHeader();
         }
 
+        /// <summary>
+        /// The value of the request's AO-Trace header: the request object's key and its AoTraceId.
+        /// </summary>
+        public static string GetAoTraceIdHeader(string contextKey, string aoTraceId)
+        {
+            return contextKey + ":" + aoTraceId;
+        }
+
         public static bool TraceIdNotSampled(string traceId)
         {
             return AbstractOboeManaged.TraceIdNotSampled(traceId);

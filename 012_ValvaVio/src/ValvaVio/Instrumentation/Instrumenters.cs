@@ -16,7 +16,8 @@ namespace ValvaVio.Instrumentation
         private static readonly object _lock = new object();
         private static readonly Dictionary<uint, Registration> _byId = new Dictionary<uint, Registration>();
         private static readonly Dictionary<MethodBase, uint> _byMethod = new Dictionary<MethodBase, uint>();
-        private static List<InstrumentedMethodBase> _probes;
+        private static readonly List<InstrumentedMethodBase> _probes = new List<InstrumentedMethodBase>();
+        private static readonly HashSet<Assembly> _scanned = new HashSet<Assembly>();
 
         private class Registration
         {
@@ -120,16 +121,12 @@ namespace ValvaVio.Instrumentation
         }
 
         /// <summary>
-        /// One instance of every [Instrumenter] class in the loaded assemblies.
+        /// One instance of every [Instrumenter] class in the loaded assemblies, including those
+        /// loaded since the last call.
         /// </summary>
         private static List<InstrumentedMethodBase> Probes()
         {
-            if (_probes != null)
-            {
-                return _probes;
-            }
-            _probes = new List<InstrumentedMethodBase>();
-            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies().Where(loaded => _scanned.Add(loaded)))
             {
                 Type[] types;
                 try

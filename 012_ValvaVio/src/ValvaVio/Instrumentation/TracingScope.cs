@@ -4,7 +4,9 @@ using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
+#if NETFRAMEWORK
 using System.Web;
+#endif
 using Microsoft.VisualBasic.Logging;
 using ValvaVio.Instrumentation.Helpers;
 using ValvaVio.Agent;
@@ -35,7 +37,14 @@ namespace ValvaVio.Instrumentation
             Info = 3,   // Default
             Debug = 4,
             Trace = 6,
-            Exception = Error
+            Exception = Error,
+            DEBUG = Debug,
+            ERROR = Error,
+            WARN = Warning,
+            WARNING = Warning,
+            Warn = Warning,
+            INFO = Info,
+            TRACE = Trace
         };
         #endregion
 
@@ -767,11 +776,13 @@ namespace ValvaVio.Instrumentation
         {
             // NOTE: HttpRuntime.AppDomainAppId will return NULL if invoked outside of a Web App
             string logFileName = String.Empty;
+#if NETFRAMEWORK
             if (HttpRuntime.AppDomainAppId != null)
             {
                 logFileName = HttpRuntime.AppDomainAppId.ToString();
             }
             else
+#endif
             {
                 logFileName = Process.GetCurrentProcess().ProcessName;
             }
@@ -1058,6 +1069,7 @@ namespace ValvaVio.Instrumentation
                         string aoTraceId = string.Empty;
                         string aoContextKey = string.Empty;
 
+#if NETFRAMEWORK
                         // Add HTTP context info
                         if (HttpContext.Current != null)
                         {
@@ -1077,6 +1089,7 @@ namespace ValvaVio.Instrumentation
                                 aoContextKey = aoTraceContext.Value.ToString();
                             }
                         }
+#endif
 
                         if (((OboeManaged)AbstractOboeManaged.Instance).AoTraceId != null)
                         {
