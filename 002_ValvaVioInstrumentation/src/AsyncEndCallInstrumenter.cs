@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using ValteMex.Agent;
 
@@ -28,7 +29,7 @@ namespace ValvaVio.Instrumentation {
         public override bool IsTargetMethod(MethodBase method) {
             if (string.Format("{0}.{1}", method.DeclaringType, method.Name).Equals("System.ServiceModel.Channels.ServiceChannel.EndCall"))
                 return true;
-            return (string.Format("{0}.{1}", method.DeclaringType, method.Name).Equals("System.ServiceModel.Channels.ServiceChannel.SendAsyncResult.CallComplete"));
+            return (string.Format("{0}.{1}", method.DeclaringType, method.Name).Equals("System.ServiceModel.Channels.ServiceChannel+SendAsyncResult.CallComplete"));
         }
 
         /// <summary>
@@ -58,6 +59,17 @@ namespace ValvaVio.Instrumentation {
             return true;
         }
 
-        public override void Epilogue(object __this__, object[] args, object returnValue, InstrumentationDirectives directives) { }
+        /// <summary>
+        /// A call that completed with an exception (CallComplete's second argument) ends with an
+        /// error exit; any other ends as the base does.
+        /// </summary>
+        public override void Epilogue(object __this__, object[] args, object returnValue, InstrumentationDirectives directives) {
+            Exception exception = args == null ? null : args.OfType<Exception>().FirstOrDefault();
+            if (exception == null) {
+                base.Epilogue(__this__, args, returnValue, directives);
+                return;
+            }
+            LeaveEvent(exception);
+        }
     }
 }

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
 using ValteMex.Agent;
+using ValvaVio.Instrumenters35.Helpers;
 
 namespace ValvaVio.Instrumentation {
 
@@ -20,6 +23,34 @@ namespace ValvaVio.Instrumentation {
             return
                 string.Format("{0}.{1}", method.DeclaringType, method.Name)
                       .Equals("System.ServiceModel.Dispatcher.ImmutableClientRuntime.BeforeSendRequest");
+        }
+
+        /// <summary>
+        /// Client entry before the request is sent. The trace goes on in the request's SOAP
+        /// header and, to an HTTP endpoint, in its HTTP request header.
+        /// </summary>
+        public override void Prologue(object __this__, object[] args, InstrumentationDirectives directives) {
+            Scope.Trace(TracingScope.LogLevel.DEBUG, 230, "ImmutableClientRuntimeBeforeSendRequestInstrumenter.Prologue(): Invoked.");
+
+            Message request = args == null || args.Length != 1 ? null : GetPropertyValue<Message>(args[0], "Request");
+            if (request == null) {
+                Scope.Trace(TracingScope.LogLevel.ERROR, 231, "ImmutableClientRuntimeBeforeSendRequestInstrumenter::Prologue(): ProxyRPC missing.");
+                return;
+            }
+            EndpointAddress remoteAddress = GetRemoteEndPointAddress(args[0]);
+            if (!EnterEvent(remoteAddress == null ? string.Empty : remoteAddress.Uri.ToString(), GetPropertyValue<string>(args[0], "Action"), false)) {
+                return;
+            }
+            string edgeId = XTraceContext.Current.EdgeId;
+            HeaderHelper.SetSoapHeader(request, edgeId);
+            HttpRequestMessageProperty httpRequest = GetHTTPRequest(request);
+            if (httpRequest == null && remoteAddress != null && remoteAddress.Uri.Scheme.StartsWith(Uri.UriSchemeHttp)) {
+                httpRequest = new HttpRequestMessageProperty();
+                request.Properties[HTTPRequest] = httpRequest;
+            }
+            if (httpRequest != null) {
+                httpRequest.Headers[Constants.GetOutboundTraceRequestHeader()] = edgeId;
+            }
         }
 
         /// <summary>

@@ -42,6 +42,34 @@ namespace ValvaVio.Instrumentation
             ProcessWCFServiceReply(args[0], false);
         }
 
+        /// <summary>
+        /// Ends the service trace when the reply is prepared. The transaction name is the
+        /// request's action; the span metric runs from the request timer and counts a fault reply
+        /// as an error; the caller gets the exit id in the reply headers (none for one-way).
+        /// </summary>
+        protected void ProcessWCFServiceReply(object messageRpc, bool isOneWay)
+        {
+            Message request = GetPropertyValue<Message>(messageRpc, "Request");
+            if (request == null)
+            {
+                Scope.Trace(TracingScope.LogLevel.Error, 231, "ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter::ProcessWCFServiceReply(): Request missing from MessageRpc.");
+                return;
+            }
+            string transactionName = request.Headers.Action;
+            if (RequestStartTime.Value.HasValue)
+            {
+                bool fault = GetBodyWriterType(GetPropertyValue<Message>(messageRpc, "Reply")).Contains("Fault");
+                AbstractOboeManaged.Instance.ReportSpanMetric(ref transactionName, (DateTime.UtcNow - RequestStartTime.Value.Value).Ticks / 10, string.Empty, fault);
+                RequestStartTime.Value = null;
+            }
+            if (!EndTrace(request, transactionName))
+            {
+                return;
+            }
+            PersistReplyHeader(messageRpc, XTraceContext.Current.EdgeId, GetHTTPRequest(request), isOneWay);
+            AbstractOboeManaged.Instance.DestroyContext();
+        }
+
         private void PersistReplyHeader(object argOne, string xTraceId, HttpRequestMessageProperty httpRequest, bool isOneWay)
         {
             // One-way operations send no reply, so there is no header to add.

@@ -29,7 +29,11 @@ namespace AspNetCoreApp
                 .Configure(app =>
                 {
                     app.UseRouting();
-                    app.UseEndpoints(endpoints => endpoints.MapControllerRoute("default", "{controller}/{action}/{id?}"));
+                    app.UseEndpoints(endpoints =>
+                    {
+                        endpoints.MapControllerRoute("default", "{controller}/{action}/{id?}");
+                        endpoints.MapPost("/soap/orders", OrdersClient.Serve);
+                    });
                 });
             MethodInfo configureWebHost = typeof(GenericHostWebHostBuilderExtensions).GetMethod("ConfigureWebHost", new[] { typeof(IHostBuilder), typeof(Action<IWebHostBuilder>) });
             ClrProfiler.Invoke(configureWebHost, null, builder, configure);
@@ -45,6 +49,14 @@ namespace AspNetCoreApp
         public string List(int id)
         {
             return "orders of customer " + id;
+        }
+
+        /// <summary>
+        /// Calls the app's own SOAP endpoint through a WCF client.
+        /// </summary>
+        public string Remote()
+        {
+            return OrdersClient.Run(Request.Scheme + "://" + Request.Host + "/soap/orders");
         }
 
         public string Fail()

@@ -23,6 +23,29 @@ namespace ClrProfilerStandIn
         }
 
         /// <summary>
+        /// Runs the hooks of a method that the runtime is running now, from a stand-in hook point
+        /// inside that call: the prologue, then the epilogue, with no call of its own.
+        /// </summary>
+        public static void Hook(MethodBase method, object target, params object[] args)
+        {
+            if (AgentLoaded.Value)
+            {
+                HookInstrumented(method, target, args);
+            }
+        }
+
+        private static void HookInstrumented(MethodBase method, object target, object[] args)
+        {
+            uint methodID;
+            if (Instrumenters.Register(method, out methodID))
+            {
+                var directives = new InstrumentationDirectives();
+                span.GenericPrologue(methodID, target, args, directives);
+                span.GenericEpilogue(methodID, target, args, null, directives);
+            }
+        }
+
+        /// <summary>
         /// Without the agent (its assembly cannot be loaded), methods run as they are.
         /// </summary>
         private static readonly Lazy<bool> AgentLoaded = new Lazy<bool>(() =>

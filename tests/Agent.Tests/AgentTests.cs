@@ -260,45 +260,19 @@ namespace Agent.Tests
         /// </summary>
         private static string StartServer(List<string> traceparents)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string prefix = string.Format("http://127.0.0.1:{0}/", ((IPEndPoint)probe.LocalEndpoint).Port);
-            probe.Stop();
-            var listener = new HttpListener();
-            listener.Prefixes.Add(prefix);
-            listener.Start();
-            new Thread(() =>
+            return HttpEvents.Listen((request, body) =>
             {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext request = listener.GetContext();
-                    new StreamReader(request.Request.InputStream).ReadToEnd();
-                    lock (traceparents)
-                        traceparents.Add(request.Request.Headers["traceparent"] + " " + request.Request.Headers["tracestate"]);
-                    byte[] body = { (byte)'o', (byte)'k' };
-                    request.Response.ContentLength64 = body.Length;
-                    request.Response.OutputStream.Write(body, 0, body.Length);
-                    request.Response.Close();
-                }
-            }) { IsBackground = true }.Start();
-            return prefix;
+                lock (traceparents)
+                    traceparents.Add(request.Request.Headers["traceparent"] + " " + request.Request.Headers["tracestate"]);
+                byte[] ok = { (byte)'o', (byte)'k' };
+                request.Response.ContentLength64 = ok.Length;
+                request.Response.OutputStream.Write(ok, 0, ok.Length);
+            });
         }
 
         private static string TraceId()
         {
             return XTraceContext.Current.XTraceId.Split('-')[1];
-        }
-
-        private string[] WaitForEvents(string traceId, int count)
-        {
-            for (int i = 0; i < 50; i++)
-            {
-                string[] events = File.ReadAllLines(_agent.Collector.EventsFile).Where(line => line.Contains("X-Trace:00-" + traceId + "-")).ToArray();
-                if (events.Length >= count)
-                    return events;
-                Thread.Sleep(100);
-            }
-            return new string[0];
         }
 
         private static string OpId(string line)
@@ -317,7 +291,7 @@ namespace Agent.Tests
             using ((WebResponse)ClrProfiler.Invoke(typeof(HttpWebRequest).GetMethod("GetResponse"), request)) { }
             AbstractOboeManaged.Instance.EndTrace("agent-tests", new List<string>(), true);
 
-            string[] events = WaitForEvents(traceId, 4);
+            string[] events = HttpEvents.InTrace(_agent.Collector, traceId, 4);
             string entry = events.Single(e => e.Contains("Label:entry\tLayer:HttpWebRequest"));
             Assert.Contains("HTTPMethod:GET", entry);
             Assert.Contains("RemoteURL:" + request.RequestUri + "\t", entry);
@@ -343,7 +317,7 @@ namespace Agent.Tests
             Assert.True(done.WaitOne(10000));
             AbstractOboeManaged.Instance.EndTrace("agent-tests", new List<string>(), true);
 
-            string[] events = WaitForEvents(traceId, 6);
+            string[] events = HttpEvents.InTrace(_agent.Collector, traceId, 6);
             string entry = events.Single(e => e.Contains("Label:entry\tLayer:HttpWebRequest"));
             Assert.Contains("Async:True", entry);
             Assert.Contains(events, e => e.Contains("Label:entry\tLayer:BeginGetResponse") && e.Contains("Async:True"));
@@ -370,7 +344,7 @@ namespace Agent.Tests
             using ((WebResponse)ClrProfiler.Invoke(typeof(HttpWebRequest).GetMethod("GetResponse"), request)) { }
             AbstractOboeManaged.Instance.EndTrace("agent-tests", new List<string>(), true);
 
-            string[] events = WaitForEvents(traceId, 4);
+            string[] events = HttpEvents.InTrace(_agent.Collector, traceId, 4);
             string entry = events.Single(e => e.Contains("Label:entry\tLayer:HttpWebRequest"));
             Assert.Contains("HTTPMethod:POST", entry);
             Assert.Contains("BytesUploaded:5", entry);
@@ -400,7 +374,7 @@ namespace Agent.Tests
             SendAsync(new HttpRequestMessage(HttpMethod.Post, server + "orders") { Content = new StringContent("order") }).Wait();
             AbstractOboeManaged.Instance.EndTrace("agent-tests", new List<string>(), true);
 
-            string[] events = WaitForEvents(traceId, 6);
+            string[] events = HttpEvents.InTrace(_agent.Collector, traceId, 6);
             string[] entries = events.Where(e => e.Contains("Label:entry\tLayer:HttpClient")).ToArray();
             Assert.Contains("RemoteURL:" + server + "get?q=1&b=2\tHTTPMethod:GET", entries[0]);
             Assert.Contains("RemoteURL:" + server + "orders\tHTTPMethod:POST\tBytesUploaded:5", entries[1]);
@@ -412,17 +386,14 @@ namespace Agent.Tests
         [Fact]
         public void HttpClientToAClosedPortReportsTheError()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string closed = string.Format("http://127.0.0.1:{0}/", ((IPEndPoint)probe.LocalEndpoint).Port);
-            probe.Stop();
+            string closed = string.Format("http://127.0.0.1:{0}/", HttpEvents.FreePort());
             Assert.True(_agent.StartTrace("/httpclient-closed"));
             string traceId = TraceId();
 
             Assert.Throws<AggregateException>(() => SendAsync(new HttpRequestMessage(HttpMethod.Get, closed)).Wait());
             AbstractOboeManaged.Instance.EndTrace("agent-tests", new List<string>(), true);
 
-            string exit = WaitForEvents(traceId, 4).Single(e => e.Contains("Label:exit\tLayer:HttpClient"));
+            string exit = HttpEvents.InTrace(_agent.Collector, traceId, 4).Single(e => e.Contains("Label:exit\tLayer:HttpClient"));
             Assert.Contains("ErrorClass:AggregateException\tErrorMsg:", exit);
         }
 
@@ -453,7 +424,7 @@ namespace Agent.Tests
             HttpContext.Current = null;
 
             string entry = _agent.WaitForEvent(e => e.Contains("Request-Orig-URI:/runtime/once"));
-            string[] events = WaitForEvents(entry.Split('\t').Single(item => item.StartsWith("X-Trace:")).Substring("X-Trace:".Length).Split('-')[1], 2);
+            string[] events = HttpEvents.InTrace(_agent.Collector, entry.Split('\t').Single(item => item.StartsWith("X-Trace:")).Substring("X-Trace:".Length).Split('-')[1], 2);
             Assert.Single(events, e => e.Contains("Label:entry\tLayer:IIS"));
             Assert.Contains("\tStatus:200\tTransactionName:/runtime/once", events.Single(e => e.Contains("Label:exit\tLayer:IIS")));
         }

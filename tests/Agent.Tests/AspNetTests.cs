@@ -35,15 +35,6 @@ namespace Agent.Tests
         public string NotProfiled { get; }
         public string Disabled { get; }
 
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
         private string Start(string service, bool profiled, string settings)
         {
             string home = Path.Combine(Collector.Directory, service);
@@ -51,7 +42,7 @@ namespace Agent.Tests
             File.WriteAllText(Path.Combine(home, "valtemex_apm.config"), "<configuration><appSettings>"
                 + "<add key=\"ServiceKey\" value=\"" + CollectorFixture.Token + ":" + service + "\" /><add key=\"ApmCollector\" value=\"" + Collector.Endpoint + "\" />"
                 + "<add key=\"LogFileLocation\" value=\"" + Path.Combine(home, "log") + "\" />" + settings + "</appSettings></configuration>");
-            int port = FreePort(), fastCgiPort = FreePort();
+            int port = HttpEvents.FreePort(), fastCgiPort = HttpEvents.FreePort();
             var server = new ProcessStartInfo("fastcgi-mono-server4", "/applications=/:" + Site + " /socket=tcp:127.0.0.1:" + fastCgiPort) { UseShellExecute = false };
             server.EnvironmentVariables["SW_APM_HOME_DOTNET"] = home;
             server.EnvironmentVariables.Remove("COR_ENABLE_PROFILING");

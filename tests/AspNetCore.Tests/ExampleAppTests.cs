@@ -104,6 +104,16 @@ namespace AspNetCore.Tests
         }
 
         [Fact]
+        public void WcfCallsOfARequestAreInItsTrace()
+        {
+            Assert.Equal("order 7, order 8", HttpEvents.Send(_app.Traced + "Orders/Remote").Content.ReadAsStringAsync().Result);
+
+            string[] events = HttpEvents.Of(_app.Collector, _app.Traced + "Orders/Remote", "aspnet-core");
+            Assert.Equal(3, events.Count(e => e.Contains("Label:entry\tLayer:WCF-Client")));
+            Assert.Equal(3, events.Count(e => e.Contains("Label:exit\tLayer:WCF-Client")));
+        }
+
+        [Fact]
         public void IncomingTraceIsContinuedOnlyWhenSampled()
         {
             HttpResponseMessage sampled = HttpEvents.Send(_app.Traced + "Orders/List/8", "traceparent", "00-0af7651916cd43dd8448eb211c80319c-b7ad6b7169203331-01", "tracestate", "sw=b7ad6b7169203331-01");

@@ -39,7 +39,16 @@ namespace AspNetCore.Tests
         }
     }
 
-    public class RealHandlerTests : IClassFixture<AgentFixture>
+    /// <summary>
+    /// The agent starts once per process, so every class that uses it shares one fixture.
+    /// </summary>
+    [CollectionDefinition("agent")]
+    public class AgentCollection : ICollectionFixture<AgentFixture>
+    {
+    }
+
+    [Collection("agent")]
+    public class RealHandlerTests
     {
         private readonly AgentFixture _agent;
         private readonly RealHandler _handler = new RealHandler();

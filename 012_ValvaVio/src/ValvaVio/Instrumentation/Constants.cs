@@ -73,6 +73,14 @@ namespace ValvaVio.Instrumentation
             return contextKey + ":" + aoTraceId;
         }
 
+        /// <summary>
+        /// Writes the trace response header into a reply's HTTP headers.
+        /// </summary>
+        public static void SetResponseHeader(System.Collections.Specialized.NameValueCollection headers, string xtraceId)
+        {
+            headers[GetInboundTraceResponseHeader()] = xtraceId;
+        }
+
         public static bool TraceIdNotSampled(string traceId)
         {
             return AbstractOboeManaged.TraceIdNotSampled(traceId);

@@ -68,6 +68,20 @@ namespace ValvaVio.Instrumentation
             get { return false; }
         }
 
+        #region Request timer
+
+        /// <summary>
+        /// When the current request's operation began, for the span metric reported at its end.
+        /// </summary>
+        protected static readonly System.Threading.AsyncLocal<DateTime?> RequestStartTime = new System.Threading.AsyncLocal<DateTime?>();
+
+        protected void StartRequestTimer(DateTime startTimeUtc)
+        {
+            RequestStartTime.Value = startTimeUtc;
+        }
+
+        #endregion
+
         #region Re-entry filter
 
         public void BeforePrologue(MethodBase method)

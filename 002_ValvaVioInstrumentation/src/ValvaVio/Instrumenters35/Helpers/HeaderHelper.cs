@@ -11,7 +11,7 @@ namespace ValvaVio.Instrumenters35.Helpers
         /// Must match the namespace used when the headers are written, or FindHeader will not
         /// locate them.
         /// </summary>
-        private const string SoapNameSpace = "http://namespace.vendor.example/valvavio";
+        private const string SoapNameSpace = "http://namespace.solsarix.com/valvavio";
 
         internal static bool GetMessageRequestHeader(Message messageRequest, out string requestHeader)
         {
