@@ -2,7 +2,8 @@
 // rewrites each method an [Instrumenter] claims so that it calls span.GenericPrologue on entry
 // and span.GenericEpilogue on exit. This stand-in does the same around a call made through it:
 // it registers the method with the agent's Instrumenters, runs the prologue, makes the real call
-// with the arguments the directives name as modified, and runs the epilogue. When the agent's
+// with the arguments the directives name as modified, and runs the epilogue. While the call
+// runs it is on its thread's stack in the reporting stand-in's snapshots. When the agent's
 // assembly cannot be loaded, calls run as they are, as under a profiler with no agent.
 namespace ClrProfilerStandIn
 {
@@ -84,16 +85,45 @@ namespace ClrProfilerStandIn
             }
 
             object result = null;
+            int? threadId = ThreadId();
+            if (threadId.HasValue)
+            {
+                oboe.Snapshots.Enter(threadId.Value, method.DeclaringType.FullName, method.Name);
+            }
             try
             {
                 result = Call(method, target, args);
             }
             finally
             {
+                if (threadId.HasValue)
+                {
+                    oboe.Snapshots.Exit(threadId.Value);
+                }
                 bool constructor = method is ConstructorInfo;
                 span.GenericEpilogue(methodID, constructor ? result : target, hookArgs, constructor ? null : result, directives);
             }
             return result;
+        }
+
+        /// <summary>
+        /// The agent's id of this thread, by which thread snapshots are asked for; none where the
+        /// agent's Kernel32 import has no counterpart (.NET on Linux).
+        /// </summary>
+        private static int? ThreadId()
+        {
+            try
+            {
+                return TracingScope.GetCurrentWin32ThreadId();
+            }
+            catch (DllNotFoundException)
+            {
+                return null;
+            }
+            catch (EntryPointNotFoundException)
+            {
+                return null;
+            }
         }
 
         private static object Call(MethodBase method, object target, object[] args)

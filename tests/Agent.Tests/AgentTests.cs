@@ -429,6 +429,71 @@ namespace Agent.Tests
             Assert.Contains("\tStatus:200\tTransactionName:/runtime/once", events.Single(e => e.Contains("Label:exit\tLayer:IIS")));
         }
 
+        private const string ProfiledTrace = "00-8af7651916cd43dd8448eb211c80319c-b7ad6b7169203331-01";
+        private static readonly Lazy<bool> ProfilerStarted = new Lazy<bool>(() =>
+        {
+            ProfilerService.StartProfilerService(50, 2);
+            for (int i = 0; i < 50 && !ProfilerService.ProfileServiceRunning; i++)
+                Thread.Sleep(20);
+            return ProfilerService.ProfileServiceRunning;
+        });
+
+        [Fact]
+        public void ProfilesAreOnePerTraceAndAtMostTheMaximum()
+        {
+            Assert.True(ProfilerStarted.Value);
+            Thread.Sleep(200);
+            Guid first = Guid.NewGuid(), second = Guid.NewGuid();
+
+            Assert.True(ProfilerService.StartProfileSpan(first, ProfiledTrace, string.Empty));
+            Assert.False(ProfilerService.StartProfileSpan(first, ProfiledTrace, string.Empty));
+            Assert.True(ProfilerService.StartProfileSpan(second, ProfiledTrace, string.Empty));
+            Assert.False(ProfilerService.StartProfileSpan(Guid.NewGuid(), ProfiledTrace, string.Empty));
+
+            ProfilerService.ProfiledThreadsRemoveItem(first);
+            ProfilerService.ProfiledThreadsRemoveItem(second);
+        }
+
+        [Fact]
+        public void ProfilesExpireAfterFourMinutes()
+        {
+            Assert.True(ProfilerStarted.Value);
+            Guid expired = Guid.NewGuid(), young = Guid.NewGuid();
+            var old = new ProfilerServiceContext().GetNewProfileThreadDictionary();
+            old.TryAdd(1, new Profile(DateTime.UtcNow.AddMinutes(-4.1), ProfiledTrace, string.Empty, string.Empty, 1, new List<string>(), null, 0));
+            var recent = new ProfilerServiceContext().GetNewProfileThreadDictionary();
+            recent.TryAdd(1, new Profile(DateTime.UtcNow.AddMinutes(-3.9), ProfiledTrace, string.Empty, string.Empty, 1, new List<string>(), null, 0));
+
+            Assert.True(ProfilerService.ProfiledThreadsAddItem(expired, old));
+            Assert.True(ProfilerService.ProfiledThreadsAddItem(young, recent));
+            Thread.Sleep(300);
+
+            Assert.False(ProfilerService.ProfiledThreadsRemoveItem(expired));
+            Assert.True(ProfilerService.ProfiledThreadsRemoveItem(young));
+        }
+
+        [Fact]
+        public void ATraceHasOneSuspendedSlot()
+        {
+            Assert.True(ProfilerStarted.Value);
+            Guid trace = Guid.NewGuid();
+            Assert.True(ProfilerService.StartProfileSpan(trace, ProfiledTrace, string.Empty));
+            bool otherSuspended = true;
+            var other = new Thread(() =>
+            {
+                ProfilerService.ProfiledThreadsAddProfileSpan(trace, TracingScope.GetCurrentWin32ThreadId(), new Profile(ProfiledTrace, string.Empty, string.Empty, 0));
+                otherSuspended = ProfilerService.SuspendProfileSpan(trace);
+            });
+
+            Assert.True(ProfilerService.SuspendProfileSpan(trace));
+            other.Start();
+            other.Join();
+
+            Assert.False(otherSuspended);
+            Assert.True(ProfilerService.ResumeProfileSpan(trace));
+            ProfilerService.ProfiledThreadsRemoveItem(trace);
+        }
+
         public static void Filtered() { }
         public static void NeedsContext() { }
         public static void NeedsTraceId() { }

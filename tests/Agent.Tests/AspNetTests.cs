@@ -15,7 +15,8 @@ namespace Agent.Tests
     /// <summary>
     /// The example ASP.NET site under fastcgi-mono-server4 behind nginx, on free loopback ports:
     /// once as a pool the setup tool instrumented, once as a pool it did not, once with
-    /// TracingMode Disabled. All report to the collector stand-in.
+    /// TracingMode Disabled, and once with a collector that gives a profiling interval. All report
+    /// to the collector stand-ins.
     /// </summary>
     public sealed class SiteFixture : IDisposable
     {
@@ -25,22 +26,24 @@ namespace Agent.Tests
         public SiteFixture()
         {
             Collector = new CollectorFixture();
-            Traced = Start("site-traced", true, string.Empty);
-            NotProfiled = Start("site-off", false, string.Empty);
-            Disabled = Start("site-disabled", true, "<add key=\"TracingMode\" value=\"Disabled\" />");
+            Traced = Start("site-traced", true, string.Empty, Collector.Endpoint);
+            NotProfiled = Start("site-off", false, string.Empty, Collector.Endpoint);
+            Disabled = Start("site-disabled", true, "<add key=\"TracingMode\" value=\"Disabled\" />", Collector.Endpoint);
+            Profiled = Start("site-profiled", true, string.Empty, Collector.ProfilingEndpoint);
         }
 
         public CollectorFixture Collector { get; }
         public string Traced { get; }
         public string NotProfiled { get; }
         public string Disabled { get; }
+        public string Profiled { get; }
 
-        private string Start(string service, bool profiled, string settings)
+        private string Start(string service, bool profiled, string settings, string collector)
         {
             string home = Path.Combine(Collector.Directory, service);
             Directory.CreateDirectory(home);
             File.WriteAllText(Path.Combine(home, "valtemex_apm.config"), "<configuration><appSettings>"
-                + "<add key=\"ServiceKey\" value=\"" + CollectorFixture.Token + ":" + service + "\" /><add key=\"ApmCollector\" value=\"" + Collector.Endpoint + "\" />"
+                + "<add key=\"ServiceKey\" value=\"" + CollectorFixture.Token + ":" + service + "\" /><add key=\"ApmCollector\" value=\"" + collector + "\" />"
                 + "<add key=\"LogFileLocation\" value=\"" + Path.Combine(home, "log") + "\" />" + settings + "</appSettings></configuration>");
             int port = HttpEvents.FreePort(), fastCgiPort = HttpEvents.FreePort();
             var server = new ProcessStartInfo("fastcgi-mono-server4", "/applications=/:" + Site + " /socket=tcp:127.0.0.1:" + fastCgiPort) { UseShellExecute = false };
@@ -141,6 +144,38 @@ namespace Agent.Tests
             string[] events = HttpEvents.Of(_site.Collector, "/fail", "IIS");
             Assert.Contains(events, e => e.Contains("Label:error\tLayer:IIS") && e.Contains("ErrorClass:InvalidOperationException\tErrorMsg:Order 42 was not found\tBacktrace:"));
             Assert.Contains("\tStatus:500\t", events.Single(e => e.Contains("Label:exit\tLayer:IIS")));
+        }
+
+        /// <summary>
+        /// The events of the /slow request's trace once the profile's exit, if any, has arrived.
+        /// </summary>
+        private string[] SlowRequest(string site, string service)
+        {
+            Assert.Equal("slow answer", HttpEvents.Send(site + "slow").Content.ReadAsStringAsync().Result);
+            Thread.Sleep(1000);
+            string entry = File.ReadAllLines(_site.Collector.EventsFile).First(e => e.StartsWith(service + "\t") && e.Contains("Request-Orig-URI:/slow\t"));
+            string traceId = entry.Split('\t').Single(item => item.StartsWith("X-Trace:")).Substring("X-Trace:".Length).Split('-')[1];
+            return HttpEvents.InTrace(_site.Collector, traceId, 1);
+        }
+
+        [Fact]
+        public void ProfiledRequestReportsItsChangingFrames()
+        {
+            string[] events = SlowRequest(_site.Profiled, "site-profiled");
+
+            Assert.Single(events, e => e.Contains("Label:profile_entry"));
+            Assert.Contains(events, e => e.Contains("Label:profile_info") && e.Contains("FramesExited:0\tSnapshotsOmitted:\tNewFrames:System.Net.HttpWebRequest:GetResponse"));
+            Assert.Contains(events, e => e.Contains("Label:profile_info") && e.Contains("FramesExited:1\t") && e.Contains("NewFrames:System.Net.HttpWebRequest:EndGetResponse"));
+            Assert.Single(events, e => e.Contains("Label:profile_exit"));
+        }
+
+        [Fact]
+        public void WithoutAnIntervalRequestsAreNotProfiled()
+        {
+            string[] events = SlowRequest(_site.Traced, "site-traced");
+
+            Assert.Contains(events, e => e.Contains("Label:exit\tLayer:IIS") && e.Contains("TransactionName:/slow"));
+            Assert.DoesNotContain(events, e => e.Contains("Label:profile"));
         }
 
         [Theory]

@@ -7,7 +7,8 @@ using System.Linq;
 namespace DiagnosticTool.Tests
 {
     /// <summary>
-    /// Starts the collector stand-ins on loopback (one that accepts, one that is busy) and runs
+    /// Starts the collector stand-ins on loopback (one that accepts, one that is busy, one that
+    /// gives a profiling interval) and runs
     /// the built tool under Mono.
     /// </summary>
     public sealed class CollectorFixture : IDisposable
@@ -29,12 +30,17 @@ namespace DiagnosticTool.Tests
             EventsFile = Path.Combine(Directory, "events.log");
             Endpoint = Start("token " + Token + " 1000\ntoken " + OverLimitToken + " 0\n");
             BusyEndpoint = Start("max_sessions 0\ntoken " + Token + " 1000\n");
+            ProfilingEndpoint = Start("profiling_interval 100\ntoken " + Token + " 1000\n");
         }
 
         public string Directory { get; }
         public string EventsFile { get; }
         public string Endpoint { get; }
         public string BusyEndpoint { get; }
+        /// <summary>
+        /// A collector that gives a profiling interval of 100 ms.
+        /// </summary>
+        public string ProfilingEndpoint { get; }
 
         private string Start(string configuration)
         {

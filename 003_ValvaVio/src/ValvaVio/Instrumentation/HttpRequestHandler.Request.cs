@@ -38,6 +38,7 @@ namespace ValvaVio.Instrumentation
                 if (AbstractOboeManaged.Instance.StartTrace(LAYER_NAME, kvps))
                 {
                     PersistContext(scope, httpContext, XTraceContext.Current, aoTraceId, traceState);
+                    ProfilerService.StartProfileSpan(aoTraceId, XTraceContext.Current.XTraceId, string.Empty);
                     xtraceResponseId = XTraceContext.Current.XTraceId;
                 }
             }
@@ -57,6 +58,7 @@ namespace ValvaVio.Instrumentation
                 AbstractOboeManaged.Instance.DestroyContext();
                 return;
             }
+            ProfilerService.EndProfileSpan(AbstractOboeManaged.Instance.AoTraceId, context.XTraceId);
             EndTrace(scope, httpContext, url, ref context, transactionName, exitEdgeId);
         }
     }

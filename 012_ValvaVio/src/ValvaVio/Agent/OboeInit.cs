@@ -23,6 +23,11 @@ namespace ValvaVio.Agent
         /// </summary>
         public const string DEFAULT_LAYER = "dotnet-clr";
 
+        /// <summary>
+        /// How long profiling waits for the collector's answer after the agent starts (ms).
+        /// </summary>
+        private const int PROFILING_READY_TIMEOUT = 30000;
+
         private static readonly object _lock = new object();
         private static bool _initSent;
         /// <summary>
@@ -236,11 +241,30 @@ namespace ValvaVio.Agent
                 string serviceKeyUsed;
                 _initSent = oboe.Init(_serviceKey, _apmCollector, _hostnameAlias, scope.BaseLogFilePath, 0, layer, eventData, _proxyUrl, scope.Type, out alreadyInitialized, out serviceKeyUsed);
                 scope.TraceFormat(_initSent ? TracingScope.LogLevel.Info : TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_INIT, "OboeInit.Init(): agent {0} for {1} with collector {2}, layer {3}.", _initSent ? "started" : "failed to start", serviceKeyUsed.MaskServiceKey(), _apmCollector, layer);
+                if (_initSent)
+                {
+                    System.Threading.ThreadPool.QueueUserWorkItem(StartProfiling, scope);
+                }
                 return _initSent;
             }
         }
 
         #endregion
+
+        /// <summary>
+        /// Once the collector has answered, thread profiling starts with the interval it gives;
+        /// without one, requests are not profiled.
+        /// </summary>
+        private static void StartProfiling(object scope)
+        {
+            string warning = string.Empty;
+            int interval;
+            if (AbstractOboeManaged.Instance.IsReady(PROFILING_READY_TIMEOUT, ref warning) == CollectorServerResponse.OK && AbstractOboeManaged.Instance.ProfilingInteval(out interval))
+            {
+                ((TracingScope)scope).TraceFormat(TracingScope.LogLevel.Info, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_INIT, "OboeInit: the collector gives a profiling interval of {0} ms.", interval);
+                ProfilerService.StartProfilerService(interval, 0);
+            }
+        }
 
         #region Transaction settings
 

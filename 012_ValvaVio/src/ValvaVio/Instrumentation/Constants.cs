@@ -81,6 +81,16 @@ namespace ValvaVio.Instrumentation
             headers[GetInboundTraceResponseHeader()] = xtraceId;
         }
 
+        /// <summary>
+        /// The op id of a trace id.
+        /// </summary>
+        public static string GetEdgeId(string xtraceId)
+        {
+            string traceId, opId;
+            bool sampled;
+            return oboe.Ids.TryParse(xtraceId, out traceId, out opId, out sampled) ? opId : string.Empty;
+        }
+
         public static bool TraceIdNotSampled(string traceId)
         {
             return AbstractOboeManaged.TraceIdNotSampled(traceId);

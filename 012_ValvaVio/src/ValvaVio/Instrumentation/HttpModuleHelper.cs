@@ -70,6 +70,7 @@ namespace ValvaVio.Instrumentation
                 return;
             }
             string traceId = XTraceContext.Current.XTraceId;
+            ProfilerService.StartProfileSpan(aoTraceId, traceId, string.Empty);
             try
             {
                 request.Headers[Constants.GetInboundTraceHeader()] = traceId;
@@ -124,6 +125,7 @@ namespace ValvaVio.Instrumentation
                 AbstractOboeManaged.Instance.DestroyContext();
                 return;
             }
+            ProfilerService.EndProfileSpan((Guid?)httpContext.Items[AO_TRACE_ID_KEY], XTraceContext.Current.XTraceId);
             List<string> kvps = new List<string>();
             kvps.Add(new KeyValue("Status", statusCode.ToString()).ToString());
             kvps.Add(new KeyValue("TransactionName", transactionName).ToString());

@@ -496,20 +496,24 @@ namespace ValvaVio.Instrumentation
         }
 
         /// <summary>
-        /// Stacks of other threads come from the native profiler; without one there is none.
+        /// The stack of the thread at this moment, innermost call first, from the reporting
+        /// library; a thread it knows nothing of is answered with its own result code.
         /// </summary>
         public int RequestSnapshot(Guid aotraceId, int threadId, out function_info_t[] functionInfos, out long timestamp)
         {
-            functionInfos = new function_info_t[0];
-            timestamp = oboe.Ids.NowMicroseconds();
-            Scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_PROFILE_ENTER_ERROR, "OboeManaged.RequestSnapshot(): no profiler gives a snapshot of thread {0}.", threadId);
-            return -1;
+            double[] functionIds;
+            int result = oboe.Snapshots.Take(threadId, out functionIds, out timestamp);
+            functionInfos = functionIds.Select(id => new function_info_t { FunctionId = id }).ToArray();
+            Scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_PROFILE_ENTER_ERROR, "OboeManaged.RequestSnapshot(): thread {0} of {1}: result {2}, {3} frames.", threadId, aotraceId, result, functionInfos.Length);
+            return result;
         }
 
         public bool RequestFunctionNames(function_info_t[] functionInfos, out function_name_info_t[] functionNames)
         {
-            functionNames = new function_name_info_t[0];
-            return false;
+            string[][] names;
+            bool all = oboe.Snapshots.Names(functionInfos.Select(info => info.FunctionId).ToArray(), out names);
+            functionNames = all ? functionInfos.Select((info, i) => new function_name_info_t { FunctionId = info.FunctionId, ClassName = names[i][0], MethodName = names[i][1] }).ToArray() : new function_name_info_t[0];
+            return all;
         }
 
         /// <summary>

@@ -191,8 +191,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception err)
             {
-                Scope.TraceFormat(TracingScope.LogLevel.Error, 0, "Profiling service error during when the service was stopped", err.Message);
-                Scope.TraceFormat(TracingScope.LogLevel.Error, 0, "Profiling service error during when the service was stopped", err.StackTrace);
+                Scope.TraceFormat(TracingScope.LogLevel.Error, 0, "Profiling service error during when the service was stopped: {0}", err.Message);
+                Scope.TraceFormat(TracingScope.LogLevel.Error, 0, "Profiling service error during when the service was stopped: {0}", err.StackTrace);
 
 
                 return false;
@@ -495,7 +495,7 @@ namespace ValvaVio.Instrumentation
 
                                             if (stackFrameCount == 0)
                                             {
-                                                Scope.TraceFormat(TracingScope.LogLevel.Debug, 0, "reporting snapshot - aotraceid: {0} threadid: {1} function count is 0. previous function count:{3}", aoTraceId, fullProfileSpan.ThreadId, previousStackFrameCount);
+                                                Scope.TraceFormat(TracingScope.LogLevel.Debug, 0, "reporting snapshot - aotraceid: {0} threadid: {1} function count is 0. previous function count:{2}", aoTraceId, fullProfileSpan.ThreadId, previousStackFrameCount);
                                             }
                                             else
                                             {
