@@ -41,8 +41,8 @@ namespace ValvaVio.Instrumentation
             DEBUG = Debug,
             ERROR = Error,
             WARN = Warning,
-            WARNING = Warning,
             Warn = Warning,
+            WARNING = Warning,
             INFO = Info,
             TRACE = Trace
         };
