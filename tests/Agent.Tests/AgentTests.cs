@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using ClrProfilerStandIn;
 using System.Reflection;
 using System.Threading;
