@@ -1,6 +1,5 @@
 using System;
 using System.Web;
-using ValvaVio.Agent;
 using ValvaVio.Instrumentation;
 
 namespace ValteMex.Apm.Agent
@@ -13,13 +12,12 @@ namespace ValteMex.Apm.Agent
     public class HttpInstrumentationModule : IHttpModule
     {
         private static TracingScope scope = new TracingScope("ValteMex.Apm.Agent.HttpInstrumentationModule", TracingScope.EVENT_ID_TYPE_HTTP_INSTRUMENTATION_MODULE);
-        private static readonly Lazy<bool> _IsInstrumentationEnabled = new Lazy<bool>(() => HttpModuleHelper.IsProfilingEnabled(scope) && OboeInit.Init(scope, "IIS"));
+        private static readonly Lazy<bool> _IsInstrumentationEnabled = new Lazy<bool>(HttpRuntimeInstrumenter.Initialize);
 
         public void Init(HttpApplication application)
         {
             if (!_IsInstrumentationEnabled.Value)
             {
-                scope.Trace(TracingScope.LogLevel.Info, 10, "Profiler and HTTP instrumentation are disabled.");
                 return;
             }
             application.BeginRequest += (sender, e) => HttpModuleHelper.BeginRequest(scope);
