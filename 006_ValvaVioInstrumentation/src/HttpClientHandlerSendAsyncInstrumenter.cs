@@ -122,16 +122,14 @@ namespace ValvaVio.Instrumentation
                     return;
                 }
 
-                // A faulted task is reported as an error leave; reading Result on it would throw
-                // instead.
-                if (response.Status == TaskStatus.Faulted)
+                // A faulted or cancelled task is reported as an error leave; reading Result on it
+                // would throw instead.
+                if (response.Status == TaskStatus.Faulted || response.Status == TaskStatus.Canceled)
                 {
-                    TryLeaveEventError(response.Exception);
+                    TryLeaveEventError((Exception)response.Exception ?? new TaskCanceledException(response));
                     return;
                 }
 
-                // Result blocks until the task finishes; a cancelled task throws here, and the
-                // catch below logs it.
                 TryLeaveEvent(response.Result);
             }
             catch (Exception e)

@@ -356,10 +356,10 @@ namespace Agent.Tests
         /// <summary>
         /// HttpClientHandler.SendAsync as the profiler has rewritten it.
         /// </summary>
-        private static Task<HttpResponseMessage> SendAsync(HttpRequestMessage request)
+        private static Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, bool cancelled = false)
         {
             MethodInfo method = typeof(HttpClientHandler).GetMethod("SendAsync", BindingFlags.NonPublic | BindingFlags.Instance);
-            return (Task<HttpResponseMessage>)ClrProfiler.Invoke(method, new HttpClientHandler(), request, CancellationToken.None);
+            return (Task<HttpResponseMessage>)ClrProfiler.Invoke(method, new HttpClientHandler(), request, new CancellationToken(cancelled));
         }
 
         [Fact]
@@ -390,10 +390,12 @@ namespace Agent.Tests
             string traceId = TraceId();
 
             Assert.Throws<AggregateException>(() => SendAsync(new HttpRequestMessage(HttpMethod.Get, closed)).Wait());
+            Assert.Throws<AggregateException>(() => SendAsync(new HttpRequestMessage(HttpMethod.Get, closed), true).Wait());
             AbstractOboeManaged.Instance.EndTrace("agent-tests", new List<string>(), true);
 
-            string exit = HttpEvents.InTrace(_agent.Collector, traceId, 4).Single(e => e.Contains("Label:exit\tLayer:HttpClient"));
-            Assert.Contains("ErrorClass:AggregateException\tErrorMsg:", exit);
+            string[] exits = HttpEvents.InTrace(_agent.Collector, traceId, 6).Where(e => e.Contains("Label:exit\tLayer:HttpClient")).ToArray();
+            Assert.Contains(exits, e => e.Contains("ErrorClass:AggregateException\tErrorMsg:"));
+            Assert.Contains(exits, e => e.Contains("ErrorClass:TaskCanceledException\tErrorMsg:"));
         }
 
         [Fact]
