@@ -175,7 +175,7 @@ namespace InstrumentationSetup.Tests
             bool restart = false;
             var sites = new List<string>();
             Assert.False(Main_Form.StopAppPool("ShopPool", ref restart, ref sites));
-            Assert.False(restart);
+            Assert.True(restart);
             new ServerManager().ApplicationPools["ShopPool"].Start();
         }
 

@@ -188,6 +188,7 @@ namespace instrumentation_setup
                     catch (Exception e)
                     {
                         MessageBox.Show(e.Message);
+                        return false;
                     }
                     finally
                     {

@@ -171,6 +171,11 @@ namespace instrumentation_setup
             else
             {
                 e.NewValue = e.CurrentValue;
+                // The pool, and the sites stopped before one failed, are started again.
+                if (shouldRestart)
+                {
+                    Main_Form.StartAppPool(pool_ILSetting.PoolName, sitesThatWereStopped);
+                }
                 string msg = "Failed to stop application pool: " + pool_ILSetting.PoolName;
                 MessageBox.Show(msg);
                 Program.Log(msg);
@@ -218,6 +223,7 @@ namespace instrumentation_setup
                 return true;
             }
             appPool.Stop();
+            needRestart = true;
             // The wait is bounded by the pool's own shutdown limit and polls once a second. A 90
             // second limit gives about 90 polls. The loop blocks the calling thread for that long.
             ConfigurationAttribute attr = appPool.ProcessModel.Attributes["ShutdownTimeLimit"];
@@ -232,11 +238,10 @@ namespace instrumentation_setup
                 }
             }
 
-            // On timeout this returns false and leaves needRestart unchanged, so the caller
-            // reports a stop failure.
+            // On timeout this returns false, so the caller reports a stop failure and starts the
+            // pool again.
             if (appPool.State == ObjectState.Stopped)
             {
-                needRestart = true;
                 // Sites are stopped only after the pool has stopped. The names are recorded so
                 // that only these sites are started later.
                 bool result = Main_Form.StopWebsites(sm, appPoolName, ref sites);
@@ -394,7 +399,7 @@ namespace instrumentation_setup
 
         private static string GetIdentityString()
         {
-            string version = FileVersionInfo.GetVersionInfo("ValteMex.Apm.Agent.dll").ProductVersion;
+            string version = FileVersionInfo.GetVersionInfo(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(Main_Form).Assembly.Location), "ValteMex.Apm.Agent.dll")).ProductVersion;
             string identity = String.Format("ValteMex.Apm.Agent.HttpInstrumentationModule, ValteMex.Apm.Agent, Version={0}, Culture=neutral, PublicKeyToken=9195cde59f6d12e5", version);
             return identity;
         }
