@@ -38,7 +38,7 @@ namespace Agent.Tests
                 + "</configSections><appSettings>"
                 + "<add key=\"ServiceKey\" value=\"" + CollectorFixture.Token + ":agent-tests\" />"
                 + "<add key=\"ApmCollector\" value=\"" + Collector.Endpoint + "\" />"
-                + "<add key=\"LogLevel\" value=\"Debug\" /><add key=\"LogFileLocation\" value=\"" + LogDirectory + "\" />"
+                + "<add key=\"LogLevel\" value=\"Debug\" /><add key=\"LogLevel.Agent.Tests.Silent\" value=\"None\" /><add key=\"LogFileLocation\" value=\"" + LogDirectory + "\" />"
                 + "</appSettings><transactionSettings>"
                 + "<add type=\"TransactionName\" match=\"^Health\" tracing=\"disabled\" />"
                 + "<add type=\"Url\" extensions=\"png, .css\" tracing=\"disabled\" />"
@@ -130,6 +130,7 @@ namespace Agent.Tests
                 Assert.True(span.Error("agent-tests", e));
             }
             span.Log((int)TracingScope.LogLevel.Info, "span.Log reaches the agent log");
+            new TracingScope("Agent.Tests.Silent", 0).Trace(TracingScope.LogLevel.Error, 1, "a scope set to None logs nothing");
             AbstractOboeManaged.Instance.EndTrace("agent-tests", new List<string>(), true);
 
             string error = _agent.WaitForEvent(line => line.Contains("ErrorMsg:bad input"));
@@ -138,6 +139,7 @@ namespace Agent.Tests
             Assert.Contains("Backtrace:", error);
             Assert.Contains("ErrorIsReportedWithClassMessageAndBacktrace", error);
             Assert.Contains("Message=span.Log reaches the agent log", _agent.ReadLog());
+            Assert.DoesNotContain("a scope set to None logs nothing", _agent.ReadLog());
         }
 
         [Theory]
@@ -155,6 +157,7 @@ namespace Agent.Tests
         [InlineData("microsoft", SanitizeMode.Auto, "SELECT [name] FROM users WHERE id = 42 AND note = 'it''s'", "SELECT [name] FROM users WHERE id = ? AND note = ?")]
         [InlineData("mysql", SanitizeMode.Auto, "SELECT `name` FROM users WHERE city = \"Oslo\"", "SELECT `name` FROM users WHERE city = ?")]
         [InlineData("oracle", SanitizeMode.KeepDoubleQuoted, "SELECT \"Name\" FROM users WHERE id = 7", "SELECT \"Name\" FROM users WHERE id = ?")]
+        [InlineData("oracle", SanitizeMode.Auto, "SELECT \"Name\" FROM users WHERE id = 7", "SELECT \"Name\" FROM users WHERE id = ?")]
         [InlineData("microsoft", SanitizeMode.Disabled, "SELECT * FROM users WHERE id = 42", "SELECT * FROM users WHERE id = 42")]
         public void SanitizersReplaceLiterals(string dialect, SanitizeMode mode, string query, string sanitized)
         {
@@ -298,13 +301,11 @@ namespace Agent.Tests
             Assert.Equal("00-" + traceId + "-" + OpId(entry) + "-01 sw=" + OpId(entry) + "-01", received.Single());
         }
 
-        [Fact]
-        public void BeginGetResponseCallbackClosesTheSpan()
+        /// <summary>
+        /// BeginGetResponse with a callback that calls EndGetResponse, as rewritten by the profiler.
+        /// </summary>
+        private static void GetResponseInCallback(HttpWebRequest request)
         {
-            var received = new List<string>();
-            var request = (HttpWebRequest)WebRequest.Create(StartServer(received) + "async");
-            Assert.True(_agent.StartTrace("/outgoing-async"));
-            string traceId = TraceId();
             var done = new ManualResetEvent(false);
             AsyncCallback callback = result =>
             {
@@ -314,6 +315,16 @@ namespace Agent.Tests
 
             ClrProfiler.Invoke(typeof(HttpWebRequest).GetMethod("BeginGetResponse"), request, callback, null);
             Assert.True(done.WaitOne(10000));
+        }
+
+        [Fact]
+        public void BeginGetResponseCallbackClosesTheSpan()
+        {
+            var received = new List<string>();
+            var request = (HttpWebRequest)WebRequest.Create(StartServer(received) + "async");
+            Assert.True(_agent.StartTrace("/outgoing-async"));
+            string traceId = TraceId();
+            GetResponseInCallback(request);
             AbstractOboeManaged.Instance.EndTrace("agent-tests", new List<string>(), true);
 
             string[] events = HttpEvents.InTrace(_agent.Collector, traceId, 6);
@@ -351,6 +362,21 @@ namespace Agent.Tests
             Assert.Contains("HTTPStatus:200", exit);
             Assert.Contains("Edge:" + OpId(entry), exit);
             Assert.StartsWith("00-" + traceId + "-" + OpId(entry), received.Single());
+        }
+
+        [Fact]
+        public void AsyncPostMovesTheEntryEdgeOutOfTheHeaders()
+        {
+            var request = (HttpWebRequest)WebRequest.Create(StartServer(new List<string>()) + "orders");
+            request.Method = "POST";
+            request.ContentLength = 0;
+            Assert.True(_agent.StartTrace("/outgoing-async-post"));
+            ((Stream)ClrProfiler.Invoke(typeof(HttpWebRequest).GetMethod("GetRequestStream", Type.EmptyTypes), request)).Close();
+            Assert.NotNull(request.Headers["X-ValvaVio-Edge"]);
+            GetResponseInCallback(request);
+            AbstractOboeManaged.Instance.EndTrace("agent-tests", new List<string>(), true);
+
+            Assert.Null(request.Headers["X-ValvaVio-Edge"]);
         }
 
         /// <summary>

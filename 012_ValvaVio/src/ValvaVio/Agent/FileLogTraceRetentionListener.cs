@@ -129,12 +129,12 @@ namespace ValvaVio.Agent
 
                 if ((TraceOutputOptions & TraceOptions.ProcessId) == TraceOptions.ProcessId)
                 {
-                    lineAppender.Append(Delimiter + eventCache.ProcessId.ToString(CultureInfo.InvariantCulture));
+                    lineAppender.Append(eventCache.ProcessId.ToString(CultureInfo.InvariantCulture) + Delimiter);
                 }
 
                 if ((TraceOutputOptions & TraceOptions.ThreadId) == TraceOptions.ThreadId)
                 {
-                    lineAppender.Append(Delimiter + eventCache.ThreadId);
+                    lineAppender.Append(eventCache.ThreadId + Delimiter);
                 }
 
                 lineAppender.Append(id.ToString(CultureInfo.InvariantCulture) + Delimiter);

@@ -75,7 +75,8 @@ namespace ValvaVio.Agent
                 parameterTypes = new Type[parameters.Length];
                 for (int index = 0; index < parameters.Length; ++index)
                 {
-                    parameterTypes[index] = parameters[index].GetType();
+                    // A null argument has no type of its own; it is looked up as object.
+                    parameterTypes[index] = parameters[index] == null ? typeof(object) : parameters[index].GetType();
                 }
             }
             else

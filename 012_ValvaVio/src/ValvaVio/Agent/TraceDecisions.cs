@@ -165,11 +165,12 @@ namespace ValvaVio.Agent
             if (OboeInit.OpenTelemetry)
             {
                 // The tracestate is only parsed when a traceparent-derived xtraceId is present. An
-                // empty or invalid tracestate is cleared so it is not written to the event.
+                // empty, invalid or orphan tracestate is cleared so it is not written to the event.
                 if (string.IsNullOrEmpty(xtraceId))
                 {
                     if (! string.IsNullOrEmpty(traceState))
                         scope.TraceFormat(TracingScope.LogLevel.Debug, 0,  "tracestate header: {0} was set without traceparent set.", traceState);
+                    traceState = string.Empty;
                 }
                 else
                 {
@@ -214,11 +215,9 @@ namespace ValvaVio.Agent
                                                                              out outXTraceId,
                                                                              out isMetricEnabled,
                                                                              ref xtraceOptionsResponse);
-            // A malformed aotraceId makes the Guid constructor throw, and the exception leaves
-            // this method. The id is stored even for requests that are not traced.
-            if (!string.IsNullOrEmpty(aotraceId))
-                outAoTraceId = new Guid(aotraceId);
-            else
+            // A missing or malformed aotraceId is replaced by a new id. The id is stored even for
+            // requests that are not traced.
+            if (string.IsNullOrEmpty(aotraceId) || !Guid.TryParse(aotraceId, out outAoTraceId))
                 outAoTraceId = Guid.NewGuid();
             ((OboeManaged)AbstractOboeManaged.Instance).AoTraceId = outAoTraceId;
 

@@ -330,7 +330,7 @@ namespace ValvaVio.Agent
                     }
                 }
 
-                if (_logListenerLevel != LogLevel.None)
+                if (_logListenerLevel != LogLevel.None && _fileLogTraceListener != null)
                 {
                     LoadListenerSettings(agentConfiguration);
                 }

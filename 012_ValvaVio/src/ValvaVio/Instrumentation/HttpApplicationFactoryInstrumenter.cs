@@ -140,10 +140,13 @@ namespace ValvaVio.Instrumentation
 				// bytes written, or the request fails.
 				request.ContentLength = buffer.Length;
 
-				Stream stream = request.GetRequestStream();
-				stream.Write(buffer, 0, buffer.Length);
-				stream.Flush();
-				stream.Close();
+				// The stream is closed even when the write fails, which releases the connection.
+				using (Stream stream = request.GetRequestStream())
+				{
+					stream.Write(buffer, 0, buffer.Length);
+					stream.Flush();
+					stream.Close();
+				}
 
 				// The reply is handled on a callback, so the constructor does not wait on the
 				// network round trip.

@@ -89,6 +89,9 @@ namespace ValvaVio.Instrumentation {
         {
             scope.Trace(TracingScope.LogLevel.Trace, 230,
                   "HttpApplicationInstrumenter.Prologue(): Invoked.");
+            // Error handling runs before the target method, which marks the error as reported, so
+            // the reflected flag tells whether the runtime reported it earlier.
+            OnError();
         } // Prologue()
 
 
@@ -103,9 +106,6 @@ namespace ValvaVio.Instrumentation {
         {
             scope.Trace(TracingScope.LogLevel.Trace, 250,
                   "HttpApplicationInstrumenter.Epilogue(): Invoked.");
-            // Error handling runs after the target method returns, so the reflected flags reflect
-            // the state that call left behind.
-            OnError();
         } // Epilogue()
 
 

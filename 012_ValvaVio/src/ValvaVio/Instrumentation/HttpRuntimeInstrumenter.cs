@@ -44,6 +44,7 @@ namespace ValvaVio.Instrumentation {
                                     400000);
         private static Dictionary<string, bool> _TargetMethods;
         private static IConcurrentDictionary<string, bool> _EntryCounters;
+        private static readonly object _EntryCountersLock = new object();
 
         // Static constructor to load instrumented methods.
         static HttpRuntimeInstrumenter()
@@ -360,9 +361,10 @@ namespace ValvaVio.Instrumentation {
 
         private static IConcurrentDictionary<string, bool> EntryCounters {
             get {
-                // The dictionary is created on first use and reused afterwards. A missing helper
-                // assembly, or a failure while creating or casting the service, falls back to
-                // Helpers.ConcurrentDictionary.
+                // The dictionary is created once, on first use, under the lock and reused
+                // afterwards. A missing helper assembly, or a failure while creating or casting
+                // the service, falls back to Helpers.ConcurrentDictionary.
+                lock (_EntryCountersLock) {
                 if (_EntryCounters == null) {
                     Assembly concurrentDictionaryHandlerAssembly =
                                  Invokers.LoadAssemblyNet40();
@@ -390,6 +392,7 @@ namespace ValvaVio.Instrumentation {
                     }
                 }
                 return _EntryCounters;
+                }
             }
         }
     } // HttpRuntimeInstrumenter

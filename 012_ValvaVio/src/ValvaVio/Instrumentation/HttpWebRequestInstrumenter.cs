@@ -690,7 +690,7 @@ namespace ValvaVio.Instrumentation
 				if (!string.IsNullOrEmpty(tempStringRef3))
 				{
 					context.Data.Add(_Edge, tempStringRef3);
-					request.Headers.Remove(_TTraceID);
+					request.Headers.Remove(_Edge);
 				}
 				else
 				{

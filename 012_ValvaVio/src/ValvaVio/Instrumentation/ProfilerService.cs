@@ -850,8 +850,11 @@ namespace ValvaVio.Instrumentation
 
         public static bool StartOrResumeProfileSpan(Guid? aoTraceId, String xTraceId, String service)
         {
-            // The cast throws if aoTraceId is null. That happens before the null check in the
-            // methods called below.
+            // A request without a trace id has no span to start or resume.
+            if (aoTraceId == null)
+            {
+                return false;
+            }
             Scope.TraceFormat(TracingScope.LogLevel.Debug, 0, "StartOrResumeProfileSpan - aotraceid: {0}", (Guid)aoTraceId);
 
             if (!GetProfileContext().CheckProfileKey((Guid)aoTraceId))

@@ -17,6 +17,11 @@ namespace ValvaVio.Instrumentation {
     public class TaskInstrumenter : InstrumentedMethodBase {
         private static TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.TaskInstrumenter", 230000);
         private static string _LayerName = "TPL";
+        /// <summary>
+        /// Whether this thread's last Prologue sent its Enter event; Epilogue leaves only then.
+        /// </summary>
+        [ThreadStatic]
+        private static bool _enterSent;
 
         public override string LayerName { get { return _LayerName; } }
         /// <summary>
@@ -42,6 +47,7 @@ namespace ValvaVio.Instrumentation {
             if (OboeInit.TPLTracing) {
                 TryEnterEvent(_LayerName, true, true, ref eventSent);
             }
+            _enterSent = eventSent;
 
             // Only Action<object> task bodies are rerouted; other delegate shapes run without the
             // caller's context carried over.
@@ -180,9 +186,8 @@ namespace ValvaVio.Instrumentation {
 
         public override void Epilogue(object __this__, object[] args, object returnValue, InstrumentationDirectives directives) {
             Scope.Trace(TracingScope.LogLevel.Trace, 250, "TaskInstrumenter.Epilogue(): Invoked.");
-            if (OboeInit.TPLTracing) {
-                // This closes the TPL layer that the prologue opened, but it runs whenever tracing
-                // is on, even if Enter failed.
+            if (OboeInit.TPLTracing && _enterSent) {
+                // This closes the TPL layer that the prologue opened, only when its Enter was sent.
                 TryLeaveEvent(_LayerName);
             }
         }

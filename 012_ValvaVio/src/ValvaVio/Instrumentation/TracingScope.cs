@@ -1027,9 +1027,8 @@ namespace ValvaVio.Instrumentation
                 return;
             }
 
-            // None (10) is above every severity, so this comparison alone does not silence a scope
-            // set to None.
-            if (severity <= _tracingScopeLevel)
+            // None (10) is above every severity, so a scope set to None is silenced by its own check.
+            if (severity <= _tracingScopeLevel && _tracingScopeLevel != LogLevel.None)
             {
                 try
                 {

@@ -215,10 +215,11 @@ namespace ValteMex.Instrumentation.Helpers.SQL
 
                         break;
                     case State.Identifier:
-                        sb.Append(c);
+                        if (!LiteralQuotes.ContainsKey(c))
+                            sb.Append(c);
 
                         // A literal quote right after identifier characters, such as N'x', starts
-                        // a string; the prefix and the quote are both kept.
+                        // a string; the prefix is kept and the literal becomes ?.
                         if (LiteralQuotes.ContainsKey(c))
                         {
                             // this is not ident, but string, treat like string
@@ -250,9 +251,9 @@ namespace ValteMex.Instrumentation.Helpers.SQL
 
                         break;
                     case State.Copy:
-                        // Literal quotes are checked before identifier quotes, so a character in
-                        // both tables opens a literal.
-                        if (LiteralQuotes.ContainsKey(c))
+                        // A character in both tables, the double quote for postgresql and oracle
+                        // in Auto mode, opens a quoted identifier.
+                        if (LiteralQuotes.ContainsKey(c) && !IdentifierQuotes.ContainsKey(c))
                         {
                             terminatingChar = LiteralQuotes.Get(c);
                             state = State.StringStart;

@@ -196,7 +196,8 @@ namespace ValvaVio.Instrumentation.Helpers.SQL
                         break;
 
                     case State.Identifier:
-                        sb.Append(c);
+                        if (!LiteralQuotes.ContainsKey(c))
+                            sb.Append(c);
                         // A quote directly after a word, as in N'abc', opens a literal, so the
                         // prefix stays and the text becomes ?.
                         if(LiteralQuotes.ContainsKey(c))
@@ -225,8 +226,10 @@ namespace ValvaVio.Instrumentation.Helpers.SQL
 
                     case State.Copy:
                     default: // copy all valid values
-                        // The opening quote is not copied; StringStart writes the ? in its place.
-                        if (LiteralQuotes.ContainsKey(c))
+                        // The opening quote is not copied; StringStart writes the ? in its place. A
+                        // char in both tables, " for postgresql and oracle in Auto mode, opens a
+                        // quoted identifier.
+                        if (LiteralQuotes.ContainsKey(c) && !IdentifierQuotes.ContainsKey(c))
                         {
                             stringClose = LiteralQuotes.Get((char)c);
                             state = State.StringStart; // start bounding string, will continue to mask until Ending quote
