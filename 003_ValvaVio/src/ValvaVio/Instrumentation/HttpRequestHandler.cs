@@ -124,11 +124,11 @@ namespace ValvaVio.Instrumentation
             var controllerRouteValue =
                 RoutingHttpContextExtensions.GetRouteValue(context, "controller");
             var actionRouteValue = RoutingHttpContextExtensions.GetRouteValue(context, "action");
-            if (controller == null)
+            if (controllerRouteValue == null)
                 return false;
 
             controller = controllerRouteValue as string;
-            if (action != null)
+            if (actionRouteValue != null)
                 action = actionRouteValue as string;
 
             // False when both names are empty, so callers build no "controller.action" name.

@@ -43,9 +43,8 @@ namespace ValvaVio.Instrumentation
                     {
                         AssemblyName name = new AssemblyName(item.FullName);
 
-                        // Both the major and minor parts are compared with <=, so for example 3.5
-                        // does not match but 3.0 does.
-                        if (name.Name.Equals("ValvaVio.Instrumentation.Internal", StringComparison.InvariantCultureIgnoreCase) && name.Version.Major <= 4 && name.Version.Minor <= 0)
+                        // Any version up to 4.0, for example 3.5 or 4.0, counts as older.
+                        if (name.Name.Equals("ValvaVio.Instrumentation.Internal", StringComparison.InvariantCultureIgnoreCase) && (name.Version.Major < 4 || (name.Version.Major == 4 && name.Version.Minor == 0)))
                         {
                             _scope.TraceFormat(TracingScope.LogLevel.WARN, 210, "Automatic Instrumentation Middleware has been DISABLED as an older version of the ValvaVio .NET Core Nuget SDK is being used. Nuget SDK Version: {0}", name.Version.ToString());
                             _middlewareDisabled = true;
@@ -196,9 +195,9 @@ namespace ValvaVio.Instrumentation
             var exception = context.Features.Get<IExceptionHandlerFeature>();
             if (exception != null)
             {
-                // _handler can be null here; the surrounding catch in Invoke only logs the
-                // resulting exception.
-                _handler.ReportException(exception.Error);
+                // _handler is null when its construction failed at startup.
+                if (_handler != null)
+                    _handler.ReportException(exception.Error);
                 if (ValvaVio.Agent.OboeInit.ErrorMetricsIncludeApplicationErrorHandled)
                 {
                     hasError = true;
