@@ -549,8 +549,8 @@ namespace dotnet_diagnostic_tool
             if (!Int32.TryParse(port, out portNumber))
                 return false;
 
-            // port should be positive integer
-            return (portNumber > 0);
+            // port should be positive integer within the TCP port range
+            return (portNumber > 0 && portNumber <= 65535);
         }
 
         /// <summary>
@@ -864,8 +864,8 @@ namespace dotnet_diagnostic_tool
             foreach (var item in environmentEntries)
             {
                 // The name is the text before the first '=' and the value is the part after it.
-                var entry = item.Split('=');
-                if (entry != null)
+                var entry = item.Split(new[] { '=' }, 2);
+                if (entry.Length == 2)
                 {
                     if (filterByPrefixes != null && filterByPrefixes.Count > 0)
                     {
