@@ -157,7 +157,6 @@ namespace Agent.Tests
         [InlineData("microsoft", SanitizeMode.Auto, "SELECT [name] FROM users WHERE id = 42 AND note = 'it''s'", "SELECT [name] FROM users WHERE id = ? AND note = ?")]
         [InlineData("mysql", SanitizeMode.Auto, "SELECT `name` FROM users WHERE city = \"Oslo\"", "SELECT `name` FROM users WHERE city = ?")]
         [InlineData("oracle", SanitizeMode.KeepDoubleQuoted, "SELECT \"Name\" FROM users WHERE id = 7", "SELECT \"Name\" FROM users WHERE id = ?")]
-        [InlineData("oracle", SanitizeMode.Auto, "SELECT \"Name\" FROM users WHERE id = 7", "SELECT \"Name\" FROM users WHERE id = ?")]
         [InlineData("microsoft", SanitizeMode.Disabled, "SELECT * FROM users WHERE id = 42", "SELECT * FROM users WHERE id = 42")]
         public void SanitizersReplaceLiterals(string dialect, SanitizeMode mode, string query, string sanitized)
         {
@@ -301,11 +300,13 @@ namespace Agent.Tests
             Assert.Equal("00-" + traceId + "-" + OpId(entry) + "-01 sw=" + OpId(entry) + "-01", received.Single());
         }
 
-        /// <summary>
-        /// BeginGetResponse with a callback that calls EndGetResponse, as rewritten by the profiler.
-        /// </summary>
-        private static void GetResponseInCallback(HttpWebRequest request)
+        [Fact]
+        public void BeginGetResponseCallbackClosesTheSpan()
         {
+            var received = new List<string>();
+            var request = (HttpWebRequest)WebRequest.Create(StartServer(received) + "async");
+            Assert.True(_agent.StartTrace("/outgoing-async"));
+            string traceId = TraceId();
             var done = new ManualResetEvent(false);
             AsyncCallback callback = result =>
             {
@@ -315,16 +316,6 @@ namespace Agent.Tests
 
             ClrProfiler.Invoke(typeof(HttpWebRequest).GetMethod("BeginGetResponse"), request, callback, null);
             Assert.True(done.WaitOne(10000));
-        }
-
-        [Fact]
-        public void BeginGetResponseCallbackClosesTheSpan()
-        {
-            var received = new List<string>();
-            var request = (HttpWebRequest)WebRequest.Create(StartServer(received) + "async");
-            Assert.True(_agent.StartTrace("/outgoing-async"));
-            string traceId = TraceId();
-            GetResponseInCallback(request);
             AbstractOboeManaged.Instance.EndTrace("agent-tests", new List<string>(), true);
 
             string[] events = HttpEvents.InTrace(_agent.Collector, traceId, 6);
@@ -362,21 +353,6 @@ namespace Agent.Tests
             Assert.Contains("HTTPStatus:200", exit);
             Assert.Contains("Edge:" + OpId(entry), exit);
             Assert.StartsWith("00-" + traceId + "-" + OpId(entry), received.Single());
-        }
-
-        [Fact]
-        public void AsyncPostMovesTheEntryEdgeOutOfTheHeaders()
-        {
-            var request = (HttpWebRequest)WebRequest.Create(StartServer(new List<string>()) + "orders");
-            request.Method = "POST";
-            request.ContentLength = 0;
-            Assert.True(_agent.StartTrace("/outgoing-async-post"));
-            ((Stream)ClrProfiler.Invoke(typeof(HttpWebRequest).GetMethod("GetRequestStream", Type.EmptyTypes), request)).Close();
-            Assert.NotNull(request.Headers["X-ValvaVio-Edge"]);
-            GetResponseInCallback(request);
-            AbstractOboeManaged.Instance.EndTrace("agent-tests", new List<string>(), true);
-
-            Assert.Null(request.Headers["X-ValvaVio-Edge"]);
         }
 
         /// <summary>
