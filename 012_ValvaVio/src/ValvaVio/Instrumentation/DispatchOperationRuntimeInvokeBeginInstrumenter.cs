@@ -31,8 +31,7 @@ namespace ValvaVio.Instrumentation {
             Scope.Trace(TracingScope.LogLevel.DEBUG, 230, "DispatchOperationRuntimeInvokeBeginInstrumenter.Prologue(): Invoked.");
 
             // The timer uses UTC, which keeps it clear of local clock changes.
-            DateTime start = DateTime.UtcNow;
-            StartRequestTimer(start);
+            StartRequestTimer(DateTime.UtcNow);
         }
 
         public override void Epilogue(object __this__, object[] args, object returnValue, InstrumentationDirectives directives) {}

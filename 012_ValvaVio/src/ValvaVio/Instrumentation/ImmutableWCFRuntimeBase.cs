@@ -111,12 +111,12 @@ namespace ValvaVio.Instrumentation {
 
             object serviceChannel = null;
             object factoryBinder = null;
-            object remoteAddress = null;
+            object listenUri = null;
             GetField(proxyRpc, "Channel", out serviceChannel)
                     .GetProperty(serviceChannel, "Binder", out factoryBinder)
-                    .GetProperty(factoryBinder, "ListenUri", out remoteAddress);
+                    .GetProperty(factoryBinder, "ListenUri", out listenUri);
 
-            return (Uri)remoteAddress;
+            return (Uri)listenUri;
         }
 
         /// <summary>
@@ -151,9 +151,9 @@ namespace ValvaVio.Instrumentation {
 
             if (instance != null) {
                 try {
-                    var propInfo = instance.GetType().GetField(propertyName, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-                    if (propInfo != null) {
-                        value = propInfo.GetValue(instance);
+                    var fieldInfo = instance.GetType().GetField(propertyName, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                    if (fieldInfo != null) {
+                        value = fieldInfo.GetValue(instance);
                     }
                 } catch (Exception e) {
                     // The log text says GetProperty while the method reads a field. Search the

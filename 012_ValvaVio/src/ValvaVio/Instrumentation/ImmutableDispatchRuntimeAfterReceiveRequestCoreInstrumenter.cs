@@ -100,12 +100,12 @@ namespace ValvaVio.Instrumentation {
         /// </summary>
         protected override Uri GetBinderListenUri(object proxyRpc) {
 
-            object requestContext = null;
-            object listener = null;
-            GetField(proxyRpc, "binder", out requestContext)
-                   .GetProperty(requestContext, "ListenUri", out listener);
+            object binder = null;
+            object listenUri = null;
+            GetField(proxyRpc, "binder", out binder)
+                   .GetProperty(binder, "ListenUri", out listenUri);
 
-            return (Uri)listener;
+            return (Uri)listenUri;
         }
 
         /// <summary>
