@@ -25,7 +25,7 @@ namespace AspNetCore.Tests
             Collector = new CollectorFixture();
             string configuration = new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)).Parent.Name;
             string home = Path.Combine(Collector.Directory, "home");
-            string agent = Path.Combine(CollectorFixture.RepositoryRoot(), "003_ValvaVio", "bin", configuration, "home", "netcoreapp3.1");
+            string agent = Path.Combine(CollectorFixture.RepositoryRoot(), "src", "ValvaVio.InstrumentersAspNetCore", "bin", configuration, "home", "netcoreapp3.1");
             Directory.CreateDirectory(Path.Combine(home, "netcoreapp3.1"));
             foreach (string file in Directory.GetFiles(agent))
                 File.Copy(file, Path.Combine(home, "netcoreapp3.1", Path.GetFileName(file)));

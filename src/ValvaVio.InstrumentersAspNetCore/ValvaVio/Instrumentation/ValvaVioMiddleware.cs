@@ -198,7 +198,7 @@ namespace ValvaVio.Instrumentation
                 // _handler is null when its construction failed at startup.
                 if (_handler != null)
                     _handler.ReportException(exception.Error);
-                if (ValvaVio.Agent.OboeInit.ErrorMetricsIncludeApplicationErrorHandled)
+                if (OboeInit.ErrorMetricsIncludeApplicationErrorHandled)
                 {
                     hasError = true;
                 }

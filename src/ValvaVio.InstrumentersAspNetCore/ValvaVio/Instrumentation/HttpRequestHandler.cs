@@ -29,7 +29,7 @@ namespace ValvaVio.Instrumentation
         /// With a propagated header, the context uses the header value for both ids and is flagged
         /// as propagated; otherwise both ids are empty.
         /// </summary>
-        public static XTraceContext RestoreContextTraceId(TracingScope scope, string xTraceHeaderId, HttpContext context, bool rentrantPossible)
+        public static XTraceContext RestoreContextTraceId(TracingScope scope, string xTraceHeaderId, HttpContext context, bool reentrantPossible)
         {
             if (xTraceHeaderId != null)
             {
@@ -98,11 +98,11 @@ namespace ValvaVio.Instrumentation
             {
                 if (logError)
                 {
-                    scope.TraceFormat(TracingScope.LogLevel.ERROR, 305, "HttpInstrumentaitonModule.AppendToHeaders(): Failed to append '{0}={1}' to headers. {2}", key ?? ("NULL"), val ?? ("NULL"), e.Message);
+                    scope.TraceFormat(TracingScope.LogLevel.ERROR, 305, "HttpInstrumentaitonModule.AppendToHeaders(): Failed to append '{0}={1}' to headers. {2}", key ?? "NULL", val ?? "NULL", e.Message);
                     scope.Trace(TracingScope.LogLevel.DEBUG, 22, e.StackTrace);
                     return false;
                 }
-                scope.TraceFormat(TracingScope.LogLevel.TRACE, 305, "HttpInstrumentaitonModule.AppendToHeaders(): Failed to append '{0}={1}' to headers. {2}", key ?? ("NULL"), val ?? ("NULL"), e.Message);
+                scope.TraceFormat(TracingScope.LogLevel.TRACE, 305, "HttpInstrumentaitonModule.AppendToHeaders(): Failed to append '{0}={1}' to headers. {2}", key ?? "NULL", val ?? "NULL", e.Message);
                 return false;
             }
         }
@@ -300,13 +300,12 @@ namespace ValvaVio.Instrumentation
                 TimeSpan duration = requestStopTime - requestStartTime;
                 //convert from maximum 100 nanosecond precision to microsecond precision
                 //https://msdn.microsoft.com/en-us/library/system.timespan.ticks.aspx
-                long requestDurationMicroSecconds = duration.Ticks / 10;
+                long requestDurationMicroseconds = duration.Ticks / 10;
 
-                string httpMethod = String.Empty;
-                httpMethod = context.Request.Method;
+                string httpMethod = context.Request.Method;
 
 
-                AbstractOboeManaged.Instance.ReportHttpSpanMetric(ref transactionName, url, requestDurationMicroSecconds, context.Response.StatusCode, httpMethod, hasError, domain);
+                AbstractOboeManaged.Instance.ReportHttpSpanMetric(ref transactionName, url, requestDurationMicroseconds, context.Response.StatusCode, httpMethod, hasError, domain);
                 scope.TraceFormat(TracingScope.LogLevel.TRACE, 0, "HttpRequestHandler.StopRequestTimer.ReportingMetric(): transaction name: {0} url: {1}", transactionName, url);
                 return transactionName;
             }
@@ -330,18 +329,14 @@ namespace ValvaVio.Instrumentation
             scope.Trace(TracingScope.LogLevel.DEBUG, 20, "HttpRequestHandler.EndTrace(): Invoked.");
 
 
-            string httpMethod = String.Empty;
-
-            httpMethod = httpContext.Request.Method;
+            string httpMethod = httpContext.Request.Method;
             int statusCode = httpContext.Response.StatusCode;
 
-            string clientIP = String.Empty;
-
-            clientIP = httpContext.Connection.RemoteIpAddress !=null ? httpContext.Connection.RemoteIpAddress.ToString():String.Empty;
-            string xForwardedFor = (String)httpContext.Request.Headers["X-Forwarded-For"];
-            string xForwardedHost = (String)httpContext.Request.Headers["X-Forwarded-Host"]; ;
-            string xForwardedProto =(String)httpContext.Request.Headers["X-Forwarded-Proto"]; ;
-            string xForwardedPort = (String)httpContext.Request.Headers["X-Forwarded-Port"]; ;
+            string clientIP = httpContext.Connection.RemoteIpAddress !=null ? httpContext.Connection.RemoteIpAddress.ToString():String.Empty;
+            string xForwardedFor = httpContext.Request.Headers["X-Forwarded-For"];
+            string xForwardedHost = httpContext.Request.Headers["X-Forwarded-Host"];
+            string xForwardedProto = httpContext.Request.Headers["X-Forwarded-Proto"];
+            string xForwardedPort = httpContext.Request.Headers["X-Forwarded-Port"];
 
             // An explicit exit edge wins; otherwise the context's edge is used, but only when its
             // trace ids are set.
@@ -352,10 +347,8 @@ namespace ValvaVio.Instrumentation
 
             List<string> kvp = CreateExitEvent(scope, transactionName, url, httpMethod, statusCode, clientIP, xForwardedFor, xForwardedHost, xForwardedProto, xForwardedPort, exitEdgeId);
 
-            bool clearContext;
-
             // The trace context is always cleared when the trace ends.
-            clearContext = true;
+            bool clearContext = true;
 
             // End trace.
             if (!AbstractOboeManaged.Instance.EndTrace(LAYER_NAME, kvp, clearContext, false))
