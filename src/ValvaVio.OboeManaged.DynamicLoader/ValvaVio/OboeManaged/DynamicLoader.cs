@@ -18,7 +18,7 @@ namespace ValvaVio.OboeManaged
   /// </summary>
   public class DynamicLoader
   {
-    // upgrade friendlly Assembly info
+    // upgrade friendly Assembly info
     internal static readonly string ASSEMBLY_INFO = ", Version=5.3.5.0, Culture=neutral, PublicKeyToken=0f268bfac2721a2c";
     internal static readonly string OBOE_MANAGED_ASSEMBLY = "oboe.managed.core" + 
       ASSEMBLY_INFO;
@@ -53,17 +53,17 @@ namespace ValvaVio.OboeManaged
       {
         // This uses the AssemblyResolve_OboeManagedDependencies() event to resolve dependencies if:
         // we can't resolve oboe.managed.core by this "FullName"
-        Assembly assmObj = Assembly.Load(OBOE_MANAGED_ASSEMBLY); // "oboe.managed.core, Version=5.3.5.0, Culture=neutral, PublicKeyToken=0f268bfac2721a2c"
+        Assembly oboeManagedAssembly = Assembly.Load(OBOE_MANAGED_ASSEMBLY); // "oboe.managed.core, Version=5.3.5.0, Culture=neutral, PublicKeyToken=0f268bfac2721a2c"
         // Any exception below, including a failed bind or an error thrown by Initialize, is caught
         // and only printed, so type initialization never fails.
-        if (assmObj != null)
+        if (oboeManagedAssembly != null)
         {
-          Type? coreType = assmObj.GetType("ValvaVio.Agent.OboeInit", false);
-          MethodInfo? mi = coreType?.GetRuntimeMethod("Initialize", new Type[0]);
+          Type? coreType = oboeManagedAssembly.GetType("ValvaVio.Agent.OboeInit", false);
+          MethodInfo? initialize = coreType?.GetRuntimeMethod("Initialize", new Type[0]);
           // A missing OboeInit type or Initialize method is skipped silently, because GetType is
           // called with throwOnError false.
-          if (mi == null) return; // nop
-          mi.Invoke(null, null);
+          if (initialize == null) return; // nop
+          initialize.Invoke(null, null);
           Assembly.Load(ASPNET_CORE_ASSEMBLY); // its [Instrumenter] classes and middleware
         }
       }
