@@ -104,7 +104,7 @@ namespace dotnet_diagnostic_tool
                             // DoNotExpandEnvironmentNames keeps any embedded %NAME% references as
                             // they are. A missing key throws, and the catch below only logs it, so
                             // the run goes on with an empty home.
-                            homeEnv = (string)Microsoft.Win32.Registry.LocalMachine
+                            homeEnv = (string)Registry.LocalMachine
                                 .OpenSubKey(subKeyName)
                                 .GetValue(InstallerConstants.HOME_ENVIRONMENT_VARIABLE, "", RegistryValueOptions.DoNotExpandEnvironmentNames);
                             if (!string.IsNullOrEmpty(homeEnv))
@@ -119,7 +119,7 @@ namespace dotnet_diagnostic_tool
                         }
                     }
 
-                    // keep HOME directory to be refered
+                    // keep HOME directory to be referred
                     _homeDirectory = homeEnv;
 
                     // On Windows the log moves into the home directory once that is known. Any Log
@@ -141,7 +141,7 @@ namespace dotnet_diagnostic_tool
                         // we need to refresh the PATH after we have installed the .Net SDK so that we can run "dotnet" command
                         // equivalent to https://stackoverflow.com/a/52426639
                         string subKeyName = @"SYSTEM\CurrentControlSet\Control\Session Manager\Environment\";
-                        string machinePath = (string)Microsoft.Win32.Registry.LocalMachine
+                        string machinePath = (string)Registry.LocalMachine
                             .OpenSubKey(subKeyName)
                             .GetValue("PATH", "", RegistryValueOptions.DoNotExpandEnvironmentNames);
 
@@ -159,7 +159,7 @@ namespace dotnet_diagnostic_tool
                 Console.WriteLine("[" + DateTime.UtcNow.ToLongTimeString() + "] Diagnostic started");
                 Log("[" + DateTime.UtcNow.ToLongTimeString() + "] Diagnostic started");
 
-                // paserd variables from command line arguments
+                // parsed variables from command line arguments
                 string argServiceKey = String.Empty;
                 string argApmCollector = String.Empty;
                 string argLayer = DEFAULT_DIAGNOSTIC_LAYER;
@@ -178,10 +178,10 @@ namespace dotnet_diagnostic_tool
                     // flags it counts as unknown and ends in exit code 103.
                     if (args.Length == 1 )
                     {
-                        if (args[0] == "/?" || (args[0]).ToLower() == "/h" || (args[0]).ToLower() == "/help")
+                        if (args[0] == "/?" || args[0].ToLower() == "/h" || args[0].ToLower() == "/help")
                         {
                             Usage();
-                            return 0;
+                            return ERROR_SUCCESS;
                         }
                     }
 
@@ -195,7 +195,7 @@ namespace dotnet_diagnostic_tool
                     // parse available arguments
                     for (int i = 1; i < commandLineArgs.Length; i++ )
                     {
-                        if ((commandLineArgs[i]).ToLower() == "/servicekey")
+                        if (commandLineArgs[i].ToLower() == "/servicekey")
                         {
                             if (i + 1 < commandLineArgs.Length)
                             {
@@ -211,7 +211,7 @@ namespace dotnet_diagnostic_tool
                             }
 
                         }
-                        else if ((commandLineArgs[i]).ToLower() == "/apmcollector")
+                        else if (commandLineArgs[i].ToLower() == "/apmcollector")
                         {
                             if (i + 1 < commandLineArgs.Length)
                             {
@@ -226,7 +226,7 @@ namespace dotnet_diagnostic_tool
                                 break;
                             }
                         }
-                        else if ((commandLineArgs[i]).ToLower() == "/initlayer")
+                        else if (commandLineArgs[i].ToLower() == "/initlayer")
                         {
                             if (i + 1 < commandLineArgs.Length)
                             {
@@ -241,7 +241,7 @@ namespace dotnet_diagnostic_tool
                                 break;
                             }
                         }
-                        else if ((commandLineArgs[i]).ToLower() == "/timeout")
+                        else if (commandLineArgs[i].ToLower() == "/timeout")
                         {
                             if (i + 1 < commandLineArgs.Length)
                             {
@@ -270,7 +270,7 @@ namespace dotnet_diagnostic_tool
                                 break;
                             }
                         }
-                        else if ((commandLineArgs[i]).ToLower() == "/verbose")
+                        else if (commandLineArgs[i].ToLower() == "/verbose")
                         {
                             _isVerboseEnabled = true;
                             validArgsFound = true;
@@ -321,7 +321,7 @@ namespace dotnet_diagnostic_tool
 
                         if (apiToken.Length == 0)
                         {
-                            Error(string.Format("API Token is empty. Service Key should be in format <API Token>:<Service Name>"));
+                            Error("API Token is empty. Service Key should be in format <API Token>:<Service Name>");
                             Usage();
                             Error(string.Format(FMT_PROGRAM_EXIT_WITH_ERROR, ERROR_INVALID_FORMAT_ARGUMENT));
                             return ERROR_INVALID_FORMAT_ARGUMENT;
@@ -342,7 +342,7 @@ namespace dotnet_diagnostic_tool
 
                         if (serviceName.Length == 0)
                         {
-                            Error(string.Format("Service Name is empty. Service Key should be in format <API Token>:<Service Name>"));
+                            Error("Service Name is empty. Service Key should be in format <API Token>:<Service Name>");
                             Usage();
                             Error(string.Format(FMT_PROGRAM_EXIT_WITH_ERROR, ERROR_INVALID_FORMAT_ARGUMENT));
                             return ERROR_INVALID_FORMAT_ARGUMENT;
@@ -352,20 +352,20 @@ namespace dotnet_diagnostic_tool
                         // rejected.
                         if (serviceName.Length > 255)
                         {
-                            Error(string.Format("Service Name should be less than " + 255 + " characters"));
+                            Error("Service Name should be less than " + 255 + " characters");
                             Usage();
                             Error(string.Format(FMT_PROGRAM_EXIT_WITH_ERROR, ERROR_INVALID_FORMAT_ARGUMENT));
                             return ERROR_INVALID_FORMAT_ARGUMENT;
                         }
 
-                        // check for restricted charaters in ServiceKey
+                        // check for restricted characters in ServiceKey
                         string serviceNameChars = @"[^a-zA-Z0-9\.:\-_]{1}";
                         if (Regex.IsMatch(serviceName, serviceNameChars))
                         {
-                            Regex serarchChar = new Regex(serviceNameChars);
+                            Regex searchChar = new Regex(serviceNameChars);
                             string invalidChars = "Service Name should only contain alphanumeric characters, '.', ':', '_' and '-', but found characters ";
 
-                            foreach (Match m in serarchChar.Matches(serviceName))
+                            foreach (Match m in searchChar.Matches(serviceName))
                             {
                                 if (!invalidChars.Contains("'" + m.Value + "',"))
                                 {
@@ -411,10 +411,10 @@ namespace dotnet_diagnostic_tool
                             return ERROR_INVALID_APM_COLLECTOR;
                         }
 
-                        string debugMsjApmCollector = string.Format(FMT_USING_APM_COLLECTOR, argApmCollector);
-                        Console.WriteLine(debugMsjApmCollector);
+                        string debugMsgApmCollector = string.Format(FMT_USING_APM_COLLECTOR, argApmCollector);
+                        Console.WriteLine(debugMsgApmCollector);
 
-                        Log(debugMsjApmCollector);
+                        Log(debugMsgApmCollector);
                     }
                 }
 
@@ -452,7 +452,7 @@ namespace dotnet_diagnostic_tool
                         }
                         else
                         {
-                            Error(string.Format(FMT_CONNECTION_FAILED, GetServerReponseMessage(response)));
+                            Error(string.Format(FMT_CONNECTION_FAILED, GetServerResponseMessage(response)));
                         }
 
                         int exitCode = ServerResponse2ExitCode(response);
@@ -533,7 +533,7 @@ namespace dotnet_diagnostic_tool
             }
 
             // Check the format and whether or not the host name is recognized as valid.
-            if (System.Uri.CheckHostName(host) == UriHostNameType.Unknown)
+            if (Uri.CheckHostName(host) == UriHostNameType.Unknown)
             {
                 return false;
             }
@@ -557,7 +557,7 @@ namespace dotnet_diagnostic_tool
         /// Transforms a server response enum to its message
         /// </summary>
         /// <param name="response"></param>
-        static string GetServerReponseMessage(CollectorServerResponse response)
+        static string GetServerResponseMessage(CollectorServerResponse response)
         {
             // Unmapped values fall back to the unknown-error message. OK maps to the success text,
             // although it is only called on failure.
@@ -685,8 +685,8 @@ namespace dotnet_diagnostic_tool
         {
             // Takes the path from the entry assembly's CodeBase URI and unescapes it, so
             // percent-encoded characters such as spaces become plain path text again.
-            var location = new System.Uri(Assembly.GetEntryAssembly().GetName().CodeBase);
-            return Path.GetDirectoryName(System.Uri.UnescapeDataString(location.AbsolutePath));
+            var location = new Uri(Assembly.GetEntryAssembly().GetName().CodeBase);
+            return Path.GetDirectoryName(Uri.UnescapeDataString(location.AbsolutePath));
         }
 
         protected static string GetDateTime()
@@ -701,7 +701,7 @@ namespace dotnet_diagnostic_tool
         /// </summary>
         public static void Log(string message)
         {
-            using (System.IO.StreamWriter writer = new System.IO.StreamWriter(LogFilePath, true))
+            using (StreamWriter writer = new StreamWriter(LogFilePath, true))
             {
                 writer.WriteLine(string.Format("{0}: {1}", GetDateTime(), message));
             }
@@ -828,7 +828,7 @@ namespace dotnet_diagnostic_tool
             }
             // https://docs.microsoft.com/en-us/dotnet/api/microsoft.win32.registry.localmachine?view=netcore-3.1
             // Return the requested registry key or null if it does not exist.
-            var regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey($"SYSTEM\\ControlSet001\\Services\\{subKey}\\");
+            var regKey = Registry.LocalMachine.OpenSubKey($"SYSTEM\\ControlSet001\\Services\\{subKey}\\");
             if (regKey == null)
             {
                 return false;
