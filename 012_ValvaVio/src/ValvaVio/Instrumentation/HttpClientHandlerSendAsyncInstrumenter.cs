@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Linq.Expressions;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using ValteMex.Agent;
@@ -144,7 +144,7 @@ namespace ValvaVio.Instrumentation
         /// </summary>
         /// <param name="response">Response to process.</param>
         /// <param name="async">Whether the Async key is reported.</param>
-        private static void TryLeaveEventError(Exception response, bool async = true)
+        private static void TryLeaveEventError(Exception exception, bool async = true)
         {
             // Exit R outbound http request exit layer
             // create the necessary LeaveEvent key values
@@ -152,8 +152,8 @@ namespace ValvaVio.Instrumentation
             if (async) keyValues.Add(new KeyValue("Async", true.ToString()).ToString());
             // For a faulted task this is usually an AggregateException, so its type name and
             // message are what get reported.
-            keyValues.Add(new KeyValue("ErrorClass", response.GetType().Name).ToString());
-            keyValues.Add(new KeyValue("ErrorMsg", response.Message).ToString());
+            keyValues.Add(new KeyValue("ErrorClass", exception.GetType().Name).ToString());
+            keyValues.Add(new KeyValue("ErrorMsg", exception.Message).ToString());
 
             if (!AbstractOboeManaged.Instance.Leave(LAYER_NAME, keyValues, "", false))
             {
@@ -204,12 +204,12 @@ namespace ValvaVio.Instrumentation
                         if (response.Headers.TryGetValues(Constants.GetOutboundTraceReplyHeader(), out outboundXTraceIds))
                         {
                             // the following supports any instrumenter context processor
-                            string outboundXTraceId = System.Linq.Enumerable.First(outboundXTraceIds);
+                            string outboundXTraceId = outboundXTraceIds.First();
                             // verify we have not extracted a non-traced value when the outboundxtraceId is extracted
                             if (!AbstractOboeManaged.TraceIdNotSampled(outboundXTraceId))
                             {
-                                // Set a clone of orginal request trace id to update the edge on next Leave event.
-                                // this will not change the orignial
+                                // Set a clone of original request trace id to update the edge on next Leave event.
+                                // this will not change the original
                                 AbstractOboeManaged.SetEdgeId(keyValues, outboundXTraceId);
                             }
                         }

@@ -1,5 +1,4 @@
 using System;
-using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
 using ValvaVio.Instrumentation.Helpers;
@@ -24,7 +23,7 @@ namespace ValvaVio.Instrumentation
 
             // The id is stored only when code runs inside a task; outside one, Task.CurrentId is
             // null and the slot is left untouched.
-            _asyncTaskContext.Value = (int?) taskId;
+            _asyncTaskContext.Value = taskId;
             return true;
         }
 
