@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-
 namespace ValvaVio.Instrumentation
 {
     public class ContextConcurrentDictionaryService : ContextDictionaryService
