@@ -18,11 +18,11 @@ namespace instrumentation_setup
         private string key;
 
 
-        public ApplicationHostConfiguration(string sec, string nm, string k)
+        public ApplicationHostConfiguration(string section, string name, string key)
         {
-            this.section = sec;
-            this.name = nm;
-            this.key = k;
+            this.section = section;
+            this.name = name;
+            this.key = key;
 
             this.serverManager = new ServerManager();
             config = serverManager.GetApplicationHostConfiguration();

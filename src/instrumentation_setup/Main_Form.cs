@@ -79,15 +79,15 @@ namespace instrumentation_setup
                 {
                     string identityType = pool.ProcessModel.IdentityType.ToString();
                     string userName = pool.ProcessModel.UserName;
-                    var pool_IL = new ApplicationPoolInstrumenter(pool.Name, identityType, userName, pool.ManagedRuntimeVersion, pool.Enable32BitAppOnWin64);
+                    var poolItem = new ApplicationPoolInstrumenter(pool.Name, identityType, userName, pool.ManagedRuntimeVersion, pool.Enable32BitAppOnWin64);
                     // The checkbox reflects the pool's current configuration, not a value cached
                     // from the last fill.
-                    pool_IL.Checked = pool_IL.InstrumentationEnabled();
+                    poolItem.Checked = poolItem.InstrumentationEnabled();
                     // Sub-item indexes follow the column order added in the constructor: 0 is
                     // Instrumented, 1 is the pool name, 2 is the identity type.
-                    pool_IL.SubItems[1].Text = pool.Name;
-                    pool_IL.SubItems[2].Text = identityType;
-                    this.lvAppPools.Items.Add(pool_IL);
+                    poolItem.SubItems[1].Text = pool.Name;
+                    poolItem.SubItems[2].Text = identityType;
+                    this.lvAppPools.Items.Add(poolItem);
                 }
             }
             finally
@@ -109,10 +109,10 @@ namespace instrumentation_setup
         private void lvAppPools_ItemCheck(object sender, ItemCheckEventArgs e)
         {
             ListView lv = sender as ListView;
-            ApplicationPoolInstrumenter pool_ILSetting = lv.Items[e.Index] as ApplicationPoolInstrumenter;
+            ApplicationPoolInstrumenter poolItem = lv.Items[e.Index] as ApplicationPoolInstrumenter;
             // ItemCheck fires before the check state changes. Gray items and events raised while
             // the list is being filled are skipped.
-            if (pool_ILSetting.ForeColor == Color.Gray || SuppressEvents)
+            if (poolItem.ForeColor == Color.Gray || SuppressEvents)
             {
                 return;
             }
@@ -124,39 +124,39 @@ namespace instrumentation_setup
 
             // This also returns true when the pool was not running. The config is then written
             // with nothing stopped, and shouldRestart stays false.
-            if (Main_Form.StopAppPool(pool_ILSetting.PoolName, ref shouldRestart, ref sitesThatWereStopped))
+            if (Main_Form.StopAppPool(poolItem.PoolName, ref shouldRestart, ref sitesThatWereStopped))
             {
                 string msg;
                 // Write the config option
                 if (e.CurrentValue == CheckState.Checked)
                 {
-                    Program.Log("Disabling instrumentation for pool: " + pool_ILSetting.PoolName);
-                    if (!pool_ILSetting.DisableInstrumentation())
+                    Program.Log("Disabling instrumentation for pool: " + poolItem.PoolName);
+                    if (!poolItem.DisableInstrumentation())
                     {
                         e.NewValue = e.CurrentValue;
-                        msg = "Failed to disable instrumentation for pool: " + pool_ILSetting.PoolName;
+                        msg = "Failed to disable instrumentation for pool: " + poolItem.PoolName;
                         MessageBox.Show(msg);
                         Program.Log(msg);
                     }
                     else
                     {
-                        Program.Log("Instrumentation disabled for pool: " + pool_ILSetting.PoolName);
+                        Program.Log("Instrumentation disabled for pool: " + poolItem.PoolName);
                         success = true;
                     }
                 }
                 else
                 {
-                    Program.Log("Enabling instrumentation for pool: " + pool_ILSetting.PoolName);
-                    if (!pool_ILSetting.EnableInstrumentation())
+                    Program.Log("Enabling instrumentation for pool: " + poolItem.PoolName);
+                    if (!poolItem.EnableInstrumentation())
                     {
                         e.NewValue = e.CurrentValue;
-                        msg = "Failed to enable instrumentation for pool: " + pool_ILSetting.PoolName;
+                        msg = "Failed to enable instrumentation for pool: " + poolItem.PoolName;
                         MessageBox.Show(msg);
                         Program.Log(msg);
                     }
                     else
                     {
-                        Program.Log("Instrumentation enabled for pool: " + pool_ILSetting.PoolName);
+                        Program.Log("Instrumentation enabled for pool: " + poolItem.PoolName);
                         success = true;
                     }
                 }
@@ -165,7 +165,7 @@ namespace instrumentation_setup
                 if (shouldRestart)
                 {
                     // Only a pool that this handler stopped is started again.
-                    Main_Form.StartAppPool(pool_ILSetting.PoolName, sitesThatWereStopped);
+                    Main_Form.StartAppPool(poolItem.PoolName, sitesThatWereStopped);
                 }
             }
             else
@@ -174,9 +174,9 @@ namespace instrumentation_setup
                 // The pool, and the sites stopped before one failed, are started again.
                 if (shouldRestart)
                 {
-                    Main_Form.StartAppPool(pool_ILSetting.PoolName, sitesThatWereStopped);
+                    Main_Form.StartAppPool(poolItem.PoolName, sitesThatWereStopped);
                 }
-                string msg = "Failed to stop application pool: " + pool_ILSetting.PoolName;
+                string msg = "Failed to stop application pool: " + poolItem.PoolName;
                 MessageBox.Show(msg);
                 Program.Log(msg);
             }

@@ -50,13 +50,13 @@ namespace instrumentation_setup
         /// name; if the hive reports an error the row is greyed out, and any exception leaves it
         /// enabled.
         /// </summary>
-        public ApplicationPoolInstrumenter(String name, String identityType, String uname, String runtime, Boolean x86)
+        public ApplicationPoolInstrumenter(String name, String identityType, String userName, String runtimeVersion, Boolean is32bit)
         {
             this.PoolName = name;
             this.IdentityType = identityType;
-            this.username = uname;
-            this.Is32bit = x86;
-            this.RuntimeVersion = runtime;
+            this.username = userName;
+            this.Is32bit = is32bit;
+            this.RuntimeVersion = runtimeVersion;
             this.SubItems.Add("");
             this.SubItems.Add("");
             this.SubItems.Add("");
@@ -66,7 +66,7 @@ namespace instrumentation_setup
             {
                 if (identityType == "SpecificUser")
                 {
-                    name = uname;
+                    name = userName;
                 }
 
                 string error;
@@ -170,7 +170,7 @@ namespace instrumentation_setup
         /// </summary>
         public bool OnUserProfile(ref RegistryKey environment, bool openForWriting, EnebleDisableIsInstrumentedDelegate lambda)
         {
-            string tempPoolName = this.PoolName;
+            string profileName = this.PoolName;
             this.ProfileLoaded = false;
             
             // When the identity is the user running this tool, their own HKCU is used directly,
@@ -198,29 +198,29 @@ namespace instrumentation_setup
                 }
                 else if (UserName.IndexOf("\\") != -1)
                 {
-                    tempPoolName = UserName.Substring(UserName.IndexOf("\\") + 1);
+                    profileName = UserName.Substring(UserName.IndexOf("\\") + 1);
                 }
                 else
                 {
-                    tempPoolName = UserName;
+                    profileName = UserName;
                 }
             }
             else if (this.IdentityType == "NetworkService")
             {
                 // NetworkService's hive is keyed under HKEY_USERS by its well-known SID rather
                 // than by a name.
-                tempPoolName = "S-1-5-20";
+                profileName = "S-1-5-20";
             }
 
             string error;
-            using (UserRegistry userHive = new UserRegistry(tempPoolName, out error))
+            using (UserRegistry userHive = new UserRegistry(profileName, out error))
             {
                 if (userHive.loaded)
                 {
                     this.ProfileLoaded = true;
                     // The subkey path is "<hive name>\Environment" under HKEY_USERS, which is
                     // valid only while the hive is loaded inside this using block.
-                    environment = Registry.Users.OpenSubKey(String.Format("{0}{1}", tempPoolName, @"\Environment"), openForWriting);
+                    environment = Registry.Users.OpenSubKey(String.Format("{0}{1}", profileName, @"\Environment"), openForWriting);
 
                     if (environment == null)
                         return false;
@@ -243,7 +243,7 @@ namespace instrumentation_setup
 
             if (!String.IsNullOrEmpty(error))
             {
-                Program.Log("Failed to load user profile for user: " + tempPoolName + " with error: " + error);
+                Program.Log("Failed to load user profile for user: " + profileName + " with error: " + error);
             }
             return false;
         }
@@ -298,8 +298,6 @@ namespace instrumentation_setup
                 environment.DeleteValue(Path);
             }
 
-            string home = ValvaVioDotnetAgentHome();
-
             // The process model change is committed separately from the registry writes, so a
             // failed lookup of the pool leaves the registry values in place.
             ApplicationHostConfiguration processModel = new ApplicationHostConfiguration("applicationPools", this.PoolName, "processModel");
@@ -345,8 +343,7 @@ namespace instrumentation_setup
         /// </summary>
         public static String ValvaVioDotnetAgentHome()
         {
-            string home = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
-            return home;
+            return System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
         }
 
         /// <summary>
