@@ -154,7 +154,7 @@ namespace ValvaVio.Instrumentation
                 return false;
             }
             _sampleProfiler = new Thread(new ThreadStart(SampleThreads));
-            _localSampleInterval = frequency; // intialize interval
+            _localSampleInterval = frequency; // initialize interval
             // A non-positive maximum keeps -1, which means no limit on active profiles.
             if (maximumActiveCount > 0)
             {

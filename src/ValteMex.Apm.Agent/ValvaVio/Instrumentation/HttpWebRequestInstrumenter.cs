@@ -570,7 +570,7 @@ namespace ValvaVio.Instrumentation
 				// edge.
 				if (bIsAsync && !XTraceContext.IsTraceIdsNotSet(savedContext) && !AbstractOboeManaged.Instance.SetContext(savedContext))
 				{
-					Scope.Trace(TracingScope.LogLevel.Error, 113, string.Format("HttpWebRequestInstrumenter::BeginTrace(); OboeManaged.Instance.SetContext() method has failed."));
+					Scope.Trace(TracingScope.LogLevel.Error, 113, "HttpWebRequestInstrumenter::BeginTrace(); OboeManaged.Instance.SetContext() method has failed.");
 					return false;
 				}
 			}

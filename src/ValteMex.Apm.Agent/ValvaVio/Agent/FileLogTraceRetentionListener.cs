@@ -46,7 +46,7 @@ namespace ValvaVio.Agent
             if (String.IsNullOrEmpty(fileName))
                 return;
 
-            if (fileName.Equals(m_currentFileName) == true)
+            if (fileName.Equals(m_currentFileName))
             {
                 return;
             }

@@ -1,5 +1,3 @@
-using ValvaVio.Instrumentation.Helpers.SQL;
-
 namespace ValvaVio.Instrumentation.Helpers.SQL
 {
     public class PLSQLSanitizer : SQLSanitizerBase

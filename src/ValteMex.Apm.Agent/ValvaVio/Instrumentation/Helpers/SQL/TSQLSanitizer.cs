@@ -1,6 +1,3 @@
-using System.Data.SqlClient;
-using ValvaVio.Instrumentation.Helpers.SQL;
-
 namespace ValvaVio.Instrumentation.Helpers.SQL
 {
     public class TSQLSanitizer : SQLSanitizerBase
