@@ -13,7 +13,7 @@ namespace AspNetCore.Tests
 {
     /// <summary>
     /// The example ASP.NET Core app, started as its users start it: once with SW_APM_HOME_DOTNET
-    /// naming a home folder laid out here (the 003 build's netcoreapp3.1 folder and a
+    /// naming a home folder laid out here (the ValvaVio.InstrumentersAspNetCore build's netcoreapp3.1 folder and a
     /// valtemex_apm.config for the collector stand-in), once without it.
     /// </summary>
     public sealed class ExampleAppFixture : IDisposable

@@ -156,7 +156,7 @@ namespace ValvaVio.Agent
                 scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_CONFIG_FILE_ERROR, "OboeInit.ResetSettings(): unable to read {0}: {1}", appSettingsFilePath, e.Message);
             }
 
-            _serviceKey = ReadSetting(settings, "ServiceKey", useEnvironment ? Constants.SERVICE_KEY_EVIRONMENT_VARIABLE : null);
+            _serviceKey = ReadSetting(settings, "ServiceKey", useEnvironment ? Constants.SERVICE_KEY_ENVIRONMENT_VARIABLE : null);
             _apmCollector = ReadSetting(settings, "ApmCollector", useEnvironment ? Constants.VALVAVIO_COLLECTOR : null);
             _hostnameAlias = ReadSetting(settings, "HostnameAlias", useEnvironment ? InstallerConstants.ENVIRONMENT_VARIABLE_PREFIX + "_HOSTNAME_ALIAS" : null);
             _proxyUrl = ReadSetting(settings, "ProxyUrl", useEnvironment ? InstallerConstants.ENVIRONMENT_VARIABLE_PREFIX + "_PROXYURL" : null);
@@ -218,7 +218,7 @@ namespace ValvaVio.Agent
                 }
                 if (string.IsNullOrEmpty(_serviceKey))
                 {
-                    scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_ACCESS_KEY_REQUIRED, "OboeInit.Init(): no service key is set (ServiceKey in {0} or {1}), nothing is traced.", InstallerConstants.APP_CONFIG_FILENAME, Constants.SERVICE_KEY_EVIRONMENT_VARIABLE);
+                    scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_ACCESS_KEY_REQUIRED, "OboeInit.Init(): no service key is set (ServiceKey in {0} or {1}), nothing is traced.", InstallerConstants.APP_CONFIG_FILENAME, Constants.SERVICE_KEY_ENVIRONMENT_VARIABLE);
                     return false;
                 }
 

@@ -19,7 +19,7 @@ namespace ValvaVio.Instrumentation
         public const string CORECLR_ENABLE_PROFILING = "CORECLR_ENABLE_PROFILING";
         public const string CORECLR_PROFILER = "CORECLR_PROFILER";
 
-        public static string SERVICE_KEY_EVIRONMENT_VARIABLE
+        public static string SERVICE_KEY_ENVIRONMENT_VARIABLE
         {
             get { return InstallerConstants.ENVIRONMENT_VARIABLE_PREFIX + "_SERVICE_KEY"; }
         }

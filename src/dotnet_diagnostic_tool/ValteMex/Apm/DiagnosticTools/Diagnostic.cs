@@ -69,7 +69,7 @@ namespace ValteMex.Apm.DiagnosticTools
                 // ones.
                 OboeInit.ResetSettings(Scope, string.Empty, false);
 
-                string token = InitializeSetting("ServiceKey", _init.ServiceKey, true, Constants.SERVICE_KEY_EVIRONMENT_VARIABLE, OboeInit.ServiceKey);
+                string token = InitializeSetting("ServiceKey", _init.ServiceKey, true, Constants.SERVICE_KEY_ENVIRONMENT_VARIABLE, OboeInit.ServiceKey);
                 string collector = InitializeSetting("ApmCollector", _init.ApmCollector, false, Constants.VALVAVIO_COLLECTOR, OboeInit.ApmCollector);
 
                 EstablishSecureConnection(collector);
@@ -228,7 +228,7 @@ namespace ValteMex.Apm.DiagnosticTools
                 {
                     if(_init.Verbose)
                     {
-                        int verbose = 6;
+                        int verbose = (int)TracingScope.LogLevel.Trace;
                         TracingScope.TracingLevel = verbose;
                         TracingScope.TracingLevelInternal = verbose;
                         TracingScope.TracingLevelInternalCollector = verbose;
@@ -259,7 +259,7 @@ namespace ValteMex.Apm.DiagnosticTools
             try
             {
                 // log message to diagnostic tool's log file.
-                System.Console.WriteLine(message);
+                Console.WriteLine(message);
                 using (StreamWriter writer = new StreamWriter(_init.LogFile, true))
                 {
                     writer.WriteLine(string.Format("{0}: {1}: {2}", GetDateTime(), MODULE_NAME, message));
@@ -283,14 +283,14 @@ namespace ValteMex.Apm.DiagnosticTools
             Log(string.Format("Establishing secure connection to collector {0}.", collector));
             try
             {
-                System.Net.WebRequest request = System.Net.WebRequest.Create(string.Format("https://{0}", collector));
+                WebRequest request = WebRequest.Create(string.Format("https://{0}", collector));
                 request.Method = "GET";
                 // In milliseconds. The probe waits at most about three seconds before giving up.
                 request.Timeout = 3000;
                 // This is set after the request is created but before GetResponse, which opens the
                 // connection. It changes the protocols for every later request in the process, not
                 // just this one.
-                System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls;
 
                 // collector does not like this request, but we are able
                 // to initiate or influence the establishment of a
