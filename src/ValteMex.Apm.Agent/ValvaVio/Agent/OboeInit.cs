@@ -259,7 +259,7 @@ namespace ValvaVio.Agent
         {
             string warning = string.Empty;
             int interval;
-            if (AbstractOboeManaged.Instance.IsReady(PROFILING_READY_TIMEOUT, ref warning) == CollectorServerResponse.OK && AbstractOboeManaged.Instance.ProfilingInteval(out interval))
+            if (AbstractOboeManaged.Instance.IsReady(PROFILING_READY_TIMEOUT, ref warning) == CollectorServerResponse.OK && AbstractOboeManaged.Instance.ProfilingInterval(out interval))
             {
                 ((TracingScope)scope).TraceFormat(TracingScope.LogLevel.Info, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_INIT, "OboeInit: the collector gives a profiling interval of {0} ms.", interval);
                 ProfilerService.StartProfilerService(interval, 0);

@@ -6,7 +6,7 @@ namespace ValvaVio.Agent
 {
     public class ReflectionHelper
     {
-        private static TracingScope Scope = new TracingScope("ValvaVio.Agent.ReflectionHelper", 390000);
+        private static TracingScope Scope = new TracingScope("ValvaVio.Agent.ReflectionHelper", TracingScope.EVENT_ID_TYPE_REFLECTION_INSTRUMENTER);
 
         // Returns the value of a property for a given 
         public static object GetReflectedProperty(object obj, string propertyName)
@@ -92,7 +92,7 @@ namespace ValvaVio.Agent
         {
             if (String.IsNullOrEmpty(methodName))
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 170, "ReflectionHelper.InvokeStaticMethod(): methodName is empty.");
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_INVOKE_ERROR, "ReflectionHelper.InvokeStaticMethod(): methodName is empty.");
                 return null;
             }
 
@@ -101,7 +101,7 @@ namespace ValvaVio.Agent
 
             if (method == null)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 170, String.Format("ReflectionHelper.InvokeStaticMethod(): unable to get method info for {0}.", methodName));
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_INVOKE_ERROR, String.Format("ReflectionHelper.InvokeStaticMethod(): unable to get method info for {0}.", methodName));
                 return null;
             }
 
@@ -115,13 +115,13 @@ namespace ValvaVio.Agent
         {
             if (String.IsNullOrEmpty(methodName))
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 170, "ReflectionHelper.InvokeMethod(): methodName is empty.");
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_INVOKE_ERROR, "ReflectionHelper.InvokeMethod(): methodName is empty.");
                 return null;
             }
 
             if (obj == null)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 170, "ReflectionHelper.InvokeMethod(): obj is null.");
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_INVOKE_ERROR, "ReflectionHelper.InvokeMethod(): obj is null.");
                 return null;
             }
 
@@ -130,7 +130,7 @@ namespace ValvaVio.Agent
 
             if (method == null)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 170, String.Format("ReflectionHelper.InvokeMethod(): unable to get method info for {0}.", methodName));
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_INVOKE_ERROR, String.Format("ReflectionHelper.InvokeMethod(): unable to get method info for {0}.", methodName));
                 return null;
             }
 
@@ -142,7 +142,7 @@ namespace ValvaVio.Agent
         {
             if (type == null)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 170, "ReflectionHelper.GetFieldValue(): type is null.");
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_INVOKE_ERROR, "ReflectionHelper.GetFieldValue(): type is null.");
                 return null;
             }
 
@@ -152,7 +152,7 @@ namespace ValvaVio.Agent
 
             if (field == null)
             {
-                Scope.TraceFormat(TracingScope.LogLevel.Error, 170, "ReflectionHelper.GetFieldValue(): field is null. Field name:{0}", fieldName);
+                Scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_INVOKE_ERROR, "ReflectionHelper.GetFieldValue(): field is null. Field name:{0}", fieldName);
                 return null;
             }
 

@@ -179,20 +179,20 @@ namespace ValvaVio.Agent
                     switch (parse.parseResult)
                     {
                         case W3C.TraceState.EParseResult.IsNullOrEmpty:
-                            scope.Trace(TracingScope.LogLevel.Debug, 21, "tracestate is empty");
+                            scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_CONTEXT_DEBUG, "tracestate is empty");
                             traceState = string.Empty;
                             break;
                         case W3C.TraceState.EParseResult.Invalid:
-                            scope.Trace(TracingScope.LogLevel.Debug, 21, "tracestate is invalid");
+                            scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_CONTEXT_DEBUG, "tracestate is invalid");
                             traceState = string.Empty;
                             break;
                         case W3C.TraceState.EParseResult.Valid:
                             if (parse.actionResult == W3C.TraceState.EActionResult.KeyFound)
-                                scope.TraceFormat(TracingScope.LogLevel.Debug, 21, "found vendor sw={0}.", tracestateVendorValue);
+                                scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_CONTEXT_DEBUG, "found vendor sw={0}.", tracestateVendorValue);
                             else if (parse.actionResult == W3C.TraceState.EActionResult.InvalidValue)
-                                scope.TraceFormat(TracingScope.LogLevel.Debug, 21, "found invalid vendor value.");
+                                scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_CONTEXT_DEBUG, "found invalid vendor value.");
                             else if (parse.actionResult == W3C.TraceState.EActionResult.InvalidKey)
-                                scope.TraceFormat(TracingScope.LogLevel.Debug, 21, "found invalid vendor key.");
+                                scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_CONTEXT_DEBUG, "found invalid vendor key.");
                             break;
                     }
                     ((OboeManaged)AbstractOboeManaged.Instance).TraceState = newTraceState;
@@ -231,7 +231,7 @@ namespace ValvaVio.Agent
 
             if (!result)
             {
-                scope.Trace(TracingScope.LogLevel.Debug, 112, "SampleLayer() returned false. Not tracing this request.");
+                scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SAMPLE_LAYER_ERROR, "SampleLayer() returned false. Not tracing this request.");
                 ((OboeManaged)AbstractOboeManaged.Instance).NonTraceId = outXTraceId;
                 return false;
             }
@@ -394,7 +394,7 @@ namespace ValvaVio.Agent
                     string value = option.Substring(delimIndex + 1).Trim();
                     if (string.IsNullOrEmpty(key))
                     {
-                        scope.TraceFormat(TracingScope.LogLevel.Trace, 112, "TraceDecisions.ExtractTraceOptions: Found empty key with value {0}. Ignore key.", value);
+                        scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SAMPLE_LAYER_ERROR, "TraceDecisions.ExtractTraceOptions: Found empty key with value {0}. Ignore key.", value);
                         continue;
                     }
 
@@ -403,7 +403,7 @@ namespace ValvaVio.Agent
                     {
                         if (xtraceOptions.ParsedOptions.ContainsKey(key))
                         {
-                            scope.TraceFormat(TracingScope.LogLevel.Trace, 112, "TraceDecisions.ExtractTraceOptions: Found duplicate key {0} with value {1}. Keep first occurence.", key, value);
+                            scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SAMPLE_LAYER_ERROR, "TraceDecisions.ExtractTraceOptions: Found duplicate key {0} with value {1}. Keep first occurence.", key, value);
                         }
                         else
                         {
@@ -417,13 +417,13 @@ namespace ValvaVio.Agent
                         // and for a duplicate the first value wins.
                         if (key.Contains(" "))
                         {
-                            scope.TraceFormat(TracingScope.LogLevel.Trace, 112, "TraceDecisions.ExtractTraceOptions: Found invalid custom key {0} with value {1}. Spaces are not allowed in key name.", key, value);
+                            scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SAMPLE_LAYER_ERROR, "TraceDecisions.ExtractTraceOptions: Found invalid custom key {0} with value {1}. Spaces are not allowed in key name.", key, value);
                             xtraceOptions.IgnoredOptions[key] = value;
 
                         }
                         else if (xtraceOptionsResponse.CustomKeys.ContainsKey(key))
                         {
-                            scope.TraceFormat(TracingScope.LogLevel.Trace, 112, "TraceDecisions.ExtractTraceOptions: Found duplicate key {0} with value {1}. Keep first occurence.", key, value);
+                            scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SAMPLE_LAYER_ERROR, "TraceDecisions.ExtractTraceOptions: Found duplicate key {0} with value {1}. Keep first occurence.", key, value);
                         }
                         else
                         {
@@ -432,7 +432,7 @@ namespace ValvaVio.Agent
                     }
                     else
                     {
-                        scope.TraceFormat(TracingScope.LogLevel.Trace, 112, "TraceDecisions.ExtractTraceOptions: found unknown key {0} with value {1}.", key, value);
+                        scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SAMPLE_LAYER_ERROR, "TraceDecisions.ExtractTraceOptions: found unknown key {0} with value {1}.", key, value);
                         xtraceOptions.IgnoredOptions[key] = value;
                     }
                     
@@ -446,7 +446,7 @@ namespace ValvaVio.Agent
                     }
                     else
                     {
-                        scope.TraceFormat(TracingScope.LogLevel.Trace, 112, "TraceDecisions.ExtractTraceOptions: found unknown flag {0}.", flag);
+                        scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SAMPLE_LAYER_ERROR, "TraceDecisions.ExtractTraceOptions: found unknown flag {0}.", flag);
                         xtraceOptions.IgnoredFlags.Add(flag);
                     }
                 }
@@ -520,7 +520,7 @@ namespace ValvaVio.Agent
         /// </summary>
         public static void UpdateEventWithTriggerTraceData(TracingScope scope, XTraceOptionsResponse xtraceOptionsResponse, List<string> kvps)
         {
-            scope.Trace(TracingScope.LogLevel.Trace, 20, "HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): Invoked.");
+            scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, "HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): Invoked.");
 
             if (xtraceOptionsResponse == null)
                 return;
@@ -530,25 +530,25 @@ namespace ValvaVio.Agent
                 // TriggeredTrace is only added when RequestProvisioned is exactly 1.
                 if (xtraceOptionsResponse.RequestProvisioned == 1)
                 {
-                    scope.Trace(TracingScope.LogLevel.Trace, 20, "HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): added TriggeredTrace=true.");
+                    scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, "HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): added TriggeredTrace=true.");
                     kvps.Add(new ValteMex.Agent.KeyValue("TriggeredTrace", "true").ToString());
                 }
                 if (!string.IsNullOrEmpty(xtraceOptionsResponse.PDKeys))
                 {
-                    scope.TraceFormat(TracingScope.LogLevel.Trace, 20, "HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): added {0}={1}.", TraceDecisions.TT_OPTION_KEYS_KV, xtraceOptionsResponse.PDKeys);
+                    scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, "HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): added {0}={1}.", TraceDecisions.TT_OPTION_KEYS_KV, xtraceOptionsResponse.PDKeys);
                     kvps.Add(new ValteMex.Agent.KeyValue(TraceDecisions.TT_OPTION_KEYS_KV, xtraceOptionsResponse.PDKeys).ToString());
                 }
 
                 foreach (KeyValuePair<string, string> customKvp in xtraceOptionsResponse.CustomKeys)
                 {
-                    scope.Trace(TracingScope.LogLevel.Trace, 20, string.Format("HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): added custom key {0}={1}.", customKvp.Key, customKvp.Value));
+                    scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, string.Format("HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): added custom key {0}={1}.", customKvp.Key, customKvp.Value));
                     kvps.Add(new ValteMex.Agent.KeyValue(customKvp.Key, customKvp.Value).ToString());
                 }
             }
             catch (Exception ex)
             {
-                scope.Trace(TracingScope.LogLevel.Error, 168, string.Format("HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): Failed while aggregating event data. {0}", ex.Message));
-                scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_CREATE_EVENT_ERROR, string.Format("HttpInstrumentationModule.UpdateEventWithTriggerTraceData(): Failed while aggregating event data. {0}", ex.Message));
+                scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
         }
 

@@ -8,7 +8,7 @@ namespace ValvaVio.Instrumentation {
     /// </summary>
     [Instrumenter]
     public class AsyncBeginCallInstrumenter : InstrumentedMethodBase {
-        private static readonly TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.AsyncBeginCallInstrumenter", 360000);
+        private static readonly TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.AsyncBeginCallInstrumenter", TracingScope.EVENT_ID_TYPE_ASYNC_BEGIN_CALL_INSTRUMENTER_INSTRUMENTER);
 
         public override string LayerName {
             get { return "WCF-Client"; }

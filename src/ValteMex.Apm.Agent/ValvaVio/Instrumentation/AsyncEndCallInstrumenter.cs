@@ -12,7 +12,7 @@ namespace ValvaVio.Instrumentation {
     /// </summary>
     [Instrumenter]
     public class AsyncEndCallInstrumenter : InstrumentedMethodBase {
-        private static readonly TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.AsyncEndCallInstrumenter", 350000);
+        private static readonly TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.AsyncEndCallInstrumenter", TracingScope.EVENT_ID_TYPE_ASYNC_END_CALL_INSTRUMENTER_INSTRUMENTER);
 
         public override string LayerName {
             get { return "WCF-Client"; }
@@ -37,7 +37,7 @@ namespace ValvaVio.Instrumentation {
         /// recorded. The 4 passed to the backtrace helper is kept as given.
         /// </summary>
         private bool LeaveEvent(Exception e) {
-            Scope.Trace(TracingScope.LogLevel.DEBUG, 20, "AsyncEndCallInstrumenter.Faulted.LeaveEvent(): Invoked.");
+            Scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_METHOD_TRACE, "AsyncEndCallInstrumenter.Faulted.LeaveEvent(): Invoked.");
 
             List<string> kvps = new List<string>();
             kvps.Add(new KeyValue("Async", true.ToString()).ToString());
@@ -52,7 +52,7 @@ namespace ValvaVio.Instrumentation {
             // A false result from Leave is logged together with the current trace id. The caller
             // gets false back and no exception.
             if (!AbstractOboeManaged.Instance.Leave(LayerName, kvps)) {
-                Scope.TraceFormat(TracingScope.LogLevel.ERROR, 105, "AsyncEndCallInstrumenter.Faulted.LeaveEvent() failed for X-TraceID: {0}",XTraceContext.Current.XTraceId);
+                Scope.TraceFormat(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_LEAVE_ERROR, "AsyncEndCallInstrumenter.Faulted.LeaveEvent() failed for X-TraceID: {0}",XTraceContext.Current.XTraceId);
                 return false;
             }
 

@@ -9,7 +9,7 @@ namespace ValvaVio.Instrumentation {
     /// </summary>
     [Instrumenter]
     public class DispatchOperationRuntimeInvokeBeginInstrumenter : InstrumentedMethodBase {
-        private static readonly TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.DispatchOperationRuntimeInvokeBeginInstrumenter", 340000);
+        private static readonly TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.DispatchOperationRuntimeInvokeBeginInstrumenter", TracingScope.EVENT_ID_TYPE_DISPATCH_OPERATION_RUNTIME_INVOKE_BEGIN_INSTRUMENTER);
 
         public override string LayerName {
             get { return "WCF-Service"; }
@@ -28,7 +28,7 @@ namespace ValvaVio.Instrumentation {
         }
 
         public override void Prologue(object __this__, object[] args, InstrumentationDirectives directives) {
-            Scope.Trace(TracingScope.LogLevel.DEBUG, 230, "DispatchOperationRuntimeInvokeBeginInstrumenter.Prologue(): Invoked.");
+            Scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_PROLOGUE, "DispatchOperationRuntimeInvokeBeginInstrumenter.Prologue(): Invoked.");
 
             // The timer uses UTC, which keeps it clear of local clock changes.
             StartRequestTimer(DateTime.UtcNow);

@@ -83,7 +83,7 @@ namespace ValvaVio.Instrumentation
 		/// <param name="directives">Custom instrumentation directives.</param>
 		public override void Prologue(object __this__, object[] args, InstrumentationDirectives directives)
 		{
-			Scope.Trace(TracingScope.LogLevel.Trace, 230, "HttpApplicationFactoryInstrumenter.Prologue(): Invoked.");
+			Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_PROLOGUE, "HttpApplicationFactoryInstrumenter.Prologue(): Invoked.");
 
 			// TryNotCriticalInit catches every exception, so a failed notice never stops the
 			// factory constructor from running.
@@ -101,7 +101,7 @@ namespace ValvaVio.Instrumentation
 		/// <param name="directives">Ignored.</param>
 		public override void Epilogue(object __this__, object[] args, object returnValue, InstrumentationDirectives directives)
 		{
-			Scope.Trace(TracingScope.LogLevel.Trace, 250, "HttpApplicationFactoryInstrumenter.Epilogue(): Invoked.");
+			Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EPILOGUE, "HttpApplicationFactoryInstrumenter.Epilogue(): Invoked.");
 		}
 
 		#endregion
@@ -109,7 +109,7 @@ namespace ValvaVio.Instrumentation
 		#region Private Data Members
 
 		/// <summary>Scope metadata object.</summary>
-		private static TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.HttpApplicationFactoryInstrumenter", 250000);
+		private static TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.HttpApplicationFactoryInstrumenter", TracingScope.EVENT_ID_TYPE_HTTP_APPLICATION_FACTORY_INSTRUMENTER);
 
 		#endregion
 
@@ -120,7 +120,7 @@ namespace ValvaVio.Instrumentation
 		/// </summary>
 		private void TryNotCriticalInit()
 		{
-			Scope.Trace(TracingScope.LogLevel.Trace, 20, "HttpApplicationFactoryInstrumenter.TryNotCriticalInit(): Invoked.");
+			Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, "HttpApplicationFactoryInstrumenter.TryNotCriticalInit(): Invoked.");
 
 			try
 			{
@@ -154,8 +154,8 @@ namespace ValvaVio.Instrumentation
 			}
 			catch (Exception exc)
 			{
-				Scope.Trace(TracingScope.LogLevel.Error, 231, String.Format("Failed while attempting to initialize non-critical tasks. {0}", exc.Message));
-				Scope.Trace(TracingScope.LogLevel.Trace, 22, exc.StackTrace);
+				Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_PROLOGUE_ERROR, String.Format("Failed while attempting to initialize non-critical tasks. {0}", exc.Message));
+				Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, exc.StackTrace);
 			}
 		}
 
@@ -198,17 +198,17 @@ namespace ValvaVio.Instrumentation
 					}
 					catch(Exception exc)
 					{ 
-						Scope.Trace(TracingScope.LogLevel.Error, 231, String.Format("HttpApplicationFactoryInstrumenter.TLogCallback(): Failed to read response stream. {0}", exc.Message));
+						Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_PROLOGUE_ERROR, String.Format("HttpApplicationFactoryInstrumenter.TLogCallback(): Failed to read response stream. {0}", exc.Message));
 					}
 
 					// If reading the body failed, the status is still logged with an empty JSON
 					// field.
-					Scope.Trace(TracingScope.LogLevel.Trace, 20, String.Format("log_message={0} {1} JSON={2}", ((int)response.StatusCode).ToString(), response.StatusDescription, json));
+					Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, String.Format("log_message={0} {1} JSON={2}", ((int)response.StatusCode).ToString(), response.StatusDescription, json));
 				}
 				catch (Exception exc)
 				{
-					Scope.Trace(TracingScope.LogLevel.Error, 231, String.Format("Failed while processing REST API response. {0}", exc.Message));
-					Scope.Trace(TracingScope.LogLevel.Trace, 22, exc.StackTrace);
+					Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_PROLOGUE_ERROR, String.Format("Failed while processing REST API response. {0}", exc.Message));
+					Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, exc.StackTrace);
 				}
 			}
 		}
@@ -237,7 +237,7 @@ namespace ValvaVio.Instrumentation
 							if (regexMatch != null && !string.IsNullOrEmpty(regexMatch.Groups["AccessKey"].Value))
 							{
 								accessKey = regexMatch.Groups["AccessKey"].Value;
-								Scope.Trace(TracingScope.LogLevel.Trace, 31, "AccessKey found.");
+								Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_VALID_CONFIG_VALUE, "AccessKey found.");
 								// Only the first matching line counts; later lines are not read.
 								break;
 							}
@@ -246,15 +246,15 @@ namespace ValvaVio.Instrumentation
 				}
 				catch (Exception exc)
 				{
-					Scope.Trace(TracingScope.LogLevel.Error, 315, String.Format("HttpApplicationFactoryInstrumenter.GetAccessKey(): Failed while attempting to retrieve access key ('{0}'). {1}", configFile, exc.Message));
-					Scope.Trace(TracingScope.LogLevel.Trace, 22, exc.StackTrace);
+					Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_ACCESS_KEY_REQUIRED, String.Format("HttpApplicationFactoryInstrumenter.GetAccessKey(): Failed while attempting to retrieve access key ('{0}'). {1}", configFile, exc.Message));
+					Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, exc.StackTrace);
 				}
 			}
 			else
 			{
 				// A missing file is logged as an error but does not throw, so the notice is still
 				// posted without a key.
-				Scope.Trace(TracingScope.LogLevel.Error, 315, String.Format("HttpApplicationFactoryInstrumenter.GetAccessKey(): File not found ('{0}').", configFile));
+				Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_ACCESS_KEY_REQUIRED, String.Format("HttpApplicationFactoryInstrumenter.GetAccessKey(): File not found ('{0}').", configFile));
 			}
 
 			return accessKey;

@@ -87,7 +87,7 @@ namespace ValvaVio.Instrumentation {
             Object[] args,
             InstrumentationDirectives directives)
         {
-            scope.Trace(TracingScope.LogLevel.Trace, 230,
+            scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_PROLOGUE,
                   "HttpApplicationInstrumenter.Prologue(): Invoked.");
             // Error handling runs before the target method, which marks the error as reported, so
             // the reflected flag tells whether the runtime reported it earlier.
@@ -104,14 +104,14 @@ namespace ValvaVio.Instrumentation {
             object returnValue,
             InstrumentationDirectives directives)
         {
-            scope.Trace(TracingScope.LogLevel.Trace, 250,
+            scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EPILOGUE,
                   "HttpApplicationInstrumenter.Epilogue(): Invoked.");
         } // Epilogue()
 
 
         private void OnError()
         {
-            scope.Trace(TracingScope.LogLevel.Trace, 20,
+            scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE,
                     "HttpApplicationInstrumenter.OnError(): Invoked.");
 
             try
@@ -154,10 +154,10 @@ namespace ValvaVio.Instrumentation {
             {
                 // Every failure is logged and swallowed so that this hook never throws into the
                 // request pipeline.
-                scope.TraceFormat(TracingScope.LogLevel.Warning, 231,
+                scope.TraceFormat(TracingScope.LogLevel.Warning, TracingScope.EVENT_ID_PROLOGUE_ERROR,
                         "HttpApplicationInstrumenter.OnError: Failed while attempting to initialize non-critical tasks. {0}",
                                                           ex.Message);
-                scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
         } // OnError()
     } // HttpApplicationInstrumenter

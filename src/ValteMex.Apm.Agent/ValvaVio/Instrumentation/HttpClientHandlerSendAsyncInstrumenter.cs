@@ -14,7 +14,7 @@ namespace ValvaVio.Instrumentation
         /// <summary>
         /// This tracing scope is shared by all instances because the response handlers are static.
         /// </summary>
-        private static TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.HttpClientHandlerSendAsyncInstrumenter", 290000);
+        private static TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.HttpClientHandlerSendAsyncInstrumenter", TracingScope.EVENT_ID_TYPE_HTTP_CLIENT_HANDLER_INSTRUMENTER);
 
         const string LAYER_NAME = "HttpClient";
 
@@ -103,7 +103,7 @@ namespace ValvaVio.Instrumentation
 
             // Enter outbound http request exit layer
             if (!AbstractOboeManaged.Instance.Enter(LayerName, keyValues, false, false, false, false))
-                Scope.Trace(TracingScope.LogLevel.Error, 104, "HttpClientSendAsyncInstrumenter.TryEnterEvent(): Failed to report Enter event.");
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_ENTER_ERROR, "HttpClientSendAsyncInstrumenter.TryEnterEvent(): Failed to report Enter event.");
         }
 
         /// <summary>
@@ -118,7 +118,7 @@ namespace ValvaVio.Instrumentation
             {
                 if (response == null)
                 {
-                    Scope.TraceFormat(TracingScope.LogLevel.Exception, 251, "HttpClientHandlerSendAsyncInstrumenter.TryProcessResponse Task<HttpResponseMessage> is null");
+                    Scope.TraceFormat(TracingScope.LogLevel.Exception, TracingScope.EVENT_ID_EPILOGUE_ERROR, "HttpClientHandlerSendAsyncInstrumenter.TryProcessResponse Task<HttpResponseMessage> is null");
                     return;
                 }
 
@@ -134,8 +134,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception e)
             {
-                Scope.TraceFormat(TracingScope.LogLevel.Exception, 251, "HttpClientHandlerSendAsyncInstrumenter.TryProcessResponse error:{0}", e.Message);
-                Scope.TraceFormat(TracingScope.LogLevel.Exception, 251, "HttpClientHandlerSendAsyncInstrumenter.TryProcessResponse stack trace:{0}", e.StackTrace);
+                Scope.TraceFormat(TracingScope.LogLevel.Exception, TracingScope.EVENT_ID_EPILOGUE_ERROR, "HttpClientHandlerSendAsyncInstrumenter.TryProcessResponse error:{0}", e.Message);
+                Scope.TraceFormat(TracingScope.LogLevel.Exception, TracingScope.EVENT_ID_EPILOGUE_ERROR, "HttpClientHandlerSendAsyncInstrumenter.TryProcessResponse stack trace:{0}", e.StackTrace);
             }
         }
 
@@ -157,7 +157,7 @@ namespace ValvaVio.Instrumentation
 
             if (!AbstractOboeManaged.Instance.Leave(LAYER_NAME, keyValues, "", false))
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 105, "HttpClientSendAsyncInstrumenter.TryLeaveEvent(): Failed to report Leave event.");
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_LEAVE_ERROR, "HttpClientSendAsyncInstrumenter.TryLeaveEvent(): Failed to report Leave event.");
             }
         }
 
@@ -188,7 +188,7 @@ namespace ValvaVio.Instrumentation
                 }
                 catch (Exception e)
                 {
-                    Scope.TraceFormat(TracingScope.LogLevel.Exception, 105, "HttpClientSendAsyncInstrumenter.TryLeaveEvent(): Issue with reporting BytesDownloaded: {0}", e.Message);
+                    Scope.TraceFormat(TracingScope.LogLevel.Exception, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_LEAVE_ERROR, "HttpClientSendAsyncInstrumenter.TryLeaveEvent(): Issue with reporting BytesDownloaded: {0}", e.Message);
                 }
 
                 // this can be a span and should not impact the http status result
@@ -217,7 +217,7 @@ namespace ValvaVio.Instrumentation
                 }
                 catch (Exception e)
                 {
-                    Scope.TraceFormat(TracingScope.LogLevel.Exception, 105, "HttpClientSendAsyncInstrumenter.TryLeaveEvent(): Issue with reporting Edge: {0}", e.Message);
+                    Scope.TraceFormat(TracingScope.LogLevel.Exception, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_LEAVE_ERROR, "HttpClientSendAsyncInstrumenter.TryLeaveEvent(): Issue with reporting Edge: {0}", e.Message);
                 }
             }
 
@@ -225,7 +225,7 @@ namespace ValvaVio.Instrumentation
             // Async flag.
             if (!AbstractOboeManaged.Instance.Leave(LAYER_NAME, keyValues, "", false))
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 105, "HttpClientSendAsyncInstrumenter.TryLeaveEvent(): Failed to report Leave event.");
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_LEAVE_ERROR, "HttpClientSendAsyncInstrumenter.TryLeaveEvent(): Failed to report Leave event.");
             }
         }
 

@@ -26,7 +26,7 @@ namespace ValvaVio.Instrumentation
         public static bool IsProfilingEnabled(TracingScope scope)
         {
             bool enabled = Environment.GetEnvironmentVariable(Constants.COR_ENABLE_PROFILING) == "1";
-            scope.TraceFormat(TracingScope.LogLevel.Debug, 20, "HttpModuleHelper.IsProfilingEnabled(): {0}={1}", Constants.COR_ENABLE_PROFILING, enabled);
+            scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_TRACE, "HttpModuleHelper.IsProfilingEnabled(): {0}={1}", Constants.COR_ENABLE_PROFILING, enabled);
             return enabled;
         }
 
@@ -66,7 +66,7 @@ namespace ValvaVio.Instrumentation
             kvps.Add(new KeyValue("ClientIP", request.UserHostAddress).ToString());
             if (!AbstractOboeManaged.Instance.StartTrace(LAYER_NAME, kvps))
             {
-                scope.TraceFormat(TracingScope.LogLevel.Error, 108, "HttpModuleHelper.BeginRequest(): StartTrace failed for X-TraceID: {0}", outXTraceId);
+                scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_END_TRACE_ERROR, "HttpModuleHelper.BeginRequest(): StartTrace failed for X-TraceID: {0}", outXTraceId);
                 return;
             }
             string traceId = XTraceContext.Current.XTraceId;
@@ -77,7 +77,7 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception e)
             {
-                scope.TraceFormat(TracingScope.LogLevel.Trace, 305, "HttpModuleHelper.BeginRequest(): the request headers are read-only: {0}", e.Message);
+                scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_APPEND_HEADERS_ERROR, "HttpModuleHelper.BeginRequest(): the request headers are read-only: {0}", e.Message);
             }
             httpContext.Response.AppendHeader(Constants.GetInboundTraceResponseHeader(), traceId);
         }
@@ -96,7 +96,7 @@ namespace ValvaVio.Instrumentation
             kvps.Add(new KeyValue("ErrorMsg", error.Message).ToString());
             Helpers.Backtrace.SetBackTraceError(kvps, 0, error.StackTrace);
             if (!AbstractOboeManaged.Instance.ReportError(LAYER_NAME, kvps))
-                scope.Trace(TracingScope.LogLevel.Error, 106, "HttpModuleHelper.ReportError(): Failed to report the error event.");
+                scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_START_TRACE_ERROR, "HttpModuleHelper.ReportError(): Failed to report the error event.");
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace ValvaVio.Instrumentation
             kvps.Add(new KeyValue("Status", statusCode.ToString()).ToString());
             kvps.Add(new KeyValue("TransactionName", transactionName).ToString());
             if (!AbstractOboeManaged.Instance.EndTrace(LAYER_NAME, kvps, true))
-                scope.Trace(TracingScope.LogLevel.Error, 108, "HttpModuleHelper.EndRequest(): EndTrace failed.");
+                scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_END_TRACE_ERROR, "HttpModuleHelper.EndRequest(): EndTrace failed.");
         }
 
         private static string GetUrl(HttpRequest request)

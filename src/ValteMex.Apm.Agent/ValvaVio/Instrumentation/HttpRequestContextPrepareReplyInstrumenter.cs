@@ -11,7 +11,7 @@ namespace ValvaVio.Instrumentation {
     /// </summary>
     [Instrumenter]
     public class HttpRequestContextPrepareReplyInstrumenter : ImmutableWCFRuntimeBase {
-        private static TracingScope _scope = new TracingScope("ValvaVio.Instrumentation.ImmutableDispatchRuntimeAfterReceiveRequestCoreInstrumenter", 60000);
+        private static TracingScope _scope = new TracingScope("ValvaVio.Instrumentation.ImmutableDispatchRuntimeAfterReceiveRequestCoreInstrumenter", TracingScope.EVENT_ID_TYPE_IMMUTABLE_DISPATCH_RUNTIME_AFTER_RECEIVE_REQUEST_CORE_INSTRUMENTER);
 
         public override string LayerName {
             get { return "WCF-Service"; }
@@ -22,7 +22,7 @@ namespace ValvaVio.Instrumentation {
         }
 
         public override void Prologue(object __this__, object[] args, InstrumentationDirectives directives) {
-            _scope.Trace(TracingScope.LogLevel.DEBUG, 230, "HttpRequestContextPrepareReplyInstrumenter.Prologue(): Invoked.");
+            _scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_PROLOGUE, "HttpRequestContextPrepareReplyInstrumenter.Prologue(): Invoked.");
 
             // Everything sits inside one catch, so a failed cast or a null along the way is logged
             // and never breaks the reply.
@@ -37,7 +37,7 @@ namespace ValvaVio.Instrumentation {
                     // failure is logged at INFO and treated as normal.
                     httpRequest = GetHTTPRequest(request);
                 } catch (Exception e) {
-                    _scope.TraceFormat(TracingScope.LogLevel.INFO, 113, "HttpRequestContextPrepareReplyInstrumenter.Epilogue(): HttpRequest is no longer able to be read. {0}", e.Message);
+                    _scope.TraceFormat(TracingScope.LogLevel.INFO, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_CONTEXT_ERROR, "HttpRequestContextPrepareReplyInstrumenter.Epilogue(): HttpRequest is no longer able to be read. {0}", e.Message);
                     return;
                 }
 
@@ -46,7 +46,7 @@ namespace ValvaVio.Instrumentation {
                 string edgeEnd = httpRequest.Headers[EdgeEnd];
             
                 if (String.IsNullOrEmpty(edgeEnd)) {
-                    _scope.Trace(TracingScope.LogLevel.INFO, 250, "X-Trace-Edge-End not found in WCF Message Header.");
+                    _scope.Trace(TracingScope.LogLevel.INFO, TracingScope.EVENT_ID_EPILOGUE, "X-Trace-Edge-End not found in WCF Message Header.");
                     return;
                 }
 
@@ -71,13 +71,13 @@ namespace ValvaVio.Instrumentation {
                 var responseHeaders = headers as NameValueCollection;
                 Constants.SetResponseHeader(responseHeaders, edgeEnd);
             } catch (Exception e) {
-                _scope.TraceFormat(TracingScope.LogLevel.ERROR, 113, "HttpRequestContextPrepareReplyInstrumenter.Epilogue(): An error trying to set the http resonse header. {0}", e.Message);
-                _scope.Trace(TracingScope.LogLevel.DEBUG, 22, e.StackTrace);
+                _scope.TraceFormat(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_CONTEXT_ERROR, "HttpRequestContextPrepareReplyInstrumenter.Epilogue(): An error trying to set the http resonse header. {0}", e.Message);
+                _scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
             }
         }
 
         public override void Epilogue(object __this__, object[] args, object returnValue, InstrumentationDirectives directives) {
-            _scope.Trace(TracingScope.LogLevel.DEBUG, 250, "HttpRequestContextPrepareReplyInstrumenter.Epilogue(): Invoked.");
+            _scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_EPILOGUE, "HttpRequestContextPrepareReplyInstrumenter.Epilogue(): Invoked.");
         }
     }
 }

@@ -111,13 +111,13 @@ namespace ValvaVio.Instrumentation {
         {
             try
             {
-                scope.Trace(TracingScope.LogLevel.Trace, 20,
+                scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE,
                     "HttpRuntimeInstrumenter.Initialize(): Invoked.");
 
                 // Test if profile is enabled.
                 if (!HttpModuleHelper.IsProfilingEnabled( scope ) )
                 {
-                    scope.Trace(TracingScope.LogLevel.Info, 10,
+                    scope.Trace(TracingScope.LogLevel.Info, TracingScope.EVENT_ID_PROFILING_DISABLED,
                         @"Profiler and HTTP instrumentation are disabled.");
                     return false;
                 }
@@ -127,10 +127,10 @@ namespace ValvaVio.Instrumentation {
             }
             catch (Exception e)
             {
-                scope.Trace(TracingScope.LogLevel.Error, 102,
+                scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_INIT_ERROR,
                          String.Format("HttpRuntimeInstrumenter.Initialize(): Unexpected exception occurred {0}",
                                                      e.Message));
-                scope.Trace(TracingScope.LogLevel.Info, 22, e.StackTrace);
+                scope.Trace(TracingScope.LogLevel.Info, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
             }
             // Any exception during setup leaves instrumentation disabled.
             return false;
@@ -144,11 +144,11 @@ namespace ValvaVio.Instrumentation {
             Object[] args,
             InstrumentationDirectives directives)
         {
-            scope.Trace(TracingScope.LogLevel.Trace, 230,
+            scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_PROLOGUE,
                   "HttpRuntimeInstrumenter.Prologue(): Invoked.");
             if (!IsInstrumentationEnabled)
             {
-                scope.Trace(TracingScope.LogLevel.Trace, 230,
+                scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_PROLOGUE,
                       "HttpRuntimeInstrumenter.Prologue(): instrumentation is not enabled.");
                 return;
             }
@@ -169,11 +169,11 @@ namespace ValvaVio.Instrumentation {
             object returnValue,
             InstrumentationDirectives directives)
         {
-            scope.Trace(TracingScope.LogLevel.Debug, 250,
+            scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_EPILOGUE,
                   "HttpRuntimeInstrumenter.Epilogue(): Invoked.");
             if (!IsInstrumentationEnabled)
             {
-                scope.Trace(TracingScope.LogLevel.Trace, 250,
+                scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EPILOGUE,
                       "HttpRuntimeInstrumenter.Epilogue(): instrumentation is not enabled.");
                 return;
             }
@@ -205,7 +205,7 @@ namespace ValvaVio.Instrumentation {
         {
             try
             {
-                scope.TraceFormat(TracingScope.LogLevel.Debug, 21,
+                scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_CONTEXT_DEBUG,
                                   "HttpRuntimeInstrumenter.Prologue_ProcessRequestNotificationPrivate(): BEGIN REQUEST "
                     + "HttpContext={0}", System.Web.HttpContext.Current == null? "NULL" : System.Web.HttpContext.Current.GetHashCode().ToString());
 
@@ -221,7 +221,7 @@ namespace ValvaVio.Instrumentation {
                 // instrumentation and "bouncing" trace ids. Prevent instrumenting 
                 // HttpRuntime reinstances for the same HttpContext.
                 if (!CanEnterMethodForContext(ctxHashCode)) {
-                    scope.TraceFormat(TracingScope.LogLevel.Trace, 21,
+                    scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_CONTEXT_DEBUG,
                         "HttpRuntimeInstrumenter.Prologue_ProcessRequestNotificationPrivate(): HttpContext={0} Prevent re-entry for same context.", ctxHashCode);
 
                     return;
@@ -233,16 +233,16 @@ namespace ValvaVio.Instrumentation {
                 // Logged only when an inbound trace header is present and marked as sampled.
                 if (!string.IsNullOrEmpty(xtr_hdr) && !Constants.TraceIdNotSampled(xtr_hdr))
                 {
-                    scope.TraceFormat(TracingScope.LogLevel.Debug, 20,
+                    scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_TRACE,
                                       "HttpRuntimeInstrumenter.Prologue_ProcessRequestNotificationPrivate(): After Begin REQUEST "
                         + "HttpContext={0}. X-Trace:{1}", ctxHashCode, xtr_hdr);
                 }
 
             } catch (Exception e) {
-                scope.Trace(TracingScope.LogLevel.Error, 30, 
+                scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_NOT_TRACING_REQUEST, 
                          String.Format("HttpRuntimeInstrumenter.Prologue_ProcessRequestNotificationPrivate(): exception {0} thrown",
                                                      e.Message));
-                scope.Trace(TracingScope.LogLevel.Trace, 22, e.StackTrace);
+                scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
             }
         } // Prologue_ProcessRequestNotificationPrivate()
 
@@ -260,7 +260,7 @@ namespace ValvaVio.Instrumentation {
                     if ( args != null && args.Length > 1 )
                         httpContext = args[1] as HttpContext;
                     if ( httpContext == null ) {
-                        scope.Trace(TracingScope.LogLevel.Debug, 20,
+                        scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_TRACE,
                                     "HttpRuntimeInstrumenter.Prologue_FinishPipelineRequest(): END REQUEST HttpContext is null.");
                         
                         return;
@@ -275,7 +275,7 @@ namespace ValvaVio.Instrumentation {
                 // instrumentation and "bouncing" trace ids. Prevent instrumenting 
                 // HttpRuntime reinstances for the same HttpContext.
                 if (!CanExitMethodForContext(ctxHashCode)) {
-                    scope.TraceFormat(TracingScope.LogLevel.Debug, 21,
+                    scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_CONTEXT_DEBUG,
                         "HttpRuntimeInstrumenter.Prologue_FinishPipelineRequest(): HttpContext={0} Prevent re-entry for same context. X-Trace:{1}",
                         ctxHashCode, xtr_hdr);
 
@@ -283,13 +283,13 @@ namespace ValvaVio.Instrumentation {
                 }
 
                 if (string.IsNullOrEmpty(xtr_hdr))
-                    scope.TraceFormat(TracingScope.LogLevel.Info, 20,
+                    scope.TraceFormat(TracingScope.LogLevel.Info, TracingScope.EVENT_ID_METHOD_TRACE,
                         "HttpRuntimeInstrumenter.Prologue_FinishPipelineRequest(): END REQUEST "
                         + "HttpContext={0}. X-Trace not set in request header",
                         ctxHashCode);
                 else
                 {
-                    scope.TraceFormat(TracingScope.LogLevel.Debug, 20,
+                    scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_TRACE,
                         "HttpRuntimeInstrumenter.Prologue_FinishPipelineRequest(): END REQUEST "
                         + "HttpContext={0}. X-Trace:{1}",
                         ctxHashCode, xtr_hdr);
@@ -299,10 +299,10 @@ namespace ValvaVio.Instrumentation {
                 // later.
                 HttpModuleHelper.EndRequest(scope, httpContext);
             } catch (Exception e) {
-                scope.TraceFormat(TracingScope.LogLevel.Error, 30, 
+                scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_NOT_TRACING_REQUEST, 
                          "HttpRuntimeInstrumenter.OnEndRequest(): exception {0} thrown",
                                                      e.Message);
-                scope.Trace(TracingScope.LogLevel.Trace, 22, e.StackTrace);
+                scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
             }
         } // Prologue_FinishPipelineRequest()
 

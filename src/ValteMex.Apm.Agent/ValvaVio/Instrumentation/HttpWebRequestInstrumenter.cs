@@ -101,7 +101,7 @@ namespace ValvaVio.Instrumentation
 		/// <param name="directives">A handle providing more control over instrumentation.</param>
 		public override void Prologue(object __this__, object[] args, InstrumentationDirectives directives)
 		{
-			Scope.TraceFormat(TracingScope.LogLevel.Trace, 230, "HttpWebRequestInstrumentation.Prologue(): Invoked. TID={0}", Thread.CurrentThread.ManagedThreadId);
+			Scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_PROLOGUE, "HttpWebRequestInstrumentation.Prologue(): Invoked. TID={0}", Thread.CurrentThread.ManagedThreadId);
 
 			// Can only support synchronous HttpWebRequest.GetResponse() calls...
 			HttpWebRequest request = __this__ as HttpWebRequest;
@@ -116,7 +116,7 @@ namespace ValvaVio.Instrumentation
 					request.Headers.Add(Constants.GetOutboundTraceRequestHeader(), AbstractOboeManaged.Instance.NonTraceId);
 					Constants.SetorUpdateOutboundTraceStateHeaderCollection(Scope, request.Headers, AbstractOboeManaged.Instance.NonTraceId, AbstractOboeManaged.Instance.TraceState);
 				}
-				Scope.Trace(TracingScope.LogLevel.Trace, 231, "HttpWebRequestInstrumentation.Prologue(): Must have context");
+				Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_PROLOGUE_ERROR, "HttpWebRequestInstrumentation.Prologue(): Must have context");
                 return;
 			}
 
@@ -133,7 +133,7 @@ namespace ValvaVio.Instrumentation
 			// Begin a new trace...
 			if (BeginTrace(request, false, ref context))
 			{
-				Scope.TraceFormat(TracingScope.LogLevel.Debug, 21, "HttpWebRequestInstrumenter.Prologue(): XTraceID={0}.", context.XTraceId);
+				Scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_CONTEXT_DEBUG, "HttpWebRequestInstrumenter.Prologue(): XTraceID={0}.", context.XTraceId);
 
 				// Store the request object so that we can extract its endpoint in CreateTraceData()...
 				if (!context.Data.ContainsKey("__this__"))
@@ -146,7 +146,7 @@ namespace ValvaVio.Instrumentation
             }
 			else
 			{
-				Scope.Trace(TracingScope.LogLevel.Error, 231, "HttpWebRequestInstrumenter.Prologue(): Failed to begin trace");
+				Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_PROLOGUE_ERROR, "HttpWebRequestInstrumenter.Prologue(): Failed to begin trace");
 			}
 		}
 
@@ -159,11 +159,11 @@ namespace ValvaVio.Instrumentation
 		/// <param name="directives">A handle providing more control over instrumentation.</param>
 		public override void Epilogue(object __this__, object[] args, object returnValue, InstrumentationDirectives directives)
 		{
-			Scope.Trace(TracingScope.LogLevel.Trace, 250, "HttpWebRequestInstrumentation.Epilogue(): Invoked.");
+			Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EPILOGUE, "HttpWebRequestInstrumentation.Epilogue(): Invoked.");
 
 			if (!AbstractOboeManaged.Instance.HasTracingContext)
 			{
-				Scope.Trace(TracingScope.LogLevel.Trace, 251, "HttpWebRequestInstrumentation.Epilogue(): Must have context");
+				Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EPILOGUE_ERROR, "HttpWebRequestInstrumentation.Epilogue(): Must have context");
 				return;
 			}
 
@@ -183,8 +183,8 @@ namespace ValvaVio.Instrumentation
                     }
                     catch (System.Exception e)
                     {
-                        Scope.Trace(TracingScope.LogLevel.Warning, 251, string.Format("HttpWebRequestInstrumenter.EndEpilogue(): copying data from HttpWebResponse exception {0} thrown", e.Message));
-                        Scope.Trace(TracingScope.LogLevel.Trace, 22, e.StackTrace);
+                        Scope.Trace(TracingScope.LogLevel.Warning, TracingScope.EVENT_ID_EPILOGUE_ERROR, string.Format("HttpWebRequestInstrumenter.EndEpilogue(): copying data from HttpWebResponse exception {0} thrown", e.Message));
+                        Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
                     }
                 }
 
@@ -194,7 +194,7 @@ namespace ValvaVio.Instrumentation
 					XTraceContext ctx = new XTraceContext(xtraceCntxt.XTraceId, webResponse.Headers[Constants.GetOutboundTraceReplyHeader()]);
 					if (!AbstractOboeManaged.Instance.SetContext(ctx))
 					{
-						Scope.Trace(TracingScope.LogLevel.Error, 113, "HttpWebRequestInstrumenter::Epilogue(): Attempting to set context has failed.");
+						Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_CONTEXT_ERROR, "HttpWebRequestInstrumenter::Epilogue(): Attempting to set context has failed.");
 					}
 				}
 			}
@@ -212,13 +212,13 @@ namespace ValvaVio.Instrumentation
 		/// </remarks>
 		public override void BeginPrologue(object __this__, object[] args, InstrumentationDirectives directives)
 		{
-			Scope.Trace(TracingScope.LogLevel.Trace, 234, "HttpWebRequestInstrumentation.BeginPrologue(): Invoked.");
+			Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_BEGIN_PROLOGUE, "HttpWebRequestInstrumentation.BeginPrologue(): Invoked.");
 
 			HttpWebRequest request = __this__ as HttpWebRequest;
 
 			// Getting T-TraceID set by an HttpModule
 			string tParentTraceID = request.Headers[_TTraceID];
-			Scope.TraceFormat(TracingScope.LogLevel.Debug, 104, "HttpWebRequestInstrumentation.BeginPrologue(): Getting T-TraceID:{0}.", tParentTraceID);
+			Scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_ENTER_ERROR, "HttpWebRequestInstrumentation.BeginPrologue(): Getting T-TraceID:{0}.", tParentTraceID);
 
 			// An incoming T-TraceID from the HttpModule takes priority over any existing context.
 			if (tParentTraceID != null && tParentTraceID != "")
@@ -229,7 +229,7 @@ namespace ValvaVio.Instrumentation
 				{
 					if (AbstractOboeManaged.Instance.HasTracingContext)
 					{
-						Scope.Trace(TracingScope.LogLevel.Debug, 104, "HttpWebRequestInstrumentation.BeginPrologue(): context needed to be destroyed");
+						Scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_ENTER_ERROR, "HttpWebRequestInstrumentation.BeginPrologue(): context needed to be destroyed");
 						AbstractOboeManaged.Instance.DestroyContext();
 					}
 					AbstractOboeManaged.Instance.NonTraceId = tParentTraceID;
@@ -239,7 +239,7 @@ namespace ValvaVio.Instrumentation
 				// The parent ID serves as both trace ID and edge ID of the new context.
 				if (!AbstractOboeManaged.Instance.SetContext(new XTraceContext(tParentTraceID, tParentTraceID)))
 				{
-					Scope.Trace(TracingScope.LogLevel.Error, 236, "HttpWebRequestInstrumentation.BeginPrologue(): Setting context has failed.");
+					Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_BEGIN_PROLOGUE_ERROR, "HttpWebRequestInstrumentation.BeginPrologue(): Setting context has failed.");
                     return;
 				}
 			}
@@ -253,7 +253,7 @@ namespace ValvaVio.Instrumentation
 						request.Headers.Add(Constants.GetOutboundTraceRequestHeader(), AbstractOboeManaged.Instance.NonTraceId);
 						Constants.SetorUpdateOutboundTraceStateHeaderCollection(Scope, request.Headers, AbstractOboeManaged.Instance.NonTraceId, AbstractOboeManaged.Instance.TraceState);
 					}
-					Scope.Trace(TracingScope.LogLevel.Trace, 113, "HttpWebRequestInstrumentation.BeginPrologue(): Must have context to trace");
+					Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_CONTEXT_ERROR, "HttpWebRequestInstrumentation.BeginPrologue(): Must have context to trace");
 					return;
 				}
 			}
@@ -269,7 +269,7 @@ namespace ValvaVio.Instrumentation
 		/// <param name="directives">A handle providing more control over instrumentation.</param>
 		public override void BeginEpilogue(object __this__, object[] args, object returnValue, InstrumentationDirectives directives)
 		{
-			Scope.Trace(TracingScope.LogLevel.Trace, 254, "HttpWebRequestInstrumenter.BeginEpilogue(): Invoked.");
+			Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_BEGIN_EPILOGUE, "HttpWebRequestInstrumenter.BeginEpilogue(): Invoked.");
 		}
 
 		/// <summary>
@@ -283,7 +283,7 @@ namespace ValvaVio.Instrumentation
 		/// </remarks>
 		public override void EndPrologue(object __this__, object[] args, InstrumentationDirectives directives)
 		{
-			Scope.Trace(TracingScope.LogLevel.Trace, 235, "HttpWebRequestInstrumenter.EndPrologue(): Invoked.");
+			Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_END_PROLOGUE, "HttpWebRequestInstrumenter.EndPrologue(): Invoked.");
         }
 
         /// <summary>
@@ -295,7 +295,7 @@ namespace ValvaVio.Instrumentation
 		/// <param name="directives">A handle providing more control over instrumentation.</param>
 		public override void EndEpilogue(object __this__, object[] args, object returnValue, InstrumentationDirectives directives)
 		{
-			Scope.Trace(TracingScope.LogLevel.Trace, 253, "HttpWebRequestInstrumenter.EndEpilogue(): Invoked.");
+			Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_END_EPILOGUE, "HttpWebRequestInstrumenter.EndEpilogue(): Invoked.");
 
 			XTraceContext context = null;
 			// The key is "<hash>:<instrumenter type>", the same second key that Prologue
@@ -318,8 +318,8 @@ namespace ValvaVio.Instrumentation
                 }
                 catch (System.Exception e)
                 {
-                    Scope.Trace(TracingScope.LogLevel.Warning, 251, string.Format("HttpWebRequestInstrumenter.EndEpilogue(): copying data from HttpWebResponse exception {0} thrown", e.Message));
-                    Scope.Trace(TracingScope.LogLevel.Trace, 22, e.StackTrace);
+                    Scope.Trace(TracingScope.LogLevel.Warning, TracingScope.EVENT_ID_EPILOGUE_ERROR, string.Format("HttpWebRequestInstrumenter.EndEpilogue(): copying data from HttpWebResponse exception {0} thrown", e.Message));
+                    Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
                 }
             }
 		}
@@ -432,7 +432,7 @@ namespace ValvaVio.Instrumentation
                 }
                 catch (System.ObjectDisposedException) // case when client doesn't handle HttpWebResponse and closes it by themselves
                 {
-                    Scope.Trace(TracingScope.LogLevel.Debug, 169, "HttpWebRequestInstrumenter::CreateTraceData(): HttpWebResponse was disposed.");
+                    Scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_CREATE_EXIT_EVENT_ERROR, "HttpWebRequestInstrumenter::CreateTraceData(): HttpWebResponse was disposed.");
                     try
                     {
                         if (context.Data.ContainsKey("HttpWebResponseData"))
@@ -442,13 +442,13 @@ namespace ValvaVio.Instrumentation
                         } 
                         else
                         {
-                            Scope.Trace(TracingScope.LogLevel.Warning, 169, "HttpWebRequestInstrumenter::CreateTraceData(): HttpWebResponse was disposed and ResponseData not found.");
+                            Scope.Trace(TracingScope.LogLevel.Warning, TracingScope.EVENT_ID_CREATE_EXIT_EVENT_ERROR, "HttpWebRequestInstrumenter::CreateTraceData(): HttpWebResponse was disposed and ResponseData not found.");
                         }
                     }
                     catch (System.Exception e)
                     {
-                        Scope.Trace(TracingScope.LogLevel.Error, 169, string.Format("HttpWebRequestInstrumenter.CreateTraceData(): set response keys from ResponseData exception {0} thrown", e.Message));
-                        Scope.Trace(TracingScope.LogLevel.Trace, 22, e.StackTrace);
+                        Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_CREATE_EXIT_EVENT_ERROR, string.Format("HttpWebRequestInstrumenter.CreateTraceData(): set response keys from ResponseData exception {0} thrown", e.Message));
+                        Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
                     }
                 }
 			}
@@ -514,19 +514,19 @@ namespace ValvaVio.Instrumentation
 		{
 			if (sender == null)
 			{
-				Scope.Trace(TracingScope.LogLevel.Error, 106, "HttpWebRequestInstrumenter::BeginTrace(): sender can not be null.");
+				Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_START_TRACE_ERROR, "HttpWebRequestInstrumenter::BeginTrace(): sender can not be null.");
 				return false;
 			}
 			List<string> kvps = CreateTraceData(sender, true, isAsync, data);
 
 			bool bIsAsync = false;
 			XTraceContext savedContext = XTraceContext.Current; 
-			Scope.Trace(TracingScope.LogLevel.Trace, 103, "HttpWebRequestInstrumenter::BeginTrace(): Invoking OboeManaged.Instance.Enter().");
+			Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_ENTER, "HttpWebRequestInstrumenter::BeginTrace(): Invoking OboeManaged.Instance.Enter().");
 			if (ShouldReportEnterEvent(sender, ref context))
 			{
 				if (!AbstractOboeManaged.Instance.Enter(LayerName, kvps, isAsync))
 				{
-					Scope.Trace(TracingScope.LogLevel.Error, 106, "HttpWebRequestInstrumenter::BeginTrace(): OboeManaged.Instance.Enter() method returned an error.");
+					Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_START_TRACE_ERROR, "HttpWebRequestInstrumenter::BeginTrace(): OboeManaged.Instance.Enter() method returned an error.");
 					return false;
 				}
 			}
@@ -570,7 +570,7 @@ namespace ValvaVio.Instrumentation
 				// edge.
 				if (bIsAsync && !XTraceContext.IsTraceIdsNotSet(savedContext) && !AbstractOboeManaged.Instance.SetContext(savedContext))
 				{
-					Scope.Trace(TracingScope.LogLevel.Error, 113, "HttpWebRequestInstrumenter::BeginTrace(); OboeManaged.Instance.SetContext() method has failed.");
+					Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_CONTEXT_ERROR, "HttpWebRequestInstrumenter::BeginTrace(); OboeManaged.Instance.SetContext() method has failed.");
 					return false;
 				}
 			}
@@ -585,7 +585,7 @@ namespace ValvaVio.Instrumentation
 		/// <param name="data">Key-Value pairs.</param>
 		public override void EndTrace(string[] hints, bool isAsync, List<string> data = null)
 		{
-			Scope.Trace(TracingScope.LogLevel.Trace, 20, "HttpWebRequestInstrumenter::EndTrace(): Invoked.");
+			Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, "HttpWebRequestInstrumenter::EndTrace(): Invoked.");
 			// Find an existing Span for hints. Keep existing Span so that it can be reported on in next iteration.
 			XTraceContext pseudoContext = null;
 			if (XTraceContextMap.TryFind(hints, out pseudoContext))
@@ -609,7 +609,7 @@ namespace ValvaVio.Instrumentation
                                 // is still removed.
                                 if (!AbstractOboeManaged.Instance.SetContext(new XTraceContext(XTraceContext.Current.XTraceId, pseudoContext.Data[_Edge] as String)))
                                 {
-                                    Scope.Trace(TracingScope.LogLevel.Error, 109, "application_Error(): Setting context has failed.");
+                                    Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_SET_CONTEXT_ERROR, "application_Error(): Setting context has failed.");
                                     return;
                                 }
 							}
@@ -642,15 +642,15 @@ namespace ValvaVio.Instrumentation
 
 						if (!AbstractOboeManaged.Instance.Leave(LayerName, kvps, ""))
 						{
-							Scope.Trace(TracingScope.LogLevel.Error, 105, "HttpWebRequestInstrumenter::EndTrace(): Invoking span.EndTrace() has failed.");
+							Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_LEAVE_ERROR, "HttpWebRequestInstrumenter::EndTrace(): Invoking span.EndTrace() has failed.");
                             
 						}
 					}
 				}
 				catch (Exception e)
 				{
-					Scope.Trace(TracingScope.LogLevel.Error, 105, string.Format("HttpWebRequestInstrumenter.EndTrace(): Failed while preparing and/or sending exit event. {0}", e.Message));
-					Scope.Trace(TracingScope.LogLevel.Trace, 22, e.StackTrace);
+					Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_LEAVE_ERROR, string.Format("HttpWebRequestInstrumenter.EndTrace(): Failed while preparing and/or sending exit event. {0}", e.Message));
+					Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
                 }
                 finally
                 {
@@ -694,7 +694,7 @@ namespace ValvaVio.Instrumentation
 				}
 				else
 				{
-					Scope.Trace(TracingScope.LogLevel.Error, 113, "HttpWebRequestInstrumenter.PersistExecutionContext(): The entry Edge is missing for the POST method.");
+					Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_CONTEXT_ERROR, "HttpWebRequestInstrumenter.PersistExecutionContext(): The entry Edge is missing for the POST method.");
 				}
 			}
 

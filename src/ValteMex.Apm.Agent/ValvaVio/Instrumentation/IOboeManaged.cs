@@ -31,7 +31,7 @@ namespace ValvaVio.Instrumentation
         /// Gets the profiling interval.
         /// </summary>
         /// <param name="profileInterval">The profiling interval.</param>
-        bool ProfilingInteval(out int profileInterval);
+        bool ProfilingInterval(out int profileInterval);
 
         /// <summary>
         /// Returns the name set through SetCustomTransactionName.

@@ -7,7 +7,7 @@ namespace ValvaVio.Instrumentation {
 
     [Instrumenter]
     public partial class ImmutableClientRuntimeAfterReceiveReplyInstrumenter : ImmutableWCFRuntimeBase {
-        private static readonly TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.ImmutableClientRuntimeAfterReceiveReplyInstrumenter", 40000);
+        private static readonly TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.ImmutableClientRuntimeAfterReceiveReplyInstrumenter", TracingScope.EVENT_ID_TYPE_IMMUTABLE_CLIENT_RUNTIME_AFTER_RECEIVE_REPLY_INSTRUMENTER);
 
         public override string LayerName {
             get { return "WCF-Client"; }
@@ -24,10 +24,10 @@ namespace ValvaVio.Instrumentation {
         /// exactly one non-null argument.
         /// </summary>
         public override void Prologue(object __this__, object[] args, InstrumentationDirectives directives) {
-            Scope.Trace(TracingScope.LogLevel.DEBUG, 230, "ImmutableClientRuntimeAfterReceiveReplyInstrumenter.Prologue(): Invoked.");
+            Scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_PROLOGUE, "ImmutableClientRuntimeAfterReceiveReplyInstrumenter.Prologue(): Invoked.");
 
             if (args == null || args.Length != 1 || args[0] == null) {
-                Scope.Trace(TracingScope.LogLevel.ERROR, 231, "ImmutableClientRuntimeAfterReceiveReplyInstrumenter::Prologue(): ProxyRPC missing.");
+                Scope.Trace(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_PROLOGUE_ERROR, "ImmutableClientRuntimeAfterReceiveReplyInstrumenter::Prologue(): ProxyRPC missing.");
                 return;
             }
 
@@ -40,7 +40,7 @@ namespace ValvaVio.Instrumentation {
         /// exits.
         /// </summary>
         protected bool LeaveEvent(string edgeID, bool async) {
-            Scope.Trace(TracingScope.LogLevel.DEBUG, 20, "ImmutableClientRuntimeAfterReceiveReplyInstrumenter.LeaveEvent(): Invoked.");
+            Scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_METHOD_TRACE, "ImmutableClientRuntimeAfterReceiveReplyInstrumenter.LeaveEvent(): Invoked.");
 
             List<string> kvps = CreateExitEvent(string.Empty);
 
@@ -53,7 +53,7 @@ namespace ValvaVio.Instrumentation {
             }
 
             if (!AbstractOboeManaged.Instance.Leave(LayerName, kvps)) {
-                Scope.TraceFormat(TracingScope.LogLevel.ERROR, 105, "ImmutableClientRuntimeAfterReceiveReplyInstrumenter.LeaveEvent() failed for X-TraceID: {0}", XTraceContext.Current.XTraceId);
+                Scope.TraceFormat(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_LEAVE_ERROR, "ImmutableClientRuntimeAfterReceiveReplyInstrumenter.LeaveEvent() failed for X-TraceID: {0}", XTraceContext.Current.XTraceId);
                 return false;
             }
 

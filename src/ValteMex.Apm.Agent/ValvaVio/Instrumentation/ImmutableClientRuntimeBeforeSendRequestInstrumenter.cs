@@ -13,7 +13,7 @@ namespace ValvaVio.Instrumentation {
     /// </summary>
     [Instrumenter]
     public class ImmutableClientRuntimeBeforeSendRequestInstrumenter : ImmutableWCFRuntimeBase {
-        private static readonly TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.ImmutableClientRuntimeBeforeSendRequestInstrumenter", 50000);
+        private static readonly TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.ImmutableClientRuntimeBeforeSendRequestInstrumenter", TracingScope.EVENT_ID_TYPE_IMMUTABLE_CLIENT_RUNTIME_BEFORE_SEND_REQUEST_INSTRUMENTER);
 
         public override string LayerName {
             get { return "WCF-Client"; }
@@ -30,11 +30,11 @@ namespace ValvaVio.Instrumentation {
         /// header and, to an HTTP endpoint, in its HTTP request header.
         /// </summary>
         public override void Prologue(object __this__, object[] args, InstrumentationDirectives directives) {
-            Scope.Trace(TracingScope.LogLevel.DEBUG, 230, "ImmutableClientRuntimeBeforeSendRequestInstrumenter.Prologue(): Invoked.");
+            Scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_PROLOGUE, "ImmutableClientRuntimeBeforeSendRequestInstrumenter.Prologue(): Invoked.");
 
             Message request = args == null || args.Length != 1 ? null : GetPropertyValue<Message>(args[0], "Request");
             if (request == null) {
-                Scope.Trace(TracingScope.LogLevel.ERROR, 231, "ImmutableClientRuntimeBeforeSendRequestInstrumenter::Prologue(): ProxyRPC missing.");
+                Scope.Trace(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_PROLOGUE_ERROR, "ImmutableClientRuntimeBeforeSendRequestInstrumenter::Prologue(): ProxyRPC missing.");
                 return;
             }
             EndpointAddress remoteAddress = GetRemoteEndPointAddress(args[0]);
@@ -58,7 +58,7 @@ namespace ValvaVio.Instrumentation {
         /// call.
         /// </summary>
         protected bool EnterEvent(string url, string action, bool async) {
-            Scope.Trace(TracingScope.LogLevel.DEBUG, 20, "ImmutableClientRuntimeBeforeSendRequestInstrumenter.EnterEvent(): Invoked.");
+            Scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_METHOD_TRACE, "ImmutableClientRuntimeBeforeSendRequestInstrumenter.EnterEvent(): Invoked.");
 
             List<string> kvps = CreateEnterEvent(url, action);
             
@@ -80,8 +80,8 @@ namespace ValvaVio.Instrumentation {
                 kvps.Add(new KeyValue("RemoteURL", rawUrl).ToString());
 
             } catch (Exception e) {
-                Scope.TraceFormat(TracingScope.LogLevel.ERROR, 104, "ImmutableClientRuntimeBeforeSendRequestInstrumenter.CreateEnterEvent(): Failed while aggregating event data. {0}", e.Message);
-                Scope.Trace(TracingScope.LogLevel.DEBUG, 22, e.StackTrace);
+                Scope.TraceFormat(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_ENTER_ERROR, "ImmutableClientRuntimeBeforeSendRequestInstrumenter.CreateEnterEvent(): Failed while aggregating event data. {0}", e.Message);
+                Scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
             }
             return kvps;
         }

@@ -9,19 +9,19 @@ namespace ValvaVio.Instrumentation {
     /// </summary>
     [Instrumenter]
     public class ImmutableClientRuntimeHandleReplyOneWayInstrumenter : ImmutableClientRuntimeAfterReceiveReplyInstrumenter {
-        private static readonly TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.ImmutableClientRuntimeHandleReplyOneWayInstrumenter", 40000);
+        private static readonly TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.ImmutableClientRuntimeHandleReplyOneWayInstrumenter", TracingScope.EVENT_ID_TYPE_IMMUTABLE_CLIENT_RUNTIME_AFTER_RECEIVE_REPLY_INSTRUMENTER);
 
         public override bool IsTargetMethod(MethodBase method) {
             return string.Format("{0}.{1}", method.DeclaringType, method.Name).Equals("System.ServiceModel.Channels.ServiceChannel.HandleReply");
         }
 
         public override void Prologue(object __this__, object[] args, InstrumentationDirectives directives) {
-            Scope.Trace(TracingScope.LogLevel.DEBUG, 230, "ImmutableClientRuntimeAfterReceiveReplyInstrumenter.Prologue(): Invoked.");
+            Scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_PROLOGUE, "ImmutableClientRuntimeAfterReceiveReplyInstrumenter.Prologue(): Invoked.");
 
             // HandleReply must provide two arguments. The first is the operation, checked for
             // IsOneWay. The second is what gets passed to ProcessExitEvent.
             if (args == null || args.Length != 2 || args[0] == null || args[1] == null) {
-                Scope.Trace(TracingScope.LogLevel.ERROR, 231, "ImmutableClientRuntimeAfterReceiveReplyInstrumenter::Prologue(): ProxyRPC missing.");
+                Scope.Trace(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_PROLOGUE_ERROR, "ImmutableClientRuntimeAfterReceiveReplyInstrumenter::Prologue(): ProxyRPC missing.");
                 return;
             }
 

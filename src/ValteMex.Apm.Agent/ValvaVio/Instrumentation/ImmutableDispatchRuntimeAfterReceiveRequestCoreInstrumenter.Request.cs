@@ -15,12 +15,12 @@ namespace ValvaVio.Instrumentation {
         /// when it is sampled. The context is kept with the message for the reply.
         /// </summary>
         public override void Prologue(object __this__, object[] args, InstrumentationDirectives directives) {
-            _scope.Trace(TracingScope.LogLevel.DEBUG, 230, "ImmutableDispatchRuntimeAfterReceiveRequestCoreInstrumenter.Prologue(): Invoked.");
+            _scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_PROLOGUE, "ImmutableDispatchRuntimeAfterReceiveRequestCoreInstrumenter.Prologue(): Invoked.");
 
             RequestContext requestContext = args == null || args.Length == 0 ? null : args[0] as RequestContext;
             Message request = requestContext == null ? null : requestContext.RequestMessage;
             if (request == null) {
-                _scope.Trace(TracingScope.LogLevel.ERROR, 231, "ImmutableDispatchRuntimeAfterReceiveRequestCoreInstrumenter::Prologue(): RequestContext missing.");
+                _scope.Trace(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_PROLOGUE_ERROR, "ImmutableDispatchRuntimeAfterReceiveRequestCoreInstrumenter::Prologue(): RequestContext missing.");
                 return;
             }
             Uri listenUri = GetListenerUri(requestContext) ?? request.Headers.To;

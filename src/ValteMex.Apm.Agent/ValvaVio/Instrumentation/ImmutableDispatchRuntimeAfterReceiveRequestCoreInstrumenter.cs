@@ -12,7 +12,7 @@ namespace ValvaVio.Instrumentation {
         /// <summary>
         /// Service-side entry point, hooked on ChannelHandler.HandleRequest.
         /// </summary>
-        private static TracingScope _scope = new TracingScope("ValvaVio.Instrumentation.ImmutableDispatchRuntimeAfterReceiveRequestCoreInstrumenter", 60000);
+        private static TracingScope _scope = new TracingScope("ValvaVio.Instrumentation.ImmutableDispatchRuntimeAfterReceiveRequestCoreInstrumenter", TracingScope.EVENT_ID_TYPE_IMMUTABLE_DISPATCH_RUNTIME_AFTER_RECEIVE_REQUEST_CORE_INSTRUMENTER);
         private static int _channelContextNotSupported = 0;
 
         public override string LayerName {
@@ -29,7 +29,7 @@ namespace ValvaVio.Instrumentation {
         /// started with.
         /// </summary>
         protected bool BeginTrace(List<string> traceEventKeys, ref XTraceContext context, string url, string action) {
-            _scope.Trace(TracingScope.LogLevel.DEBUG, 20, "ImmutableDispatchRuntimeAfterReceiveRequestCoreInstrumenter.BeginTrace(): Invoked.");
+            _scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_METHOD_TRACE, "ImmutableDispatchRuntimeAfterReceiveRequestCoreInstrumenter.BeginTrace(): Invoked.");
 
             CreateEnterEvent(traceEventKeys, url, action);
             
@@ -52,7 +52,7 @@ namespace ValvaVio.Instrumentation {
             List<string> traceEventKeys = new List<string>();
             // The sampling decision is made from the URL alone. The other inputs are empty.
             if (!ShouldTrace(traceEventKeys, string.Empty, string.Empty, string.Empty, url, out isTraceSampled, out xtraceID)) {
-                _scope.Trace(TracingScope.LogLevel.INFO, 30, "ImmutableDispatchRuntimeAfterReceiveRequestCoreInstrumenter.HandleNewRequestTrace(): Not tracing this request.");
+                _scope.Trace(TracingScope.LogLevel.INFO, TracingScope.EVENT_ID_NOT_TRACING_REQUEST, "ImmutableDispatchRuntimeAfterReceiveRequestCoreInstrumenter.HandleNewRequestTrace(): Not tracing this request.");
                 // When the request is not traced, the id is still written into the message header
                 // so the trace can continue downstream.
                 PersistHeader(request, xtraceID);
@@ -62,7 +62,7 @@ namespace ValvaVio.Instrumentation {
             CreateEnterEvent(traceEventKeys, url, request.Headers.Action);
 
             if (!AbstractOboeManaged.Instance.StartTrace(LayerName, traceEventKeys)) {
-                _scope.TraceFormat(TracingScope.LogLevel.ERROR, 106, "ImmutableDispatchRuntimeAfterReceiveRequestCoreInstrumenter.HandleNewRequestTrace():Starting a trace for WCF request failed: {0}", url);
+                _scope.TraceFormat(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_START_TRACE_ERROR, "ImmutableDispatchRuntimeAfterReceiveRequestCoreInstrumenter.HandleNewRequestTrace():Starting a trace for WCF request failed: {0}", url);
                 return;
             }
 
@@ -77,8 +77,8 @@ namespace ValvaVio.Instrumentation {
                 kvps.Add(new KeyValue("Request-Orig-URI", rawUrl).ToString());
 
             } catch (Exception e) {
-                _scope.TraceFormat(TracingScope.LogLevel.ERROR, 168, "ImmutableDispatchRuntimeAfterReceiveRequestCoreInstrumenter.CreateEnterEvent(): Failed while aggregating event data. {0}", e.Message);
-                _scope.Trace(TracingScope.LogLevel.DEBUG, 22, e.StackTrace);
+                _scope.TraceFormat(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_CREATE_EVENT_ERROR, "ImmutableDispatchRuntimeAfterReceiveRequestCoreInstrumenter.CreateEnterEvent(): Failed while aggregating event data. {0}", e.Message);
+                _scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
             }
         }
 

@@ -15,7 +15,7 @@ namespace ValvaVio.Instrumentation
         /// <summary>
         /// Scope used for every diagnostic message this instrumenter writes.
         /// </summary>
-        private static TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter", 70000);
+        private static TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter", TracingScope.EVENT_ID_TYPE_IMMUTABLE_DISPATCH_RUNTIME_BEFORE_SEND_REPLY_CORE_INSTRUMENTER);
         public override string LayerName { get { return "WCF-Service"; } }
 
         /// <summary>
@@ -29,12 +29,12 @@ namespace ValvaVio.Instrumentation
 
         public override void Prologue(object __this__, object[] args, InstrumentationDirectives directives)
         {
-            Scope.Trace(TracingScope.LogLevel.Debug, 230, "ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter.Prologue(): Invoked.");
+            Scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_PROLOGUE, "ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter.Prologue(): Invoked.");
             // The instrumented method is expected to take exactly one non-null argument; anything
             // else leaves the reply untouched.
             if (args == null || args.Length != 1 || args[0] == null)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 231, "ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter::Prologue(): ProxyRPC missing.");
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_PROLOGUE_ERROR, "ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter::Prologue(): ProxyRPC missing.");
                 return;
             }
 
@@ -52,7 +52,7 @@ namespace ValvaVio.Instrumentation
             Message request = GetPropertyValue<Message>(messageRpc, "Request");
             if (request == null)
             {
-                Scope.Trace(TracingScope.LogLevel.Error, 231, "ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter::ProcessWCFServiceReply(): Request missing from MessageRpc.");
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_PROLOGUE_ERROR, "ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter::ProcessWCFServiceReply(): Request missing from MessageRpc.");
                 return;
             }
             string transactionName = request.Headers.Action;
@@ -96,7 +96,7 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception e)
             {
-                Scope.TraceFormat(TracingScope.LogLevel.Error, 305,
+                Scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_APPEND_HEADERS_ERROR,
                     "ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter::PersistReplyHeader(): Failed to add X-TraceID {0} to message headers. Error: {1}.",
                     xTraceId, e.Message);
             }
@@ -128,7 +128,7 @@ namespace ValvaVio.Instrumentation
         /// <param name="transactionName">transaction name reported with the exit event</param>
         protected bool EndTrace(Message request, string transactionName)
         {
-            Scope.Trace(TracingScope.LogLevel.Debug, 20, "ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter.EndTrace(): Invoked.");
+            Scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_TRACE, "ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter.EndTrace(): Invoked.");
             // A missing header leaves traceHeader empty, which skips the map lookup below.
             var idx = request.Headers.FindHeader(Edge, SoapNameSpace);
             string traceHeader = string.Empty;
@@ -142,7 +142,7 @@ namespace ValvaVio.Instrumentation
             // the checks below.
             if (!string.IsNullOrEmpty(traceHeader) && !XTraceContextMap.TryFind(new string[] { traceHeader }, out incomingCtxt))
             {
-                Scope.Trace(TracingScope.LogLevel.Warn, 108, "ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter.EndTrace(): Hmmm, We shouldn't have hit this point.");
+                Scope.Trace(TracingScope.LogLevel.Warn, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_END_TRACE_ERROR, "ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter.EndTrace(): Hmmm, We shouldn't have hit this point.");
             }
 
             // when no trace id is set in TLS, 
@@ -155,7 +155,7 @@ namespace ValvaVio.Instrumentation
                 if (string.IsNullOrEmpty(traceHeader) || XTraceContext.IsTraceIdsNotSet(incomingCtxt) ||
                 !AbstractOboeManaged.Instance.SetContext(new XTraceContext(incomingCtxt.XTraceId, incomingCtxt.EdgeId)))
                 {
-                    Scope.Trace(TracingScope.LogLevel.Warn, 108, "ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter.EndTrace(): Hmmm, We shouldn't have hit this point.");
+                    Scope.Trace(TracingScope.LogLevel.Warn, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_END_TRACE_ERROR, "ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter.EndTrace(): Hmmm, We shouldn't have hit this point.");
                     RemoveContextFromDictionary(traceHeader);
                     return false; // something went wrong, better return
                 }
@@ -173,7 +173,7 @@ namespace ValvaVio.Instrumentation
 
             if (!AbstractOboeManaged.Instance.EndTrace(LayerName, exitKVs, false, false))
             {
-                Scope.TraceFormat(TracingScope.LogLevel.Error, 108, 
+                Scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_END_TRACE_ERROR, 
                     "ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter.EndTrace(): OboeManaged.Instance.EndTrace() failed for X-TraceID: {0}",
                     XTraceContext.Current.XTraceId);
                 return false;
@@ -192,13 +192,13 @@ namespace ValvaVio.Instrumentation
                 // An empty key means nothing was stored for this request.
                 if (!string.IsNullOrEmpty(key) && !XTraceContextMap.TryRemove(new string[] { key }))
                 {
-                    Scope.TraceFormat(TracingScope.LogLevel.Error, 113, "ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter.RemoveContextFromDictionary(): Unable to remove trace X-TraceID:{0} from dictionary", key);
+                    Scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_CONTEXT_ERROR, "ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter.RemoveContextFromDictionary(): Unable to remove trace X-TraceID:{0} from dictionary", key);
                 }
             }
             catch (Exception ex)
             {
-                Scope.TraceFormat(TracingScope.LogLevel.Error, 113, "ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter.RemoveContextFromDictionary(): An error has occured while removing context from dictionary. {0}", ex.Message);
-                Scope.Trace(TracingScope.LogLevel.Debug, 22, ex.StackTrace);
+                Scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_CONTEXT_ERROR, "ImmutableDispatchRuntimeBeforeSendReplyCoreInstrumenter.RemoveContextFromDictionary(): An error has occured while removing context from dictionary. {0}", ex.Message);
+                Scope.Trace(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
         }
     }

@@ -31,7 +31,7 @@ namespace ValvaVio.Instrumentation {
         /// The same scope name is used for every log line written by the helpers in this base
         /// class.
         /// </summary>
-        private static readonly TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.ImmutableWCFRuntimeBase", 30000);
+        private static readonly TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.ImmutableWCFRuntimeBase", TracingScope.EVENT_ID_TYPE_IMMUTABLE_WCF_RUNTIME_BASE);
         
         public override string LayerName {
             get { return "WCF"; }
@@ -61,8 +61,8 @@ namespace ValvaVio.Instrumentation {
                     kvps.Add(new KeyValue("TransactionName", transactionName).ToString()); // Default Transaction Name
                 }
             } catch (Exception e) {
-                Scope.TraceFormat(TracingScope.LogLevel.ERROR, 169, "ImmutableWCFRuntimeBase.CreateExitEvent(): Failed while aggregating event data. {0}", e.Message);
-                Scope.Trace(TracingScope.LogLevel.DEBUG, 22, e.StackTrace);
+                Scope.TraceFormat(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_CREATE_EXIT_EVENT_ERROR, "ImmutableWCFRuntimeBase.CreateExitEvent(): Failed while aggregating event data. {0}", e.Message);
+                Scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
             }
 
             return kvps;
@@ -133,8 +133,8 @@ namespace ValvaVio.Instrumentation {
                         value = propInfo.GetValue(instance, new object[] { indexArg });
                     }
                 } catch (Exception e) {
-                    Scope.Trace(TracingScope.LogLevel.ERROR, 162, string.Format("ImmutableWCFRuntimeBase::GetIndexer(): Failed while getting this[string] indexer value using reflection (indexerName={0}). [{1}]", indexerName, e.Message));
-                    Scope.Trace(TracingScope.LogLevel.DEBUG, 22, e.StackTrace);
+                    Scope.Trace(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_PROPERTY_VALUE_REFLECTION_ERROR, string.Format("ImmutableWCFRuntimeBase::GetIndexer(): Failed while getting this[string] indexer value using reflection (indexerName={0}). [{1}]", indexerName, e.Message));
+                    Scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
                 }
             }
 
@@ -158,8 +158,8 @@ namespace ValvaVio.Instrumentation {
                 } catch (Exception e) {
                     // The log text says GetProperty while the method reads a field. Search the
                     // logs for that text when tracing field lookups.
-                    Scope.Trace(TracingScope.LogLevel.ERROR, 162, string.Format("ImmutableWCFRuntimeBase::GetProperty(): Failed while getting property value using reflection (propertyName={0}). [{1}]", propertyName, e.Message));
-                    Scope.Trace(TracingScope.LogLevel.DEBUG, 22, e.StackTrace);
+                    Scope.Trace(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_PROPERTY_VALUE_REFLECTION_ERROR, string.Format("ImmutableWCFRuntimeBase::GetProperty(): Failed while getting property value using reflection (propertyName={0}). [{1}]", propertyName, e.Message));
+                    Scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
                 }
             }
 
@@ -181,8 +181,8 @@ namespace ValvaVio.Instrumentation {
                         value = propInfo.GetValue(instance,null);
                     }
                 } catch (Exception e) {
-                    Scope.Trace(TracingScope.LogLevel.ERROR, 212, string.Format("ImmutableWCFRuntimeBase::GetProperty(): Failed while getting property value using reflection (propertyName={0}). [{1}]", propertyName, e.Message));
-                    Scope.Trace(TracingScope.LogLevel.DEBUG, 22, e.StackTrace);
+                    Scope.Trace(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_INSTRUMENTER_GET_PROPERTY_ERROR, string.Format("ImmutableWCFRuntimeBase::GetProperty(): Failed while getting property value using reflection (propertyName={0}). [{1}]", propertyName, e.Message));
+                    Scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
                 }
             }
 
@@ -210,8 +210,8 @@ namespace ValvaVio.Instrumentation {
                         result = methodInfo.Invoke(instance, args);
                     }
                 } catch (Exception e) {
-                    Scope.Trace(TracingScope.LogLevel.ERROR, 170, string.Format("ImmutableWCFRuntimeBase::Invoke(): Failed while invoking method using reflection (methodName={0}). [{1}]", methodName, e.Message));
-                    Scope.Trace(TracingScope.LogLevel.DEBUG, 22, e.StackTrace);
+                    Scope.Trace(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_INVOKE_ERROR, string.Format("ImmutableWCFRuntimeBase::Invoke(): Failed while invoking method using reflection (methodName={0}). [{1}]", methodName, e.Message));
+                    Scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
                 }
             }
 

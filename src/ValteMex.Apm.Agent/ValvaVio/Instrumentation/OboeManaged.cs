@@ -118,7 +118,7 @@ namespace ValvaVio.Instrumentation
             return true;
         }
 
-        public bool ProfilingInteval(out int profileInterval)
+        public bool ProfilingInterval(out int profileInterval)
         {
             oboe.Reporter reporter = _reporter;
             profileInterval = reporter == null ? 0 : reporter.ProfilingInterval;

@@ -10,7 +10,7 @@ using ValteMex.Agent;
 
 namespace ValvaVio.Instrumentation
 {
-    // A basic profiler that samples based on a timer and agregates the result.
+    // A basic profiler that samples based on a timer and aggregates the result.
 
     public class ProfilerService
     {
@@ -31,17 +31,17 @@ namespace ValvaVio.Instrumentation
         private const int SNAP_SHOT_RESULT_SUSPENDED = 2; // THREAD_SUSPENDED
         private const int SNAP_SHOT_RESULT_UNMANAGED = 4; // FUNCTION_NOMANAGED_CODE
         private const int SNAP_SHOT_RESULT_UNSAFE = 5; // FUNCTION_SNAPSHOT_UNSAFE
-        private const double FUNCTION_UNMANGED = -4;
+        private const double FUNCTION_UNMANAGED = -4;
         private const double FUNCTION_SNAPSHOT_UNSAFE = -5;
 
         private static Thread _sampleProfiler;
-        internal static TracingScope Scope = new TracingScope(InstallerConstants.OpenTelemetry ? "Instrumentation.ProfilerService" : "ValvaVio.Instrumentation.ProfilerService", 410000);
+        internal static TracingScope Scope = new TracingScope(InstallerConstants.OpenTelemetry ? "Instrumentation.ProfilerService" : "ValvaVio.Instrumentation.ProfilerService", TracingScope.EVENT_ID_TYPE_PROFILE_SERVICE);
 
         private static int _localSampleInterval = 0; // interval between thread sampling
         private static int _remoteSampleInterval = -1; // remote set value
         private static int _activeProfileCount = -1;
 
-        private const int SUSPENDED_THREAD_ID = 0; // threadid used for suspened profile spans
+        private const int SUSPENDED_THREAD_ID = 0; // threadid used for suspended profile spans
         private const int MAX_REPORTED_FRAME_DEPTH = 400;
         private const int MAX_FUNCTION_IDS = 500;
         private static DateTime _lastSettingsCheck = DateTime.MinValue;
@@ -117,7 +117,7 @@ namespace ValvaVio.Instrumentation
                 if (_lastSettingsCheck.Add(new TimeSpan(0, 0, 0, SETTING_CHECK_INTERVAL)) < DateTime.UtcNow)
                 {
                     int remoteValue;
-                    bool remoteFound = AbstractOboeManaged.Instance.ProfilingInteval(out remoteValue);
+                    bool remoteFound = AbstractOboeManaged.Instance.ProfilingInterval(out remoteValue);
                     _lastSettingsCheck = DateTime.UtcNow;
                     if (remoteFound)
                     {
@@ -378,11 +378,10 @@ namespace ValvaVio.Instrumentation
                                         if (result == SNAP_SHOT_RESULT_UNMANAGED || result == SNAP_SHOT_RESULT_UNSAFE)
                                         {
                                             List<function_info_t> noStackTrace = new List<function_info_t>();
-                                            function_info_t noStack;
-                                            noStack = new function_info_t();
+                                            function_info_t noStack = new function_info_t();
                                             if (result == SNAP_SHOT_RESULT_UNMANAGED)
                                             {
-                                                noStack.FunctionId = FUNCTION_UNMANGED;
+                                                noStack.FunctionId = FUNCTION_UNMANAGED;
                                             }
                                             else
                                             {
@@ -420,15 +419,15 @@ namespace ValvaVio.Instrumentation
                         List<function_info_t> notFoundIds = new List<function_info_t>();
                         List<double> notFoundIdCheck = new List<double>();
 
-                        foreach (function_info_t unkownFunctionName in unknownFunctionNames)
+                        foreach (function_info_t unknownFunctionName in unknownFunctionNames)
                         {
 
                             // notFoundIdCheck stops the same id from being requested twice when it
                             // appears in several stacks.
-                            if (!_functionIds.ContainsKey(unkownFunctionName.FunctionId) && !notFoundIdCheck.Contains(unkownFunctionName.FunctionId))
+                            if (!_functionIds.ContainsKey(unknownFunctionName.FunctionId) && !notFoundIdCheck.Contains(unknownFunctionName.FunctionId))
                             {
-                                notFoundIds.Add(unkownFunctionName);
-                                notFoundIdCheck.Add(unkownFunctionName.FunctionId);
+                                notFoundIds.Add(unknownFunctionName);
+                                notFoundIdCheck.Add(unknownFunctionName.FunctionId);
                             }
                         }
 
@@ -555,9 +554,9 @@ namespace ValvaVio.Instrumentation
                                                         // Copies the innermost i+1 frames, which are the
                                                         // ones entered since the previous sample.
                                                         function_info_t[] newStackTrace = stackTrace.ToArray();
-                                                        function_info_t[] FramesEntered = new function_info_t[i + 1];
-                                                        Array.Copy(newStackTrace, FramesEntered, (FramesEntered.Length));
-                                                        exitStackFrame = new List<function_info_t>(FramesEntered);
+                                                        function_info_t[] framesEntered = new function_info_t[i + 1];
+                                                        Array.Copy(newStackTrace, framesEntered, framesEntered.Length);
+                                                        exitStackFrame = new List<function_info_t>(framesEntered);
                                                     }
                                                     else
                                                     {
@@ -578,20 +577,20 @@ namespace ValvaVio.Instrumentation
                                                     callAttributes.Add(new KeyValue("Timestamp_u", fullProfileSpan.SnapshotTime.ToString()).ToString());
                                                     callAttributes.Add(new KeyValue("TID", fullProfileSpan.ThreadId.ToString()).ToString());
                                                     callAttributes.Add(new KeyValue("AotraceId", aoTraceId.ToString()).ToString());
-                                                    callAttributes.Add(new KeyValue("FramesCount", (fullProfileSpan.Functions.Count).ToString()).ToString());
-                                                    callAttributes.Add(new KeyValue("FramesExited", (numberExitCalls).ToString()).ToString());
+                                                    callAttributes.Add(new KeyValue("FramesCount", fullProfileSpan.Functions.Count.ToString()).ToString());
+                                                    callAttributes.Add(new KeyValue("FramesExited", numberExitCalls.ToString()).ToString());
                                                     // IntervalWait records how many milliseconds the
                                                     // previous cycle overran the interval.
                                                     if (waittime > 0)
                                                     {
-                                                        callAttributes.Add(new KeyValue("IntervalWait", (waittime).ToString()).ToString());
+                                                        callAttributes.Add(new KeyValue("IntervalWait", waittime.ToString()).ToString());
                                                     }
 
                                                     if (exitStackFrame != null)
                                                     {
                                                         foreach (function_info_t exitFrame in exitStackFrame)
                                                         {
-                                                            if (exitFrame.FunctionId == FUNCTION_UNMANGED)
+                                                            if (exitFrame.FunctionId == FUNCTION_UNMANAGED)
                                                             {
                                                                 stackframes.Add(new KeyValue("UNMANAGED CODE", String.Empty).ToString());
                                                             }
@@ -691,8 +690,8 @@ namespace ValvaVio.Instrumentation
                         }
                         else if (waitms < 0)
                         {
-                            // can happen under load..if this is permentant the profiling time should be increased
-                            waittime = (int)(waitms * -1);
+                            // can happen under load..if this is permanent the profiling time should be increased
+                            waittime = waitms * -1;
                             Scope.TraceFormat(TracingScope.LogLevel.Debug, 0, "Profiler interval extra wait time: {0}.", waittime);
                         }
                     }

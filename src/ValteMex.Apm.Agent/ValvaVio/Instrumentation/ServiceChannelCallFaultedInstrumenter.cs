@@ -29,7 +29,7 @@ namespace ValvaVio.Instrumentation {
         /// </summary>
         public override void Epilogue(object __this__, object[] args, object returnValue, InstrumentationDirectives directives) {
             if (__this__ == null) {
-                Scope.Trace(TracingScope.LogLevel.ERROR, 231, "ServiceChannelCallFaultedInstrumenter::Epilogue(): ProxyRPC missing.");
+                Scope.Trace(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_PROLOGUE_ERROR, "ServiceChannelCallFaultedInstrumenter::Epilogue(): ProxyRPC missing.");
                 return;
             }
 
@@ -44,7 +44,7 @@ namespace ValvaVio.Instrumentation {
                     // HTTP request instrumentation, and recording them again would give a second
                     // exit event.
                     if (eAddress.Uri.Scheme == Uri.UriSchemeHttp || eAddress.Uri.Scheme == Uri.UriSchemeHttps) {
-                        Scope.Trace(TracingScope.LogLevel.DEBUG, 230, "ServiceChannelCallFaultedInstrumenter::Epilogue(): Http(s) is handled through HttpWebRequestStreamInstrumenter.");
+                        Scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_PROLOGUE, "ServiceChannelCallFaultedInstrumenter::Epilogue(): Http(s) is handled through HttpWebRequestStreamInstrumenter.");
                         return;
                     }
                 }
@@ -67,7 +67,7 @@ namespace ValvaVio.Instrumentation {
             }
 
             if (!LeaveEvent(LayerName)) {
-                Scope.Trace(TracingScope.LogLevel.ERROR, 231, "ServiceChannelCallFaultedInstrumenter::Prologue(): Failed to create and exit event.");
+                Scope.Trace(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_PROLOGUE_ERROR, "ServiceChannelCallFaultedInstrumenter::Prologue(): Failed to create and exit event.");
             }
         }
         public override void Prologue(object __this__, object[] args, InstrumentationDirectives directives) { }
@@ -76,13 +76,13 @@ namespace ValvaVio.Instrumentation {
         /// Writes an exit event with Spec=error and no transaction name.
         /// </summary>
         protected bool LeaveEvent(string layerName) {
-            Scope.Trace(TracingScope.LogLevel.DEBUG, 20, "ServiceChannelCallFaultedInstrumenter.LeaveEvent(): Invoked.");
+            Scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_METHOD_TRACE, "ServiceChannelCallFaultedInstrumenter.LeaveEvent(): Invoked.");
 
             List<string> kvps = CreateExitEvent(string.Empty);
             kvps.Add(new KeyValue("Spec", "error").ToString());
             
             if (!AbstractOboeManaged.Instance.Leave(layerName, kvps)) {
-                Scope.TraceFormat(TracingScope.LogLevel.ERROR, 105, "ServiceChannelCallFaultedInstrumenter.LeaveEvent() failed for X-TraceID: {0}", XTraceContext.Current.XTraceId);
+                Scope.TraceFormat(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_LEAVE_ERROR, "ServiceChannelCallFaultedInstrumenter.LeaveEvent() failed for X-TraceID: {0}", XTraceContext.Current.XTraceId);
                 return false;
             }
 

@@ -15,7 +15,7 @@ using ValvaVio.Instrumentation;
 namespace ValvaVio.Instrumentation {
     [Instrumenter]
     public class TaskInstrumenter : InstrumentedMethodBase {
-        private static TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.TaskInstrumenter", 230000);
+        private static TracingScope Scope = new TracingScope("ValvaVio.Instrumentation.TaskInstrumenter", TracingScope.EVENT_ID_TYPE_TASK_INSTRUMENTER);
         private static string _LayerName = "TPL";
         /// <summary>
         /// Whether this thread's last Prologue sent its Enter event; Epilogue leaves only then.
@@ -32,16 +32,16 @@ namespace ValvaVio.Instrumentation {
         #region InstrumentedMethodBase Members
 
         public override bool IsTargetMethod(MethodBase method) {
-            Scope.Trace(TracingScope.LogLevel.Trace, 20, "TaskInstrumenter.IsTargetMethod(): Invoked.");
+            Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, "TaskInstrumenter.IsTargetMethod(): Invoked.");
             ParameterInfo[] paramInfos = method.GetParameters();
             // Only Task constructors match, whatever their overload.
             bool isTarget = String.Format("{0}.{1}", method.ReflectedType.ToString(), method.Name).Equals("System.Threading.Tasks.Task..ctor");
-            Scope.Trace(TracingScope.LogLevel.Trace, 201, String.Format("IsTargetMethod/: {0}.{1}={2}", method.ReflectedType.ToString(), method.Name, isTarget));
+            Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_IS_TARGET_METHOD, String.Format("IsTargetMethod/: {0}.{1}={2}", method.ReflectedType.ToString(), method.Name, isTarget));
             return isTarget;
         }
 
         public override void Prologue(object __this__, object[] args, InstrumentationDirectives directives) {
-            Scope.Trace(TracingScope.LogLevel.Trace, 230, string.Format("TaskInstrumenter.Prologue(): Invoked. TID={0}", Thread.CurrentThread.ManagedThreadId));
+            Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_PROLOGUE, string.Format("TaskInstrumenter.Prologue(): Invoked. TID={0}", Thread.CurrentThread.ManagedThreadId));
 
             bool eventSent = false;
             if (OboeInit.TPLTracing) {
@@ -68,9 +68,9 @@ namespace ValvaVio.Instrumentation {
                     // Indices 0 and 1 must both be listed, otherwise the replaced delegate and
                     // state are not passed on to the constructor.
                     directives.ModifiedArguments.AddRange(new int[] { 0, 1 });
-                    Scope.Trace(TracingScope.LogLevel.Trace, 230, "TaskInstrumenter.Prologue(): MITM=True.");
+                    Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_PROLOGUE, "TaskInstrumenter.Prologue(): MITM=True.");
                 } else {
-                    Scope.Trace(TracingScope.LogLevel.Error, 231, String.Format("TaskInstrumenter.Prologue(): Failed to restore context. XTrace={0}.", caller != null ? caller.XTraceId : null));
+                    Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_PROLOGUE_ERROR, String.Format("TaskInstrumenter.Prologue(): Failed to restore context. XTrace={0}.", caller != null ? caller.XTraceId : null));
                 }
             }
 
@@ -99,14 +99,14 @@ namespace ValvaVio.Instrumentation {
                 // A false return from Enter is logged, and eventSent stays false so no Leave
                 // follows.
                 if (!OboeManaged.Instance.Enter(layerName, infoKVs)) {
-                    Scope.Trace(TracingScope.LogLevel.Error, 104, "TaskInstrumenter.TryEnterEvent(): Failed to report Enter event.");
+                    Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_ENTER_ERROR, "TaskInstrumenter.TryEnterEvent(): Failed to report Enter event.");
                 } else {
                     eventSent = true;
                 }
             }
             catch (Exception ex) {
-                Scope.Trace(TracingScope.LogLevel.Error, 104, String.Format("TaskInstrumenter.TryEnterEvent(): Failed. {0}.", ex.Message));
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_ENTER_ERROR, String.Format("TaskInstrumenter.TryEnterEvent(): Failed. {0}.", ex.Message));
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
         }
 
@@ -117,19 +117,19 @@ namespace ValvaVio.Instrumentation {
         private static void TryLeaveEvent(string layerName) {
             try {
                 if (!OboeManaged.Instance.Leave(layerName, new List<string>())) {
-                    Scope.Trace(TracingScope.LogLevel.Error, 105, "TaskInstrumenter.TryLeaveEvent(): Failed to report Leave event.");
+                    Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_LEAVE_ERROR, "TaskInstrumenter.TryLeaveEvent(): Failed to report Leave event.");
                 }
             }
             catch (Exception ex) {
-                Scope.Trace(TracingScope.LogLevel.Error, 105, String.Format("TaskInstrumenter.TryLeaveEvent(): Failed. {0}.", ex.Message));
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_LEAVE_ERROR, String.Format("TaskInstrumenter.TryLeaveEvent(): Failed. {0}.", ex.Message));
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
         }
 
         [HideMethodInBacktrace]
         public static void MethodInTheMiddle(Object state) {
             try {
-                Scope.Trace(TracingScope.LogLevel.Trace, 20, "TaskInstrumenter.MethodInTheMiddle(): Invoked.");
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_METHOD_TRACE, "TaskInstrumenter.MethodInTheMiddle(): Invoked.");
             }
             catch (Exception) { } //guard against no config
             bool eventSent = false;
@@ -149,8 +149,8 @@ namespace ValvaVio.Instrumentation {
                     }
                 }
                 catch (Exception ex) {
-                    Scope.Trace(TracingScope.LogLevel.Error, 165, String.Format("TaskInstrumenter.MethodInTheMiddle(): Failed to restore context. {0}", ex.Message));
-                    Scope.Trace(TracingScope.LogLevel.Trace, 22, ex.StackTrace);
+                    Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_RESTORE_CONTEXT_ERROR, String.Format("TaskInstrumenter.MethodInTheMiddle(): Failed to restore context. {0}", ex.Message));
+                    Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
                     // Returning here still runs the finally block below, so the original action is
                     // invoked even when the context could not be restored.
                     return;
@@ -159,7 +159,7 @@ namespace ValvaVio.Instrumentation {
                         (wrapper.Method as Action<object>).Invoke(wrapper.Argument);
                     }
                     catch (Exception ex) {
-                        Scope.Trace(TracingScope.LogLevel.Error, 167, String.Format("TaskInstrumenter.MethodInTheMiddle(): Failed while invoking the original Action. {0}", ex.Message));
+                        Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_INVOKE_ACTION_CONTEXT_ERROR, String.Format("TaskInstrumenter.MethodInTheMiddle(): Failed while invoking the original Action. {0}", ex.Message));
                         List<string> infoKVs = new List<string> { new KeyValue("ErrorClass", ex.GetType().Name).ToString(), new KeyValue("ErrorMsg", ex.Message).ToString(), new KeyValue("Backtrace", ex.StackTrace).ToString() };
                         // The error is reported while the restored context is still set, before
                         // the inner finally destroys it.
@@ -185,7 +185,7 @@ namespace ValvaVio.Instrumentation {
 
 
         public override void Epilogue(object __this__, object[] args, object returnValue, InstrumentationDirectives directives) {
-            Scope.Trace(TracingScope.LogLevel.Trace, 250, "TaskInstrumenter.Epilogue(): Invoked.");
+            Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EPILOGUE, "TaskInstrumenter.Epilogue(): Invoked.");
             if (OboeInit.TPLTracing && _enterSent) {
                 // This closes the TPL layer that the prologue opened, only when its Enter was sent.
                 TryLeaveEvent(_LayerName);

@@ -31,11 +31,11 @@ namespace oboe.managed {
         /// Trace messages from this class are tagged with this scope name and numeric identifier;
         /// the small integers passed to each trace call distinguish the call sites.
         /// </summary>
-        private static TracingScope Scope = new TracingScope("oboe.managed.span", 260000);
+        private static TracingScope Scope = new TracingScope("oboe.managed.span", TracingScope.EVENT_ID_TYPE_OBOE_MANAGED_SPAN);
 
         [SecuritySafeCritical]
         public static bool Error(String layer, Exception e) {
-            Scope.TraceFormat(TracingScope.LogLevel.Debug, 20, "Oboe.Managed.span.Error(): Invoked. LayerName={0}", layer ?? string.Empty);
+            Scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_TRACE, "Oboe.Managed.span.Error(): Invoked. LayerName={0}", layer ?? string.Empty);
 
             List<string> list = new List<string>();
             KeyValue kv;
@@ -51,10 +51,10 @@ namespace oboe.managed {
             // backtrace entry when one was added.
             Backtrace.SetBackTraceError(list, 2, e.StackTrace);
 
-            Scope.TraceFormat(TracingScope.LogLevel.Debug, 21, "! error({0})", list[list.Count - 1]);
+            Scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_METHOD_CONTEXT_DEBUG, "! error({0})", list[list.Count - 1]);
 
             if (!AbstractOboeManaged.Instance.ReportError(layer ?? string.Empty, list)) {
-                Scope.Trace(TracingScope.LogLevel.Error, 115,
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_REPORT_ERROR_ERROR,
                         "OboeManaged.Instance.ReportError() returned error.");
                 return false;
             }
@@ -67,21 +67,21 @@ namespace oboe.managed {
         [SecuritySafeCritical]
         [HideMethodInBacktrace]
         public static void GenericPrologue(uint methodID, object sender, object[] args, InstrumentationDirectives directives) {
-            Scope.Trace(TracingScope.LogLevel.Trace, 230, "GenericPrologue");
+            Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_PROLOGUE, "GenericPrologue");
 
             try {
                 InvocationModes mode;
                 MethodBase methodInfo;
                 InstrumentedMethodBase instrumenter = Instrumenters.CreateInstance(methodID, out mode, out methodInfo) as InstrumentedMethodBase;
                 if (instrumenter == null) {
-                    Scope.TraceFormat(TracingScope.LogLevel.Error, 231, "Prologue: Cannot find instrumenter for method id {0}", methodID);
+                    Scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_PROLOGUE_ERROR, "Prologue: Cannot find instrumenter for method id {0}", methodID);
                     return;
                 }
 
                 // Instrumenters that depend on the native library are skipped until initialization
                 // has been sent; others run regardless.
                 if (instrumenter.MustHaveOboeInitialized && !ValvaVio.Agent.OboeInit.InitSent()) {
-                    Scope.TraceFormat(TracingScope.LogLevel.Debug, 231, "Prologue: APM library isn't initialized, method is not bieng instrumented.");
+                    Scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_PROLOGUE_ERROR, "Prologue: APM library isn't initialized, method is not bieng instrumented.");
                     return;
                 }
 
@@ -92,12 +92,12 @@ namespace oboe.managed {
                 // Context and trace-id checks apply only to instrumenters that request them, so an
                 // instrumenter with neither flag runs even when nothing is being traced.
                 if (instrumenter.MustHaveContext && !isContext) {
-                    Scope.TraceFormat(TracingScope.LogLevel.Debug, 231, "Prologue: XTraceContext is null: {0}",
+                    Scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_PROLOGUE_ERROR, "Prologue: XTraceContext is null: {0}",
                         !XTraceContext.IsTraceIdsNotSet( XTraceContext.Current) ? "X-Trace: "+ XTraceContext.Current.XTraceId+  " Edge: " + XTraceContext.Current.EdgeId : string.Empty);
                     return;
                 }
                 if (instrumenter.MustHaveTraceId && !isTraceId) {
-                    Scope.TraceFormat(TracingScope.LogLevel.Debug, 231, "Prologue: TraceId or NonTraceId is not set and it is required.");
+                    Scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_PROLOGUE_ERROR, "Prologue: TraceId or NonTraceId is not set and it is required.");
                     return;
                 }
 
@@ -115,7 +115,7 @@ namespace oboe.managed {
                             } else {
                                 // reEntryCounter.Value assumes ShouldSkip sets a counter whenever
                                 // it returns true; a null here throws and is caught below.
-                                Scope.TraceFormat(TracingScope.LogLevel.Trace, 230, "[Filtering Scope] Skipping {0}.{1}.BeginPrologue (ReEntryCounter={2})", methodInfo.DeclaringType, methodInfo.Name, reEntryCounter.Value);
+                                Scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_PROLOGUE, "[Filtering Scope] Skipping {0}.{1}.BeginPrologue (ReEntryCounter={2})", methodInfo.DeclaringType, methodInfo.Name, reEntryCounter.Value);
                             }
                         }
                         break;
@@ -133,14 +133,14 @@ namespace oboe.managed {
                             if (!instrumenter.ShouldSkip(methodInfo, out reEntryCounter)) {
                                 instrumenter.Prologue(sender, args, directives);
                             } else {
-                                Scope.TraceFormat(TracingScope.LogLevel.Trace, 230, "[Filtering Scope] Skipping {0}.{1}.Prologue (ReEntryCounter={2})", methodInfo.DeclaringType, methodInfo.Name, reEntryCounter.Value);
+                                Scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_PROLOGUE, "[Filtering Scope] Skipping {0}.{1}.Prologue (ReEntryCounter={2})", methodInfo.DeclaringType, methodInfo.Name, reEntryCounter.Value);
                             }
                         }
                         break;
                 }
             } catch (Exception e) {
-                Scope.TraceFormat(TracingScope.LogLevel.Error, 231, "Prologue: Instrumentation Failure. {0}", e.Message);
-                Scope.Trace(TracingScope.LogLevel.Trace, 22, e.Message);
+                Scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_PROLOGUE_ERROR, "Prologue: Instrumentation Failure. {0}", e.Message);
+                Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.Message);
             }
         }
 
@@ -148,18 +148,18 @@ namespace oboe.managed {
         [SecuritySafeCritical]
         [HideMethodInBacktrace]
         public static void GenericEpilogue(uint methodID, object sender, object[] args, object returnValue, InstrumentationDirectives directives) {
-            Scope.Trace(TracingScope.LogLevel.Trace, 250, "GenericEpilogue");
+            Scope.Trace(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EPILOGUE, "GenericEpilogue");
             try {
                 InvocationModes mode;
                 MethodBase methodInfo;
                 InstrumentedMethodBase instrumenter = Instrumenters.CreateInstance(methodID, out mode, out methodInfo) as InstrumentedMethodBase;
                 if (instrumenter == null) {
-                    Scope.TraceFormat(TracingScope.LogLevel.Error, 251, "Epilogue: Cannot find instrumenter for method id {0}", methodID);
+                    Scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_EPILOGUE_ERROR, "Epilogue: Cannot find instrumenter for method id {0}", methodID);
                     return;
                 }
 
                 if (instrumenter.MustHaveOboeInitialized && !ValvaVio.Agent.OboeInit.InitSent()) {
-                    Scope.TraceFormat(TracingScope.LogLevel.Debug, 251, "Epilogue: APM library isn't initialized, method is not bieng instrumented.");
+                    Scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_EPILOGUE_ERROR, "Epilogue: APM library isn't initialized, method is not bieng instrumented.");
                     return;
                 }
 
@@ -168,12 +168,12 @@ namespace oboe.managed {
                 // TraceId or NonTraceId is set: when continuously tracing && current context has trace ids || sampling has run || NonTraceId is set by incoming context
                 bool isTraceId = (isContext || !string.IsNullOrEmpty(((OboeManaged)AbstractOboeManaged.Instance).NonTraceId));
                 if (instrumenter.MustHaveContext && !isContext) {
-                    Scope.TraceFormat(TracingScope.LogLevel.Debug, 251, "Epilogue: XTraceContext is null: {0}",
+                    Scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_EPILOGUE_ERROR, "Epilogue: XTraceContext is null: {0}",
                         !XTraceContext.IsTraceIdsNotSet(XTraceContext.Current) ? "X-Trace: " + XTraceContext.Current.XTraceId + " Edge: " + XTraceContext.Current.EdgeId : string.Empty);
                     return;
                 }
                 if (instrumenter.MustHaveTraceId && !isTraceId) {
-                    Scope.TraceFormat(TracingScope.LogLevel.Debug, 251, "Epilogue: TraceId or NonTraceId is not set and it is required.");
+                    Scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_EPILOGUE_ERROR, "Epilogue: TraceId or NonTraceId is not set and it is required.");
                     return;
                 }
 
@@ -186,7 +186,7 @@ namespace oboe.managed {
                                 if (!instrumenter.ShouldSkip(methodInfo, out reEntryCounter)) {
                                     instrumenter.BeginEpilogue(sender, args, returnValue, directives);
                                 } else {
-                                    Scope.TraceFormat(TracingScope.LogLevel.Trace, 250, "[Filtering Scope] Skipping {0}.{1}.BeginEpilogue (ReEntryCounter={2})", methodInfo.DeclaringType, methodInfo.Name, reEntryCounter.Value);
+                                    Scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EPILOGUE, "[Filtering Scope] Skipping {0}.{1}.BeginEpilogue (ReEntryCounter={2})", methodInfo.DeclaringType, methodInfo.Name, reEntryCounter.Value);
                                 }
                             } finally {
                                 instrumenter.AfterEpilogue(methodInfo);
@@ -207,7 +207,7 @@ namespace oboe.managed {
                                 if (!instrumenter.ShouldSkip(methodInfo, out reEntryCounter)) {
                                     instrumenter.Epilogue(sender, args, returnValue, directives);
                                 } else {
-                                    Scope.TraceFormat(TracingScope.LogLevel.Trace, 250, "[Filtering Scope] Skipping {0}.{1}.Epilogue (ReEntryCounter={2})", methodInfo.DeclaringType, methodInfo.Name, reEntryCounter.Value);
+                                    Scope.TraceFormat(TracingScope.LogLevel.Trace, TracingScope.EVENT_ID_EPILOGUE, "[Filtering Scope] Skipping {0}.{1}.Epilogue (ReEntryCounter={2})", methodInfo.DeclaringType, methodInfo.Name, reEntryCounter.Value);
                                 }
                             } finally {
                                 instrumenter.AfterEpilogue(methodInfo);
@@ -216,8 +216,8 @@ namespace oboe.managed {
                         break;
                 }
             } catch (Exception e) {
-                Scope.TraceFormat(TracingScope.LogLevel.Error, 251, "Epilogue: Instrumentation Failure. {0}", e.Message);
-                Scope.Trace(TracingScope.LogLevel.Error, 22, e.StackTrace);
+                Scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_EPILOGUE_ERROR, "Epilogue: Instrumentation Failure. {0}", e.Message);
+                Scope.Trace(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
             }
         }
 
@@ -230,7 +230,7 @@ namespace oboe.managed {
                 TracingScope.LogLevel level = (TracingScope.LogLevel)logLevel;
                 Scope.Trace(level, 250, message);
             } catch (Exception e) {
-                Scope.TraceFormat(TracingScope.LogLevel.Error, 250, "oboe.managed.Span: Failed to log a message {0}. exception {1} thrown", message, e.Message);
+                Scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_EPILOGUE, "oboe.managed.Span: Failed to log a message {0}. exception {1} thrown", message, e.Message);
             }
 
         }

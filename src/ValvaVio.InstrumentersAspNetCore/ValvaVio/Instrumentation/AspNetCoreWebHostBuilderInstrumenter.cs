@@ -57,17 +57,17 @@ namespace ValvaVio.Instrumentation
 
             InstrumentationDirectives directives)
         {
-            Scope.Trace(TracingScope.LogLevel.DEBUG, 230, "AspNetCoreWebHostBuilderInstrumenter.ConfigureWebHost.Prologue(): Invoked.");
+            Scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_PROLOGUE, "AspNetCoreWebHostBuilderInstrumenter.ConfigureWebHost.Prologue(): Invoked.");
             // Only the first hooked call registers the filter; later calls just log and return.
             if (_middlewareInsertChecked)
             {
-                Scope.Trace(TracingScope.LogLevel.TRACE, 230, "Middleware was already checked to see if it should be added.");
+                Scope.Trace(TracingScope.LogLevel.TRACE, TracingScope.EVENT_ID_PROLOGUE, "Middleware was already checked to see if it should be added.");
                 return;
             }
             if (OboeInit.NoOperationMode)
             {
                 _middlewareInsertChecked = true;
-                Scope.Trace(TracingScope.LogLevel.WARN, 230, "Agent is in no operation mode, middleware was not inserted.");
+                Scope.Trace(TracingScope.LogLevel.WARN, TracingScope.EVENT_ID_PROLOGUE, "Agent is in no operation mode, middleware was not inserted.");
                 return;
             }
 
@@ -79,7 +79,7 @@ namespace ValvaVio.Instrumentation
                     // Configure so the middleware runs ahead of it.
                     services.AddTransient<IStartupFilter, ValvaVioStartUpFilter>(); 
                 }); 
-                Scope.TraceFormat(TracingScope.LogLevel.INFO, 230, "Added {0}Middleware to list of WebHostBuilder StartUpFilters","ValvaVio");
+                Scope.TraceFormat(TracingScope.LogLevel.INFO, TracingScope.EVENT_ID_PROLOGUE, "Added {0}Middleware to list of WebHostBuilder StartUpFilters","ValvaVio");
             }
 
             else if (args != null && args[0] != null) //Prologue for BuildCommonServices
@@ -87,7 +87,7 @@ namespace ValvaVio.Instrumentation
                 ((IHostBuilder)args[0]).ConfigureServices((hostContext, services) => {
                     services.AddTransient<IStartupFilter, ValvaVioStartUpFilter>();
                 });
-                Scope.TraceFormat(TracingScope.LogLevel.INFO, 230, "Added {0}Middleware to list of HostBuilder StartUpFilters","ValvaVio");
+                Scope.TraceFormat(TracingScope.LogLevel.INFO, TracingScope.EVENT_ID_PROLOGUE, "Added {0}Middleware to list of HostBuilder StartUpFilters","ValvaVio");
             }
           
 
@@ -100,7 +100,7 @@ namespace ValvaVio.Instrumentation
         public override void Epilogue(object __this__, object[] args, object returnValue, 
             InstrumentationDirectives directives)
         {
-            Scope.Trace(TracingScope.LogLevel.DEBUG, 250, "AspNetCoreWebHostBuilderInstrumenter.ConfigureWebHost.Epilogue(): Invoked.");
+            Scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_EPILOGUE, "AspNetCoreWebHostBuilderInstrumenter.ConfigureWebHost.Epilogue(): Invoked.");
 
             
         }

@@ -35,7 +35,7 @@ namespace ValvaVio.Instrumentation
             {
                 XTraceContext xTraceContext = new XTraceContext(xTraceHeaderId, xTraceHeaderId);
                 xTraceContext.Data.Add(XTracePropagated, true);
-                scope.TraceFormat(TracingScope.LogLevel.DEBUG, 20, "RestoreContext(): progagated request path ({0} ID={1})", Constants.GetInboundTraceHeader(), xTraceHeaderId);
+                scope.TraceFormat(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_METHOD_TRACE, "RestoreContext(): progagated request path ({0} ID={1})", Constants.GetInboundTraceHeader(), xTraceHeaderId);
                 return xTraceContext;
             }
             else
@@ -98,11 +98,11 @@ namespace ValvaVio.Instrumentation
             {
                 if (logError)
                 {
-                    scope.TraceFormat(TracingScope.LogLevel.ERROR, 305, "HttpInstrumentaitonModule.AppendToHeaders(): Failed to append '{0}={1}' to headers. {2}", key ?? "NULL", val ?? "NULL", e.Message);
-                    scope.Trace(TracingScope.LogLevel.DEBUG, 22, e.StackTrace);
+                    scope.TraceFormat(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_APPEND_HEADERS_ERROR, "HttpInstrumentaitonModule.AppendToHeaders(): Failed to append '{0}={1}' to headers. {2}", key ?? "NULL", val ?? "NULL", e.Message);
+                    scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
                     return false;
                 }
-                scope.TraceFormat(TracingScope.LogLevel.TRACE, 305, "HttpInstrumentaitonModule.AppendToHeaders(): Failed to append '{0}={1}' to headers. {2}", key ?? "NULL", val ?? "NULL", e.Message);
+                scope.TraceFormat(TracingScope.LogLevel.TRACE, TracingScope.EVENT_ID_APPEND_HEADERS_ERROR, "HttpInstrumentaitonModule.AppendToHeaders(): Failed to append '{0}={1}' to headers. {2}", key ?? "NULL", val ?? "NULL", e.Message);
                 return false;
             }
         }
@@ -188,8 +188,8 @@ namespace ValvaVio.Instrumentation
             {
                 // Errors are logged and the list is returned with whatever was added before the
                 // failure.
-                scope.Trace(TracingScope.LogLevel.ERROR, 168, String.Format("HttpRuntimeInstrumenter.CreateEnterEvent(): Failed while aggregating event data. {0}", exception.Message));
-                scope.Trace(TracingScope.LogLevel.DEBUG, 22, exception.StackTrace);
+                scope.Trace(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_CREATE_EVENT_ERROR, String.Format("HttpRuntimeInstrumenter.CreateEnterEvent(): Failed while aggregating event data. {0}", exception.Message));
+                scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, exception.StackTrace);
 
             }
             return kvps;
@@ -211,7 +211,7 @@ namespace ValvaVio.Instrumentation
             if (context.Items.ContainsKey(TRACE_START_TIME_KEY))
             {
                 // Add check for multiple calls
-                scope.Trace(TracingScope.LogLevel.DEBUG, 305, "HttpInstrumentaitonModule.StartRequestTimer(): trace-startrequest header already set");
+                scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_APPEND_HEADERS_ERROR, "HttpInstrumentaitonModule.StartRequestTimer(): trace-startrequest header already set");
                 return;
             }
             context.Items[TRACE_START_TIME_KEY] = startTimeUtc;
@@ -311,8 +311,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception e)
             {
-                scope.TraceFormat(TracingScope.LogLevel.ERROR, 370, "HttpRequestHandler.StopRequestTimer(): exception {0} thrown", e.Message);
-                scope.Trace(TracingScope.LogLevel.DEBUG, 22, e.StackTrace);
+                scope.TraceFormat(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_METRIC_TIMING_ERROR, "HttpRequestHandler.StopRequestTimer(): exception {0} thrown", e.Message);
+                scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
             }
 
             return String.Empty;
@@ -326,7 +326,7 @@ namespace ValvaVio.Instrumentation
         /// <param name="context">The context in whose scope this request operated</param>
         private static bool EndTrace(TracingScope scope, HttpContext httpContext, String url, ref XTraceContext context, String transactionName, string exitEdgeId)
         {
-            scope.Trace(TracingScope.LogLevel.DEBUG, 20, "HttpRequestHandler.EndTrace(): Invoked.");
+            scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_METHOD_TRACE, "HttpRequestHandler.EndTrace(): Invoked.");
 
 
             string httpMethod = httpContext.Request.Method;
@@ -353,7 +353,7 @@ namespace ValvaVio.Instrumentation
             // End trace.
             if (!AbstractOboeManaged.Instance.EndTrace(LAYER_NAME, kvp, clearContext, false))
             {
-                scope.Trace(TracingScope.LogLevel.ERROR, 108, String.Format("OboeManaged.Instance.EndTrace() failed for X-TraceID: {0}", context.XTraceId));
+                scope.Trace(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_END_TRACE_ERROR, String.Format("OboeManaged.Instance.EndTrace() failed for X-TraceID: {0}", context.XTraceId));
                 return false;
             }
             return true;
@@ -424,8 +424,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception e)
             {
-                scope.TraceFormat(TracingScope.LogLevel.ERROR, 108, "HttpRequestHandler.CreateExitEvent(): Failed while aggregating event data. {0}", e.Message);
-                scope.Trace(TracingScope.LogLevel.DEBUG, 22, e.StackTrace);
+                scope.TraceFormat(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_OBOEMANAGED_INSTANCE_END_TRACE_ERROR, "HttpRequestHandler.CreateExitEvent(): Failed while aggregating event data. {0}", e.Message);
+                scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, e.StackTrace);
             }
             return kvps;
         }

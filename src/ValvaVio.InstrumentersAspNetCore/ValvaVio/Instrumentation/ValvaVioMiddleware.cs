@@ -46,7 +46,7 @@ namespace ValvaVio.Instrumentation
                         // Any version up to 4.0, for example 3.5 or 4.0, counts as older.
                         if (name.Name.Equals("ValvaVio.Instrumentation.Internal", StringComparison.InvariantCultureIgnoreCase) && (name.Version.Major < 4 || (name.Version.Major == 4 && name.Version.Minor == 0)))
                         {
-                            _scope.TraceFormat(TracingScope.LogLevel.WARN, 210, "Automatic Instrumentation Middleware has been DISABLED as an older version of the ValvaVio .NET Core Nuget SDK is being used. Nuget SDK Version: {0}", name.Version.ToString());
+                            _scope.TraceFormat(TracingScope.LogLevel.WARN, TracingScope.EVENT_ID_INSTRUMENTER_CREATE_INSTANCE, "Automatic Instrumentation Middleware has been DISABLED as an older version of the ValvaVio .NET Core Nuget SDK is being used. Nuget SDK Version: {0}", name.Version.ToString());
                             _middlewareDisabled = true;
                             return;
                         }
@@ -162,8 +162,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                _scope.Trace(TracingScope.LogLevel.ERROR, 30, "HttpInstrumentationModule.OnBeginRequest(): exception " + ex.Message + " thrown");
-                _scope.Trace(TracingScope.LogLevel.DEBUG, 22, ex.StackTrace);
+                _scope.Trace(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_NOT_TRACING_REQUEST, "HttpInstrumentationModule.OnBeginRequest(): exception " + ex.Message + " thrown");
+                _scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
         }
 
@@ -179,8 +179,8 @@ namespace ValvaVio.Instrumentation
             }
             catch (Exception ex)
             {
-                _scope.Trace(TracingScope.LogLevel.ERROR, 30, "HttpInstrumentationModule.Setting exception " + ex.Message + " thrown");
-                _scope.Trace(TracingScope.LogLevel.DEBUG, 22, ex.StackTrace);
+                _scope.Trace(TracingScope.LogLevel.ERROR, TracingScope.EVENT_ID_NOT_TRACING_REQUEST, "HttpInstrumentationModule.Setting exception " + ex.Message + " thrown");
+                _scope.Trace(TracingScope.LogLevel.DEBUG, TracingScope.EVENT_ID_EXCEPTION_STACK_TRACE, ex.StackTrace);
             }
         }
 
