@@ -103,8 +103,8 @@ namespace ValvaVio.W3C
                 return new ParseAndActionResult { parseResult = EParseResult.Valid, actionResult = EActionResult.KeyUpdated };
             }
 
-            var temp = string.Empty;
-            var result = RemoveKey(key, traceState, out outPreviousValue, out temp);
+            var remainingTraceState = string.Empty;
+            var result = RemoveKey(key, traceState, out outPreviousValue, out remainingTraceState);
 
             if (result.parseResult == EParseResult.Invalid)
             {
@@ -114,7 +114,7 @@ namespace ValvaVio.W3C
             { 
                 if(result.actionResult == EActionResult.KeyFound)
                 {
-                    traceState = temp;
+                    traceState = remainingTraceState;
                 }
 
                 if (string.IsNullOrEmpty(traceState))
@@ -314,7 +314,7 @@ namespace ValvaVio.W3C
         }
 
         // Will return empty string for outValue when Kv is not found
-        private static ParseAndActionResult GetValueForKey(string traceState, string sSearchKey, out string outValue, bool forceValidation)
+        private static ParseAndActionResult GetValueForKey(string traceState, string searchKey, out string outValue, bool forceValidation)
         {
             outValue = string.Empty;
 
@@ -326,7 +326,7 @@ namespace ValvaVio.W3C
             // On the fast path the first "sw=" substring is taken as the entry, even inside a
             // longer key such as "xsw=", which then usually fails value validation. Only with
             // forceValidation is every entry parsed and the 32-entry limit enforced.
-            var index = traceState.IndexOf(sSearchKey + TRACESTATE_KV_SEPARATOR);
+            var index = traceState.IndexOf(searchKey + TRACESTATE_KV_SEPARATOR);
             if (index == -1 && !forceValidation)
             {
                 return new ParseAndActionResult { parseResult = EParseResult.Valid, actionResult = EActionResult.KeyNotFound };
@@ -336,7 +336,7 @@ namespace ValvaVio.W3C
             // at the next ',' or at the end of the string when it is the last entry
             if (!forceValidation)
             {
-                var valueStart = index + sSearchKey.Length + TRACESTATE_KV_SEPARATOR.Length;
+                var valueStart = index + searchKey.Length + TRACESTATE_KV_SEPARATOR.Length;
 
                 var nextListStart = traceState.IndexOf(TRACESTATE_LIST_SEPARATOR, valueStart);
 
@@ -388,7 +388,7 @@ namespace ValvaVio.W3C
                 {
                     return new ParseAndActionResult { parseResult = EParseResult.Invalid, actionResult = EActionResult.InvalidKey };
                 }
-                if (string.Compare(key, sSearchKey, false) == 0)
+                if (string.Compare(key, searchKey, false) == 0)
                 {
                     var tempValue = splits[1].Trim();
                     if (!IsValidValue(tempValue))
@@ -415,7 +415,7 @@ namespace ValvaVio.W3C
                 return false;
             }
 
-            // 2. check size doesn't exceed MaxLengh Key
+            // 2. check size doesn't exceed MaxLength Key
             if (key.Length < TRACESTATE_MIN_KEY_LEN || key.Length > TRACESTATE_MAX_KEY_LEN)
             {
                 return false;
@@ -439,7 +439,7 @@ namespace ValvaVio.W3C
                 return false;
             }
 
-            // 2. check size doesn't exceed MaxLengh value
+            // 2. check size doesn't exceed MaxLength value
             if (value.Length < TRACESTATE_MIN_VALUE_LEN || value.Length > TRACESTATE_MAX_VALUE_LEN)
             {
                 return false;
