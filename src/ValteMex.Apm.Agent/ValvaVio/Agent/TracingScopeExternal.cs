@@ -52,7 +52,7 @@ namespace ValvaVio.Agent
                 level = (TracingScope.LogLevel) logLevel;
             }
 
-            tracingScope.Trace(level, 1, message, scope, 20000);
+            tracingScope.Trace(level, 1, message, scope, TracingScope.EVENT_ID_TYPE_EXTERNAL_TRACE);
         }
     }
 }

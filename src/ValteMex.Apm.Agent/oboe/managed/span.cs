@@ -17,7 +17,7 @@ namespace oboe.managed {
     /// </summary>
     public static class span {
 
-        private const int MAX_STATMENT_LENGTH = 2048;
+        private const int MAX_STATEMENT_LENGTH = 2048;
         private const int MAX_STACKTRACE_LENGTH = 2048;
 
         private static readonly string Version = RuntimeEnvironment.GetSystemVersion();
@@ -80,7 +80,7 @@ namespace oboe.managed {
 
                 // Instrumenters that depend on the native library are skipped until initialization
                 // has been sent; others run regardless.
-                if (instrumenter.MustHaveOboeInitialized && !ValvaVio.Agent.OboeInit.InitSent()) {
+                if (instrumenter.MustHaveOboeInitialized && !OboeInit.InitSent()) {
                     Scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_PROLOGUE_ERROR, "Prologue: APM library isn't initialized, method is not bieng instrumented.");
                     return;
                 }
@@ -158,7 +158,7 @@ namespace oboe.managed {
                     return;
                 }
 
-                if (instrumenter.MustHaveOboeInitialized && !ValvaVio.Agent.OboeInit.InitSent()) {
+                if (instrumenter.MustHaveOboeInitialized && !OboeInit.InitSent()) {
                     Scope.TraceFormat(TracingScope.LogLevel.Debug, TracingScope.EVENT_ID_EPILOGUE_ERROR, "Epilogue: APM library isn't initialized, method is not bieng instrumented.");
                     return;
                 }
@@ -228,7 +228,7 @@ namespace oboe.managed {
         public static void Log(int logLevel, string message) {
             try {
                 TracingScope.LogLevel level = (TracingScope.LogLevel)logLevel;
-                Scope.Trace(level, 250, message);
+                Scope.Trace(level, TracingScope.EVENT_ID_EPILOGUE, message);
             } catch (Exception e) {
                 Scope.TraceFormat(TracingScope.LogLevel.Error, TracingScope.EVENT_ID_EPILOGUE, "oboe.managed.Span: Failed to log a message {0}. exception {1} thrown", message, e.Message);
             }
