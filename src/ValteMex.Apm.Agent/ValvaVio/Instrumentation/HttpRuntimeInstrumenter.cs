@@ -41,7 +41,7 @@ namespace ValvaVio.Instrumentation {
         }
         private static TracingScope scope = new TracingScope(
                                    "ValvaVio.Instrumentation.HttpRuntimeInstrumenter",
-                                    400000);
+                                    TracingScope.EVENT_ID_TYPE_HTTP_RUNTIME_INSTRUMENTER);
         private static Dictionary<string, bool> _TargetMethods;
         private static IConcurrentDictionary<string, bool> _EntryCounters;
         private static readonly object _EntryCountersLock = new object();
